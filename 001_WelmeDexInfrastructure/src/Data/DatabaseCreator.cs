@@ -49,7 +49,7 @@ namespace WelmeDex.Infrastructure.Data
             FbConnection.CreateDatabase(
                 BuildServerConnectionString(destPath),
                 pageSize: 4096,
-                forcedWrite: true,
+                forcedWrites: true,
                 overwrite: false);
 
             try
@@ -703,8 +703,8 @@ namespace WelmeDex.Infrastructure.Data
                 DataSource = GetSetting("WELMEDEX_FIREBIRD_HOST", "localhost"),
                 Port = GetPort(),
                 Database = path,
-                UserID = "SYSDBA",
-                Password = "masterkey",
+                UserID = GetSetting("WELMEDEX_FIREBIRD_USER", "SYSDBA"),
+                Password = GetSetting("WELMEDEX_FIREBIRD_PASSWORD", "masterkey"),
                 ServerType = FbServerType.Default,
                 Charset = "UTF8",
             };

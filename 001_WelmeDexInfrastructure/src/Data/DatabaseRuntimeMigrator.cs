@@ -16,7 +16,7 @@ public static class DatabaseRuntimeMigrator
         Ensure(connection, includeHr);
     }
 
-    public static void Ensure(FbConnection connection, bool includeHr = false)
+    public static void Ensure(FbConnection connection, bool includeHr = false, bool allowCreateIndexes = true)
     {
         bool shouldSeedDecimalUnits = false;
 
@@ -117,10 +117,14 @@ public static class DatabaseRuntimeMigrator
                 EnsureHrSchema(connection, transaction);
             }
 
+            if (allowCreateIndexes)
+            {
             EnsureIndex(connection, transaction, "IX_BKP_OD_TABLE_OPEN", "TDONHANG", "DBANID", "DATHANHTOAN", "STATUS");
             EnsureIndex(connection, transaction, "IX_BKP_ODL_ORDER", "TDONHANGCHITIET", "TDONHANGID");
             EnsureIndex(connection, transaction, "IX_BKP_ODL_ORDER_PRODUCT", "TDONHANGCHITIET", "TDONHANGID", "DMATHANGID");
-            if (includeHr)
+            }
+
+            if (includeHr && allowCreateIndexes)
             {
                 EnsureHrIndexes(connection, transaction);
             }

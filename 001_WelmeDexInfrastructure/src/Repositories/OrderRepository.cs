@@ -320,7 +320,7 @@ public sealed class OrderRepository : IOrderRepository
                 Quantity    = r.IsDBNull(4) ? 0m : Convert.ToDecimal(r.GetValue(4), CultureInfo.InvariantCulture),
                 UnitPrice   = r.IsDBNull(5) ? 0m : r.GetDecimal(5),
                 Note        = r.IsDBNull(6) ? null : r.GetString(6).Trim(),
-                ProductType = r.IsDBNull(7) ? ProductType.Goods : ProductTypes.Normalize(ConvertToInt(r.GetValue(7)))
+                ProductType = r.IsDBNull(7) ? (int)ProductType.Goods : ProductTypes.Normalize(ConvertToInt(r.GetValue(7)))
             });
 
         return lines;

@@ -224,6 +224,11 @@ public sealed class ZoneRepository : IZoneRepository
         if (zoneSchema.SortOrderColumn is null)
             return;
 
+        // The column types are read before the transaction opens: once it is open, this connection
+        // refuses a metadata query outside it.
+        IsTextColumn(conn, "DKHUVUC", zoneSchema.SortOrderColumn);
+        IsTextColumn(conn, "DKHUVUC", zoneSchema.IdColumn);
+
         // All positions are written in one transaction, so a failure partway through commits none
         // of them.
         using var tx = conn.BeginTransaction();

@@ -7,6 +7,6 @@ public sealed record LicenseCacheEntry(
     string LicenseId,
     bool IsAllowed,
     string Status,
-    string Reason,
+    string? Reason,
     DateTimeOffset CheckedAt,
     DateTimeOffset ExpiresAt);

@@ -11,10 +11,10 @@ public sealed record ResolvedOrderDetailSchema(
     string ProductNameColumn,
     string QuantityColumn,
     string UnitPriceColumn,
-    string LineTotalColumn,
-    string NoteColumn,
-    string StatusColumn,
-    string UserIdColumn,
+    string? LineTotalColumn,
+    string? NoteColumn,
+    string? StatusColumn,
+    string? UserIdColumn,
     bool UserIdIsText,
     bool IdIsText,
     bool OrderIdIsText,
@@ -26,4 +26,4 @@ public sealed record ResolvedTableSchema(
     string ZoneFkColumn,
     bool IdIsText,
     bool ZoneFkIsText,
-    string StatusColumn);
+    string? StatusColumn);

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Data;
-using WelmeDex.Infrastructure.Firebird;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace WelmeDex.Application.Data;
@@ -57,9 +56,9 @@ public sealed class FirebirdSchemaResolver
 
         return new ResolvedOrderDetailSchema(
             IdColumn:          FirstExistingColumn(connection, "TDONHANGCHITIET", "MACHITIET", "AUTOID", "ID") ?? "MACHITIET",
-            OrderFkColumn:     FirstExistingColumn(connection, "TDONHANGCHITIET", "TDONHANGID", "MADONHANG", "DONHANGID") ?? "TDONHANGID",
-            ItemFkColumn:      FirstExistingColumn(connection, "TDONHANGCHITIET", "DMATHANGID", "MAMATHANG", "MATHANGID") ?? "DMATHANGID",
-            ItemNameColumn:    FirstExistingColumn(connection, "TDONHANGCHITIET", "TENHANG", "TENMATHANG", "TENMON", "NAME") ?? "TENHANG",
+            OrderIdColumn:     FirstExistingColumn(connection, "TDONHANGCHITIET", "TDONHANGID", "MADONHANG", "DONHANGID") ?? "TDONHANGID",
+            ProductIdColumn:   FirstExistingColumn(connection, "TDONHANGCHITIET", "DMATHANGID", "MAMATHANG", "MATHANGID") ?? "DMATHANGID",
+            ProductNameColumn: FirstExistingColumn(connection, "TDONHANGCHITIET", "TENHANG", "TENMATHANG", "TENMON", "NAME") ?? "TENHANG",
             QuantityColumn:    qtyColumn,
             UnitPriceColumn:   FirstExistingColumn(connection, "TDONHANGCHITIET", "DONGIA", "GIA") ?? "DONGIA",
             LineTotalColumn:   FirstExistingColumn(connection, "TDONHANGCHITIET", "THANHTIEN", "LINETOTAL"),
@@ -67,11 +66,11 @@ public sealed class FirebirdSchemaResolver
             StatusColumn:      FirstExistingColumn(connection, "TDONHANGCHITIET", "STATUS"),
             UserIdColumn:      userIdCol,
             UserIdIsText:      userIdCol != null && IsTextColumn(connection, "TDONHANGCHITIET", userIdCol),
-            DetailIdIsText:    IsTextColumn(connection, "TDONHANGCHITIET",
+            IdIsText:          IsTextColumn(connection, "TDONHANGCHITIET",
                 FirstExistingColumn(connection, "TDONHANGCHITIET", "MACHITIET", "AUTOID", "ID") ?? "MACHITIET"),
-            OrderFkIsText:     IsTextColumn(connection, "TDONHANGCHITIET",
+            OrderIdIsText:     IsTextColumn(connection, "TDONHANGCHITIET",
                 FirstExistingColumn(connection, "TDONHANGCHITIET", "TDONHANGID", "MADONHANG", "DONHANGID") ?? "TDONHANGID"),
-            ItemFkIsText:      IsTextColumn(connection, "TDONHANGCHITIET",
+            ProductIdIsText:   IsTextColumn(connection, "TDONHANGCHITIET",
                 FirstExistingColumn(connection, "TDONHANGCHITIET", "DMATHANGID", "MAMATHANG", "MATHANGID") ?? "DMATHANGID"));
     }
 
@@ -90,9 +89,9 @@ public sealed class FirebirdSchemaResolver
             IdColumn:          idColumn,
             NameColumn:        FirstExistingColumn(connection, "DBAN", "TENBAN", "TEN", "NAME")
                                ?? throw new InvalidOperationException("Cannot resolve DBAN name column."),
-            ZoneColumn:        zoneColumn,
+            ZoneFkColumn:      zoneColumn,
             IdIsText:          IsTextColumn(connection, "DBAN", idColumn),
-            ZoneIdIsText:      IsTextColumn(connection, "DBAN", zoneColumn),
+            ZoneFkIsText:      IsTextColumn(connection, "DBAN", zoneColumn),
             StatusColumn:      FirstExistingColumn(connection, "DBAN", "STATUS", "TRANGTHAI"));
     }
 

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using WelmeDex.Core.Enums;
-using WelmeDex.Core.Events;
-using WelmeDex.Core.Exceptions;
 using WelmeDex.Core.Interfaces;
 using WelmeDex.Core.Models;
 

@@ -1,7 +1,6 @@
 using System.Text;
 using WelmeDex.Application.Concurrency;
 using WelmeDex.Application.Data;
-using WelmeDex.Core.Constants;
 using WelmeDex.Core.Interfaces;
 using WelmeDex.Core.Models;
 using WelmeDex.Infrastructure.Data;
@@ -47,14 +46,14 @@ public sealed class PrintServiceFacade
         => PrintOrderAsync(PrintJobType.Bill, PrintTemplateType.Bill, request, cancellationToken);
 
     public Task<PrintJobResult> PrintKitchenTicketAsync(PrintOrderRequest request, CancellationToken cancellationToken = default)
-        => PrintOrderAsync(PrintJobType.Kitchen, PrintTemplateType.Kitchen, request, cancellationToken);
+        => PrintOrderAsync(PrintJobType.Kitchen, PrintTemplateType.KitchenTicket, request, cancellationToken);
 
     /// <summary>
     /// Bar tickets use the Kitchen template, and their items pass the same kitchen-ticket routing
     /// filter.
     /// </summary>
     public Task<PrintJobResult> PrintBarTicketAsync(PrintOrderRequest request, CancellationToken cancellationToken = default)
-        => PrintOrderAsync(PrintJobType.Bar, PrintTemplateType.Kitchen, request, cancellationToken);
+        => PrintOrderAsync(PrintJobType.Bar, PrintTemplateType.KitchenTicket, request, cancellationToken);
 
     public Task<PrintJobResult> PrintCupLabelAsync(PrintOrderRequest request, CancellationToken cancellationToken = default)
         => PrintOrderAsync(PrintJobType.CupLabel, PrintTemplateType.CupLabel, request, cancellationToken);
@@ -374,8 +373,8 @@ public sealed class PrintServiceFacade
         => jobType switch
         {
             PrintJobType.Bill => PrintTemplateType.Bill,
-            PrintJobType.Kitchen => PrintTemplateType.Kitchen,
-            PrintJobType.Bar => PrintTemplateType.Kitchen,
+            PrintJobType.Kitchen => PrintTemplateType.KitchenTicket,
+            PrintJobType.Bar => PrintTemplateType.KitchenTicket,
             PrintJobType.CupLabel => PrintTemplateType.CupLabel,
             _ => PrintTemplateType.Bill,
         };

@@ -1,0 +1,54 @@
+using WelmeDex.Core.Models;
+using WelmeDex.Infrastructure.Data;
+using WelmeDex.Infrastructure.Repositories;
+
+namespace WelmeDex.Tests;
+
+public sealed class DatabaseTests : IDisposable
+{
+    private readonly ScratchDatabase _db = new();
+
+    public void Dispose() => _db.Dispose();
+
+    [Fact]
+    public void NewDatabaseSignsInTheSeededAdminAndRefusesAWrongPassword()
+    {
+        var users = new UserRepository(_db.Factory);
+
+        var admin = users.Authenticate("Admin", string.Empty);
+
+        Assert.NotNull(admin);
+        Assert.True(admin!.IsAdmin);
+        Assert.True(admin.HasPermission("WELMEDEX_SETTINGS_ACCESS"));
+        Assert.Null(users.Authenticate("Admin", "sai-mat-khau"));
+    }
+
+    [Fact]
+    public void MigratorRunsAgainOnAnExistingDatabase()
+    {
+        DatabaseRuntimeMigrator.Ensure(_db.DatabasePath);
+
+        Assert.Equal(1, Convert.ToInt32(_db.Scalar("SELECT COUNT(*) FROM SUSER")));
+    }
+
+    [Fact]
+    public void ZonesAndTablesAreAddedListedAndReordered()
+    {
+        var zones = new ZoneRepository(_db.Factory);
+        var tables = new TableRepository(_db.Factory);
+        zones.AddZone(new Zone { Name = "Tầng 1" });
+        zones.AddZone(new Zone { Name = "Sân vườn" });
+        var added = zones.GetAll();
+        var garden = added.Single(zone => zone.Name == "Sân vườn");
+        var floor = added.Single(zone => zone.Name == "Tầng 1");
+
+        tables.AddTable(new Table { Name = "Bàn 1", ZoneId = floor.Id });
+        tables.AddTable(new Table { Name = "Bàn 2", ZoneId = floor.Id });
+        zones.SaveZoneOrder([floor.ExternalId, garden.ExternalId]);
+
+        Assert.Equal(["Bàn 1", "Bàn 2"], tables.GetByZone(floor.Id).Select(table => table.Name).Order());
+        Assert.True(zones.HasTables(floor.Id));
+        Assert.False(zones.HasTables(garden.Id));
+        Assert.Equal(2, tables.GetSummariesByZone(floor.ExternalId).Count);
+    }
+}
