@@ -27,15 +27,15 @@ namespace WelmeDex.Infrastructure.Printing
 
         /// <summary>
         /// The layout for a width must agree with the separator and row builders. For 32 chars,
-        /// 1+13+1+2+1+13+1 = 32. The showUnit flag only changes the layout from 33 chars up; at 25
-        /// to 32 it is ignored.
+        /// 1+13+1+2+1+13+1 = 32. The showUnit flag only changes the layout from 33 chars up; up to
+        /// 32 it is ignored.
         /// </summary>
         public static TableLayout GetTableLayout(int widthChars, bool showUnit)
         {
             return widthChars switch
             {
                 <= 24 => showUnit
-                    ? new TableLayout(Name: 13, Qty: 2, Unit: 0, Price: 0, Total: 13)
+                    ? new TableLayout(Name: 11, Qty: 2, Unit: 0, Price: 0, Total: 7)
                     : new TableLayout(Name: 11, Qty: 2, Unit: 0, Price: 0, Total: 7),
                 <= 32 => new TableLayout(Name: 13, Qty: 2, Unit: 0, Price: 0, Total: 13),
                 <= 40 => showUnit
