@@ -1006,7 +1006,7 @@ internal class Program
             PrinterProfileStore printerProfiles,
             PrintServiceFacade printer,
             CancellationToken cancellationToken) =>
-            PrintOrderAsync(orderId, PrintJobType.KitchenTicket, context, orders, db, schemaResolver, kitchenPrintState, printerProfiles, printer, cancellationToken));
+            PrintOrderAsync(orderId, PrintJobType.Kitchen, context, orders, db, schemaResolver, kitchenPrintState, printerProfiles, printer, cancellationToken));
 
         app.MapPost("/orders/{orderId}/print/bar", (
             string orderId,
@@ -1018,7 +1018,7 @@ internal class Program
             PrinterProfileStore printerProfiles,
             PrintServiceFacade printer,
             CancellationToken cancellationToken) =>
-            PrintOrderAsync(orderId, PrintJobType.BarTicket, context, orders, db, schemaResolver, kitchenPrintState, printerProfiles, printer, cancellationToken));
+            PrintOrderAsync(orderId, PrintJobType.Bar, context, orders, db, schemaResolver, kitchenPrintState, printerProfiles, printer, cancellationToken));
 
         app.MapPost("/orders/{orderId}/print/cup-label", (
             string orderId,
@@ -1870,8 +1870,8 @@ internal class Program
             // Lock order/table across print preparation, slow printing and
             // delivered-print recording so a concurrent edit/cancel cannot
             // change the ticket or mark a cancelled order as printed.
-            using var orderPrintLock = jobType is PrintJobType.KitchenTicket
-                or PrintJobType.BarTicket
+            using var orderPrintLock = jobType is PrintJobType.Kitchen
+                or PrintJobType.Bar
                 ? BeginLockedOrderPrint(db, schemaResolver, orderId)
                 : null;
             var context = TryGetPrintContext(db, schemaResolver, orders, orderId);
@@ -1883,7 +1883,7 @@ internal class Program
             }
 
             var kitchenRecords = new List<KitchenPrintRecord>();
-            if (jobType is PrintJobType.KitchenTicket or PrintJobType.BarTicket)
+            if (jobType is PrintJobType.Kitchen or PrintJobType.Bar)
             {
                 var user = GetRequestUser(httpContext);
                 context = PrepareIncrementalKitchenTicket(
@@ -1900,10 +1900,10 @@ internal class Program
                 PrintJobType.Bill => await printer.PrintBillAsync(
                     new PrintOrderRequest(orderId, context, printRequest.Quantity, printRequest.Force),
                     cancellationToken).ConfigureAwait(false),
-                PrintJobType.KitchenTicket => await printer.PrintKitchenTicketAsync(
+                PrintJobType.Kitchen => await printer.PrintKitchenTicketAsync(
                     new PrintOrderRequest(orderId, context, printRequest.Quantity, printRequest.Force),
                     cancellationToken).ConfigureAwait(false),
-                PrintJobType.BarTicket => await printer.PrintBarTicketAsync(
+                PrintJobType.Bar => await printer.PrintBarTicketAsync(
                     new PrintOrderRequest(orderId, context, printRequest.Quantity, printRequest.Force),
                     cancellationToken).ConfigureAwait(false),
                 PrintJobType.CupLabel => await printer.PrintCupLabelAsync(
