@@ -916,6 +916,7 @@ internal class Program
             PayOrderApiRequest request,
             HttpContext context,
             PaymentService payments,
+            IdempotencyService idempotency,
             CancellationToken cancellationToken) =>
         {
             if (string.IsNullOrWhiteSpace(request.IdempotencyKey))
@@ -933,6 +934,8 @@ internal class Program
             }
 
             var user = GetRequestUser(context);
+            // A retry with the same key returns the stored result; its income is already recorded.
+            var replay = idempotency.TryGet<PaymentResult>(request.IdempotencyKey.Trim(), out _);
             try
             {
                 var result = await payments.ProcessPaymentAsync(
@@ -948,7 +951,7 @@ internal class Program
                 string? incomeWarning = null;
                 try
                 {
-                    payments.RecordIncome($"Thu tien order {orderId} - {DateTime.Now:dd/MM HH:mm}", result.Total, user.UserId);
+                    if (!replay) payments.RecordIncome($"Thu tien order {orderId} - {DateTime.Now:dd/MM HH:mm}", result.Total, user.UserId);
                 }
                 catch (Exception ex)
                 {
