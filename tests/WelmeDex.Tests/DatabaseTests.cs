@@ -44,8 +44,15 @@ public sealed class DatabaseTests : IDisposable
 
         tables.AddTable(new Table { Name = "Bàn 1", ZoneId = floor.Id });
         tables.AddTable(new Table { Name = "Bàn 2", ZoneId = floor.Id });
-        zones.SaveZoneOrder([floor.ExternalId, garden.ExternalId]);
+        // Eleven zones saved against name order, so positions 10 and 11 must sort after 2.
+        for (var i = 1; i <= 9; i++)
+        {
+            zones.AddZone(new Zone { Name = $"Khu {i}" });
+        }
+        var saved = zones.GetAll().OrderByDescending(zone => zone.Name).ToList();
+        zones.SaveZoneOrder(saved.Select(zone => zone.ExternalId).ToList());
 
+        Assert.Equal(saved.Select(zone => zone.Name), zones.GetAll().Select(zone => zone.Name));
         Assert.Equal(["Bàn 1", "Bàn 2"], tables.GetByZone(floor.Id).Select(table => table.Name).Order());
         Assert.True(zones.HasTables(floor.Id));
         Assert.False(zones.HasTables(garden.Id));

@@ -551,8 +551,9 @@ namespace WelmeDex.Infrastructure.Data
             return column.FieldType is 10 or 27 || (column.FieldType == 16 && column.SubType is 1 or 2);
         }
 
-        // Fallback: small fixed-size core business schema. Runs only when no template
-        // database is available.
+        // Fallback: the business tables the repositories and services read and write, with text
+        // (GUID) keys. Runs only when no template database is available; the program's own tables
+        // (payments, print markers, retail) are added by DatabaseRuntimeMigrator.Ensure.
         private static void ApplyFallbackDdl(FbConnection conn)
         {
             string[] statements =
@@ -566,69 +567,204 @@ namespace WelmeDex.Infrastructure.Data
                 "CREATE GENERATOR GEN_MANHANVIEN",
 
                 "CREATE TABLE DKHUVUC (\n" +
-                "    MAKHUVUC  INTEGER      NOT NULL,\n" +
-                "    TENKHUVUC VARCHAR(100) NOT NULL,\n" +
-                "    STATUS    INTEGER      DEFAULT 30,\n" +
-                "    ITEMTYPE  INTEGER      DEFAULT 0,\n" +
+                "    MAKHUVUC      VARCHAR(100) NOT NULL,\n" +
+                "    TENKHUVUC     VARCHAR(100) NOT NULL,\n" +
+                "    STATUS        INTEGER      DEFAULT 30,\n" +
+                "    ITEMTYPE      INTEGER      DEFAULT 0,\n" +
+                "    SORTORDER     INTEGER,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
                 "    PRIMARY KEY (MAKHUVUC)\n" +
                 ")",
 
                 "CREATE TABLE DBAN (\n" +
-                "    MABAN     INTEGER      NOT NULL,\n" +
-                "    TENBAN    VARCHAR(100) NOT NULL,\n" +
-                "    DKHUVUCID INTEGER,\n" +
-                "    STATUS    INTEGER      DEFAULT 30,\n" +
+                "    MABAN         VARCHAR(100) NOT NULL,\n" +
+                "    TENBAN        VARCHAR(100) NOT NULL,\n" +
+                "    DKHUVUCID     VARCHAR(100),\n" +
+                "    STATUS        INTEGER      DEFAULT 30,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
                 "    PRIMARY KEY (MABAN)\n" +
                 ")",
 
                 "CREATE TABLE DNHOMMATHANG (\n" +
-                "    MANHOMMATHANG  INTEGER      NOT NULL,\n" +
+                "    MANHOMMATHANG  VARCHAR(100) NOT NULL,\n" +
                 "    TENNHOMMATHANG VARCHAR(100) NOT NULL,\n" +
                 "    STATUS         INTEGER      DEFAULT 30,\n" +
+                "    SORTORDER      INTEGER,\n" +
+                "    USERCREATEDID  VARCHAR(100),\n" +
                 "    PRIMARY KEY (MANHOMMATHANG)\n" +
                 ")",
 
+                "CREATE TABLE DDONVITINH (\n" +
+                "    MADONVITINH       VARCHAR(100) NOT NULL,\n" +
+                "    TENDONVITINH      VARCHAR(50)  NOT NULL,\n" +
+                "    ALLOW_DECIMAL_QTY INTEGER      DEFAULT 0,\n" +
+                "    STATUS            INTEGER      DEFAULT 30,\n" +
+                "    USERCREATEDID     VARCHAR(100),\n" +
+                "    PRIMARY KEY (MADONVITINH)\n" +
+                ")",
+
                 "CREATE TABLE DMATHANG (\n" +
-                "    MAMATHANG      INTEGER        NOT NULL,\n" +
+                "    MAMATHANG      VARCHAR(100)   NOT NULL,\n" +
                 "    TENMATHANG     VARCHAR(200)   NOT NULL,\n" +
                 "    DONGIA         NUMERIC(15, 2) DEFAULT 0,\n" +
-                "    DNHOMMATHANGID INTEGER,\n" +
+                "    DONGIA2        NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    DONGIA3        NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    DONGIA4        NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    GIANHAP        NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    LOAISANPHAM    INTEGER        DEFAULT 1,\n" +
+                "    DNHOMMATHANGID VARCHAR(100),\n" +
+                "    DDONVITINHID   VARCHAR(100),\n" +
                 "    STATUS         INTEGER        DEFAULT 30,\n" +
+                "    USERCREATEDID  VARCHAR(100),\n" +
                 "    PRIMARY KEY (MAMATHANG)\n" +
                 ")",
 
+                // The ingredients of a dish, for the stock-out of a sale.
+                "CREATE TABLE DDINHLUONG (\n" +
+                "    ID         VARCHAR(100)   NOT NULL,\n" +
+                "    DMATHANGID VARCHAR(100)   NOT NULL,\n" +
+                "    DVATTUID   VARCHAR(100)   NOT NULL,\n" +
+                "    SOLUONG    NUMERIC(18, 3) DEFAULT 0,\n" +
+                "    STATUS     INTEGER        DEFAULT 30,\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
                 "CREATE TABLE SUSER (\n" +
-                "    MANHANVIEN  INTEGER      NOT NULL,\n" +
-                "    TENDANGNHAP VARCHAR(50)  NOT NULL,\n" +
-                "    HOTEN       VARCHAR(100),\n" +
-                "    MATKHAU     VARCHAR(100),\n" +
-                "    QUYEN       INTEGER      DEFAULT 0,\n" +
-                "    STATUS      INTEGER      DEFAULT 30,\n" +
+                "    MANHANVIEN     VARCHAR(100) NOT NULL,\n" +
+                "    TENDANGNHAP    VARCHAR(50)  NOT NULL,\n" +
+                "    HOTEN          VARCHAR(100),\n" +
+                "    MATKHAU        VARCHAR(100),\n" +
+                "    QUYEN          INTEGER      DEFAULT 0,\n" +
+                "    SGROUPUSERID   VARCHAR(100),\n" +
+                "    STATUS         INTEGER      DEFAULT 30,\n" +
+                "    TIMECREATED    TIMESTAMP,\n" +
+                "    USERCREATEDID  VARCHAR(100),\n" +
+                "    TIMEMODIFIED   TIMESTAMP,\n" +
+                "    USERMODIFIEDID VARCHAR(100),\n" +
                 "    PRIMARY KEY (MANHANVIEN)\n" +
                 ")",
 
+                // Permissions: SFUNCTION.NOTE holds the permission key, SGROUPROLE.MODE 1 grants it
+                // to a group.
+                "CREATE TABLE SFUNCTION (\n" +
+                "    ID            VARCHAR(100) NOT NULL,\n" +
+                "    NAME          VARCHAR(200) NOT NULL,\n" +
+                "    NOTE          VARCHAR(200),\n" +
+                "    GROUPNAME     VARCHAR(100),\n" +
+                "    SORTORDER     INTEGER,\n" +
+                "    STATUS        INTEGER      DEFAULT 30,\n" +
+                "    TIMECREATED   TIMESTAMP,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
+                "CREATE TABLE SGROUPUSER (\n" +
+                "    ID            VARCHAR(100) NOT NULL,\n" +
+                "    NAME          VARCHAR(200) NOT NULL,\n" +
+                "    NOTE          VARCHAR(500),\n" +
+                "    STATUS        INTEGER      DEFAULT 30,\n" +
+                "    TIMECREATED   TIMESTAMP,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
+                "CREATE TABLE SGROUPROLE (\n" +
+                "    ID            VARCHAR(100) NOT NULL,\n" +
+                "    SGROUPUSERID  VARCHAR(100) NOT NULL,\n" +
+                "    SFUNCTIONID   VARCHAR(100) NOT NULL,\n" +
+                "    MODE          INTEGER      DEFAULT 0,\n" +
+                "    STATUS        INTEGER      DEFAULT 30,\n" +
+                "    TIMECREATED   TIMESTAMP,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
+                "    TIMEMODIFIED  TIMESTAMP,\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
+                // Ids are GUID text, as OrderMutationService, PaymentService and the callers of
+                // OrderRepository write them; GIAMGIA, KETTHUC, NGAY and the rest are the
+                // settlement columns that PaymentService fills.
                 "CREATE TABLE TDONHANG (\n" +
-                "    MADONHANG   INTEGER        NOT NULL,\n" +
-                "    DBANID      INTEGER,\n" +
-                "    DATHANHTOAN INTEGER        DEFAULT 0,\n" +
-                "    BATDAU      TIMESTAMP      DEFAULT CURRENT_TIMESTAMP,\n" +
-                "    TONGCONG    NUMERIC(15, 2) DEFAULT 0,\n" +
-                "    STATUS      INTEGER        DEFAULT 30,\n" +
-                "    MANGUOIDUNG INTEGER,\n" +
-                "    GHICHU      VARCHAR(500),\n" +
+                "    MADONHANG           VARCHAR(100)   NOT NULL,\n" +
+                "    DBANID              VARCHAR(100),\n" +
+                "    DATHANHTOAN         INTEGER        DEFAULT 0,\n" +
+                "    BATDAU              TIMESTAMP      DEFAULT CURRENT_TIMESTAMP,\n" +
+                "    TONGCONG            NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    STATUS              INTEGER        DEFAULT 30,\n" +
+                "    USERCREATEDID       VARCHAR(100),\n" +
+                "    GHICHU              VARCHAR(500),\n" +
+                "    TIMEMODIFIED        TIMESTAMP,\n" +
+                "    PHUONGTHUCTHANHTOAN INTEGER,\n" +
+                "    GIAMGIA             NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    KETTHUC             TIMESTAMP,\n" +
+                "    NGAY                TIMESTAMP,\n" +
+                "    USERTHANHTOANID     VARCHAR(100),\n" +
+                "    KHACHDUA            NUMERIC(15, 2),\n" +
+                "    TRALAI              NUMERIC(15, 2),\n" +
                 "    PRIMARY KEY (MADONHANG)\n" +
                 ")",
 
+                // SOLUONG must be a NUMERIC with at least two decimals: the order resolvers refuse
+                // any other quantity column.
                 "CREATE TABLE TDONHANGCHITIET (\n" +
-                "    MACHITIET  INTEGER        NOT NULL,\n" +
-                "    TDONHANGID INTEGER        NOT NULL,\n" +
-                "    DMATHANGID INTEGER,\n" +
-                "    TENHANG    VARCHAR(200),\n" +
-                "    SOLUONG    NUMERIC(18, 2) DEFAULT 1,\n" +
-                "    DONGIA     NUMERIC(15, 2) DEFAULT 0,\n" +
-                "    THANHTIEN  NUMERIC(15, 2) DEFAULT 0,\n" +
-                "    STATUS     INTEGER        DEFAULT 30,\n" +
+                "    MACHITIET     VARCHAR(100)   NOT NULL,\n" +
+                "    TDONHANGID    VARCHAR(100)   NOT NULL,\n" +
+                "    DMATHANGID    VARCHAR(100),\n" +
+                "    TENHANG       VARCHAR(200),\n" +
+                "    SOLUONG       NUMERIC(18, 3) DEFAULT 1,\n" +
+                "    DONGIA        NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    THANHTIEN     NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    GHICHU        VARCHAR(500),\n" +
+                "    STATUS        INTEGER        DEFAULT 30,\n" +
+                "    USERCREATEDID VARCHAR(100),\n" +
                 "    PRIMARY KEY (MACHITIET)\n" +
+                ")",
+
+                "CREATE TABLE TTHUCHI (\n" +
+                "    MATHUCHI    VARCHAR(100)   NOT NULL,\n" +
+                "    SOTIEN      NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    NOIDUNG     VARCHAR(500),\n" +
+                "    DIENGIAI    VARCHAR(500),\n" +
+                "    LOAI        INTEGER,\n" +
+                "    LAPHIEUTHU  INTEGER,\n" +
+                "    NGAYTHU     TIMESTAMP,\n" +
+                "    NGAY        TIMESTAMP,\n" +
+                "    MANGUOIDUNG INTEGER,\n" +
+                "    STATUS      INTEGER        DEFAULT 30,\n" +
+                "    PRIMARY KEY (MATHUCHI)\n" +
+                ")",
+
+                // Stock-out rows of paid orders, written by InventorySalesMovementService.
+                "CREATE TABLE TXUATVATTU (\n" +
+                "    ID             VARCHAR(100)   NOT NULL,\n" +
+                "    TDONHANGID     VARCHAR(100)   NOT NULL,\n" +
+                "    DMATHANGID     VARCHAR(100)   NOT NULL,\n" +
+                "    SOLUONG        NUMERIC(18, 3) DEFAULT 0,\n" +
+                "    GIAVON         NUMERIC(15, 2) DEFAULT 0,\n" +
+                "    NOTE           VARCHAR(500),\n" +
+                "    STATUS         INTEGER        DEFAULT 30,\n" +
+                "    SORTORDER      INTEGER,\n" +
+                "    TIMECREATED    TIMESTAMP,\n" +
+                "    USERCREATEDID  VARCHAR(100),\n" +
+                "    TIMEMODIFIED   TIMESTAMP,\n" +
+                "    USERMODIFIEDID VARCHAR(100),\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
+                // Manual stock documents; LAPHIEUNHAP is 30 for goods in and 20 for goods out.
+                "CREATE TABLE TNHAPXUAT (\n" +
+                "    ID          VARCHAR(100) NOT NULL,\n" +
+                "    LAPHIEUNHAP INTEGER      NOT NULL,\n" +
+                "    STATUS      INTEGER      DEFAULT 30,\n" +
+                "    PRIMARY KEY (ID)\n" +
+                ")",
+
+                "CREATE TABLE TNHAPXUATCHITIET (\n" +
+                "    ID          VARCHAR(100)   NOT NULL,\n" +
+                "    TNHAPXUATID VARCHAR(100)   NOT NULL,\n" +
+                "    DMATHANGID  VARCHAR(100)   NOT NULL,\n" +
+                "    SOLUONG     NUMERIC(18, 3) DEFAULT 0,\n" +
+                "    STATUS      INTEGER        DEFAULT 30,\n" +
+                "    PRIMARY KEY (ID)\n" +
                 ")"
             };
 

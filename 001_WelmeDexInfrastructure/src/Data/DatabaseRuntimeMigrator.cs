@@ -102,6 +102,75 @@ public static class DatabaseRuntimeMigrator
                 )
                 """);
 
+            // Tables that payment, printing and the kitchen and cup-label print markers require;
+            // the two marker tables share one layout.
+            EnsureTable(connection, transaction, "WELMEDEX_PAYMENT", """
+                CREATE TABLE WELMEDEX_PAYMENT (
+                    PAYMENTID  VARCHAR(36) NOT NULL PRIMARY KEY,
+                    ORDERID    VARCHAR(144) NOT NULL,
+                    METHOD     VARCHAR(20) NOT NULL,
+                    AMOUNT     NUMERIC(18,2) NOT NULL,
+                    CREATEDAT  TIMESTAMP NOT NULL
+                )
+                """);
+
+            EnsureTable(connection, transaction, "WELMEDEX_ORDER_DISCOUNT", """
+                CREATE TABLE WELMEDEX_ORDER_DISCOUNT (
+                    ID                 VARCHAR(36) NOT NULL PRIMARY KEY,
+                    ORDERID            VARCHAR(144) NOT NULL,
+                    DISCOUNTTYPE       VARCHAR(20),
+                    DISCOUNTPERCENT    NUMERIC(9,2),
+                    DISCOUNTAMOUNT     NUMERIC(18,2),
+                    SUBTOTAL           NUMERIC(18,2),
+                    ELIGIBLESUBTOTAL   NUMERIC(18,2),
+                    TOTALAFTERDISCOUNT NUMERIC(18,2),
+                    APPLY_FOOD         SMALLINT,
+                    APPLY_DRINK        SMALLINT,
+                    APPLY_OTHER        SMALLINT,
+                    STARTDATE          TIMESTAMP,
+                    ENDDATE            TIMESTAMP,
+                    NOTE               VARCHAR(1000),
+                    APPLIEDAT          TIMESTAMP NOT NULL,
+                    SETTINGS_SNAPSHOT  VARCHAR(4000)
+                )
+                """);
+
+            EnsureTable(connection, transaction, "TPRINTJOB", """
+                CREATE TABLE TPRINTJOB (
+                    PRINTJOBID  VARCHAR(36) NOT NULL PRIMARY KEY,
+                    ORDERID     VARCHAR(144) NOT NULL,
+                    JOBTYPE     VARCHAR(20) NOT NULL,
+                    PRINTERNAME VARCHAR(255),
+                    CREATEDAT   TIMESTAMP DEFAULT CURRENT_TIMESTAMP NOT NULL
+                )
+                """);
+
+            foreach (string markerTable in new[] { "TINCHEBIEN", "WELMEDEX_INTEMLY" })
+            {
+                EnsureTable(connection, transaction, markerTable, $"""
+                    CREATE TABLE {markerTable} (
+                        ID                VARCHAR(144) NOT NULL PRIMARY KEY,
+                        STATUS            INTEGER DEFAULT 30,
+                        USERMODIFIEDID    VARCHAR(144),
+                        TIMEMODIFIED      TIMESTAMP,
+                        TIMECREATED       TIMESTAMP,
+                        SORTORDER         INTEGER,
+                        USERCREATEDID     VARCHAR(144),
+                        DMATHANGID        VARCHAR(144),
+                        SOLUONG           NUMERIC(18, 2),
+                        LANIN             INTEGER,
+                        TDONHANGID        VARCHAR(144),
+                        THOIGIANIN        TIMESTAMP,
+                        SUSERID           VARCHAR(144),
+                        DAIN              INTEGER,
+                        NOTE              VARCHAR(1020),
+                        TDONHANGCHITIETID VARCHAR(144)
+                    )
+                    """);
+            }
+
+            EnsureRetailSchema(connection, transaction);
+
             // The column's prior absence is captured before EnsureColumn adds it, so the unit
             // seeding runs only once, on the first upgrade that introduces ALLOW_DECIMAL_QTY;
             // later runs never overwrite a unit an operator has set back to 0.
@@ -150,6 +219,7 @@ public static class DatabaseRuntimeMigrator
         // This runs on every call and inserts rows only when TCAFEPOS_CONFIG is completely empty,
         // so existing trial values are never reset.
         SeedTrialConfigIfEmpty(connection);
+        SeedRetailDbVersionIfEmpty(connection);
 
         // Employee seeding also runs in its own transaction after the schema commit, so the HR
         // tables it reads and inserts into are already visible.
@@ -157,6 +227,325 @@ public static class DatabaseRuntimeMigrator
         {
             SeedHrEmployees(connection);
         }
+    }
+
+    /// <summary>
+    /// The retail edition's tables, at the version RetailFifoCostService requires (6, seeded after
+    /// the schema commit). Ids the retail services make are GUIDs; product, order and source ids
+    /// come from the legacy tables.
+    /// </summary>
+    private static void EnsureRetailSchema(FbConnection connection, FbTransaction transaction)
+    {
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_DB_VERSION", """
+            CREATE TABLE WELMEDEX_RETAIL_DB_VERSION (
+                VERSION_NO INTEGER NOT NULL PRIMARY KEY,
+                APPLIED_AT TIMESTAMP DEFAULT CURRENT_TIMESTAMP NOT NULL
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_PRODUCT_VARIANT", """
+            CREATE TABLE WELMEDEX_PRODUCT_VARIANT (
+                ID             VARCHAR(36) NOT NULL PRIMARY KEY,
+                PRODUCT_ID     VARCHAR(144) NOT NULL,
+                ATTR1_NAME     VARCHAR(50),
+                ATTR1_VALUE    VARCHAR(50),
+                ATTR2_NAME     VARCHAR(50),
+                ATTR2_VALUE    VARCHAR(50),
+                SKU            VARCHAR(100),
+                BARCODE        VARCHAR(100),
+                PRICE_OVERRIDE NUMERIC(18,2),
+                IS_DEFAULT     INTEGER DEFAULT 0,
+                STATUS         INTEGER DEFAULT 30,
+                CREATED_AT     TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+                UPDATED_AT     TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_INV_VARIANT_MOVE", """
+            CREATE TABLE WELMEDEX_INV_VARIANT_MOVE (
+                ID          VARCHAR(36) NOT NULL PRIMARY KEY,
+                SOURCE_TYPE VARCHAR(20),
+                DOCUMENT_ID VARCHAR(144),
+                PRODUCT_ID  VARCHAR(144),
+                VARIANT_ID  VARCHAR(36),
+                DIRECTION   INTEGER,
+                QUANTITY    NUMERIC(18,4),
+                UNIT_PRICE  NUMERIC(18,2),
+                STOCK_MODE  INTEGER,
+                STATUS      INTEGER,
+                CREATED_AT  TIMESTAMP,
+                UPDATED_AT  TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_ORDER_INFO", """
+            CREATE TABLE WELMEDEX_RETAIL_ORDER_INFO (
+                ORDER_ID         VARCHAR(144) NOT NULL PRIMARY KEY,
+                CUSTOMER_ID      VARCHAR(36),
+                CUSTOMER_NAME    VARCHAR(255),
+                CUSTOMER_PHONE   VARCHAR(50),
+                CUSTOMER_ADDRESS VARCHAR(500),
+                NOTE             VARCHAR(1000),
+                CREATED_AT       TIMESTAMP,
+                UPDATED_AT       TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_LINE_VARIANT", """
+            CREATE TABLE WELMEDEX_RETAIL_LINE_VARIANT (
+                LINE_ID     VARCHAR(144) NOT NULL PRIMARY KEY,
+                ORDER_ID    VARCHAR(144),
+                PRODUCT_ID  VARCHAR(144),
+                VARIANT_ID  VARCHAR(36),
+                SKU         VARCHAR(100),
+                BARCODE     VARCHAR(100),
+                ATTR1_VALUE VARCHAR(50),
+                ATTR2_VALUE VARCHAR(50),
+                STATUS      INTEGER DEFAULT 30,
+                CREATED_AT  TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+                UPDATED_AT  TIMESTAMP DEFAULT CURRENT_TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_COST_LAYER", """
+            CREATE TABLE WELMEDEX_RETAIL_COST_LAYER (
+                ID            VARCHAR(36) NOT NULL PRIMARY KEY,
+                DOCUMENT_ID   VARCHAR(144),
+                PRODUCT_ID    VARCHAR(144),
+                VARIANT_ID    VARCHAR(36),
+                RECEIVED_QTY  NUMERIC(18,4),
+                REMAINING_QTY NUMERIC(18,4),
+                UNIT_COST     NUMERIC(18,4),
+                STATUS        INTEGER,
+                CREATED_AT    TIMESTAMP,
+                UPDATED_AT    TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_COST_ALLOC", """
+            CREATE TABLE WELMEDEX_RETAIL_COST_ALLOC (
+                ID             VARCHAR(36) NOT NULL PRIMARY KEY,
+                SOURCE_TYPE    VARCHAR(20),
+                DOCUMENT_ID    VARCHAR(144),
+                PRODUCT_ID     VARCHAR(144),
+                VARIANT_ID     VARCHAR(36),
+                LAYER_ID       VARCHAR(36),
+                QUANTITY       NUMERIC(18,4),
+                UNIT_COST      NUMERIC(18,4),
+                COST_AMOUNT    NUMERIC(18,4),
+                IS_PROVISIONAL INTEGER DEFAULT 0,
+                STATUS         INTEGER,
+                CREATED_AT     TIMESTAMP,
+                UPDATED_AT     TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_PRICE_HISTORY", """
+            CREATE TABLE WELMEDEX_RETAIL_PRICE_HISTORY (
+                ID          VARCHAR(36) NOT NULL PRIMARY KEY,
+                DOCUMENT_ID VARCHAR(144),
+                PRODUCT_ID  VARCHAR(144),
+                VARIANT_ID  VARCHAR(36),
+                SALE_PRICE  NUMERIC(18,2),
+                STATUS      INTEGER,
+                CREATED_AT  TIMESTAMP,
+                UPDATED_AT  TIMESTAMP
+            )
+            """);
+
+        // Suppliers and customers each sit in groups kept in SORT_ORDER.
+        foreach (string groupTable in new[] { "WELMEDEX_RETAIL_SUPPLIER_GROUP", "WELMEDEX_RETAIL_CUSTOMER_GROUP" })
+        {
+            EnsureTable(connection, transaction, groupTable, $"""
+                CREATE TABLE {groupTable} (
+                    ID         VARCHAR(36) NOT NULL PRIMARY KEY,
+                    NAME       VARCHAR(200) NOT NULL,
+                    NOTE       VARCHAR(500),
+                    SORT_ORDER INTEGER,
+                    STATUS     INTEGER,
+                    CREATED_AT TIMESTAMP,
+                    UPDATED_AT TIMESTAMP
+                )
+                """);
+        }
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_SUPPLIER", """
+            CREATE TABLE WELMEDEX_RETAIL_SUPPLIER (
+                ID           VARCHAR(36) NOT NULL PRIMARY KEY,
+                GROUP_ID     VARCHAR(36),
+                CODE         VARCHAR(20) NOT NULL,
+                NAME         VARCHAR(200) NOT NULL,
+                CONTACT_NAME VARCHAR(150),
+                PHONE        VARCHAR(30),
+                EMAIL        VARCHAR(150),
+                TAX_CODE     VARCHAR(30),
+                ADDRESS      VARCHAR(500),
+                NOTE         VARCHAR(1000),
+                STATUS       INTEGER,
+                CREATED_AT   TIMESTAMP,
+                UPDATED_AT   TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_CUSTOMER", """
+            CREATE TABLE WELMEDEX_RETAIL_CUSTOMER (
+                ID         VARCHAR(36) NOT NULL PRIMARY KEY,
+                GROUP_ID   VARCHAR(36),
+                NAME       VARCHAR(255) NOT NULL,
+                PHONE      VARCHAR(50),
+                ADDRESS    VARCHAR(500),
+                NOTE       VARCHAR(1000),
+                STATUS     INTEGER,
+                CREATED_AT TIMESTAMP,
+                UPDATED_AT TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_STOCK_DOC", """
+            CREATE TABLE WELMEDEX_RETAIL_STOCK_DOC (
+                ID                VARCHAR(36) NOT NULL PRIMARY KEY,
+                DOCUMENT_NO       VARCHAR(30) NOT NULL,
+                DOCUMENT_TYPE     VARCHAR(30) NOT NULL,
+                DIRECTION         INTEGER NOT NULL,
+                DOCUMENT_DATE     DATE,
+                SUPPLIER_ID       VARCHAR(36),
+                SUPPLIER_CODE     VARCHAR(20),
+                SUPPLIER_NAME     VARCHAR(200),
+                SUPPLIER_PHONE    VARCHAR(30),
+                SUPPLIER_TAX_CODE VARCHAR(30),
+                SUPPLIER_ADDRESS  VARCHAR(500),
+                EMPLOYEE_ID       VARCHAR(144),
+                EMPLOYEE_NAME     VARCHAR(150),
+                NOTE              VARCHAR(1000),
+                REASON            VARCHAR(500),
+                TOTAL_AMOUNT      NUMERIC(18,2),
+                PAID_AMOUNT       NUMERIC(18,2),
+                PAYMENT_METHOD    VARCHAR(20),
+                STATUS            INTEGER,
+                CREATED_AT        TIMESTAMP,
+                UPDATED_AT        TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_STOCK_DOC_LINE", """
+            CREATE TABLE WELMEDEX_RETAIL_STOCK_DOC_LINE (
+                ID           VARCHAR(36) NOT NULL PRIMARY KEY,
+                DOCUMENT_ID  VARCHAR(36) NOT NULL,
+                LINE_NO      INTEGER,
+                PRODUCT_ID   VARCHAR(144),
+                VARIANT_ID   VARCHAR(36),
+                PRODUCT_CODE VARCHAR(50),
+                VARIANT_CODE VARCHAR(50),
+                PRODUCT_NAME VARCHAR(200),
+                VARIANT_NAME VARCHAR(200),
+                UNIT_NAME    VARCHAR(50),
+                QUANTITY     NUMERIC(18,4),
+                UNIT_COST    NUMERIC(18,4),
+                SALE_PRICE   NUMERIC(18,2),
+                LINE_AMOUNT  NUMERIC(18,2),
+                NOTE         VARCHAR(500),
+                STATUS       INTEGER,
+                CREATED_AT   TIMESTAMP,
+                UPDATED_AT   TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_STOCK_CONFIG", """
+            CREATE TABLE WELMEDEX_RETAIL_STOCK_CONFIG (
+                ID         VARCHAR(36) NOT NULL PRIMARY KEY,
+                PRODUCT_ID VARCHAR(144),
+                VARIANT_ID VARCHAR(36),
+                MIN_STOCK  NUMERIC(18,4),
+                STATUS     INTEGER,
+                CREATED_AT TIMESTAMP,
+                UPDATED_AT TIMESTAMP
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_DEBT_DOCUMENT", """
+            CREATE TABLE WELMEDEX_RETAIL_DEBT_DOCUMENT (
+                ID                     VARCHAR(36) NOT NULL PRIMARY KEY,
+                DEBT_TYPE              VARCHAR(20) NOT NULL,
+                PARTY_TYPE             VARCHAR(20) NOT NULL,
+                PARTY_ID               VARCHAR(36) NOT NULL,
+                PARTY_CODE             VARCHAR(20),
+                PARTY_NAME             VARCHAR(200),
+                PARTY_PHONE            VARCHAR(30),
+                PARTY_ADDRESS          VARCHAR(500),
+                SOURCE_TYPE            VARCHAR(30),
+                SOURCE_ID              VARCHAR(144),
+                SOURCE_NO              VARCHAR(50),
+                DOCUMENT_DATE          TIMESTAMP,
+                DUE_DATE               TIMESTAMP,
+                DOCUMENT_AMOUNT        NUMERIC(18,2),
+                SOURCE_TOTAL_AMOUNT    NUMERIC(18,2),
+                INITIAL_PAID_AMOUNT    NUMERIC(18,2),
+                INITIAL_PAYMENT_METHOD VARCHAR(20),
+                NOTE                   VARCHAR(1000),
+                STATUS                 SMALLINT,
+                CREATED_AT             TIMESTAMP,
+                UPDATED_AT             TIMESTAMP,
+                CANCELED_AT            TIMESTAMP,
+                CANCELED_BY            VARCHAR(144),
+                CANCEL_REASON          VARCHAR(500)
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_DEBT_ENTRY", """
+            CREATE TABLE WELMEDEX_RETAIL_DEBT_ENTRY (
+                ID              VARCHAR(36) NOT NULL PRIMARY KEY,
+                ENTRY_NO        VARCHAR(30),
+                DEBT_TYPE       VARCHAR(20) NOT NULL,
+                PARTY_TYPE      VARCHAR(20) NOT NULL,
+                PARTY_ID        VARCHAR(36) NOT NULL,
+                PARTY_CODE      VARCHAR(20),
+                PARTY_NAME      VARCHAR(200),
+                ENTRY_TYPE      VARCHAR(30),
+                ENTRY_DATE      TIMESTAMP,
+                PAYMENT_METHOD  VARCHAR(20),
+                AMOUNT          NUMERIC(18,2),
+                NOTE            VARCHAR(1000),
+                CREATED_BY      VARCHAR(144),
+                CREATED_BY_NAME VARCHAR(150),
+                STATUS          SMALLINT,
+                CREATED_AT      TIMESTAMP,
+                UPDATED_AT      TIMESTAMP,
+                CANCELED_AT     TIMESTAMP,
+                CANCELED_BY     VARCHAR(144),
+                CANCEL_REASON   VARCHAR(500)
+            )
+            """);
+
+        EnsureTable(connection, transaction, "WELMEDEX_RETAIL_DEBT_ALLOC", """
+            CREATE TABLE WELMEDEX_RETAIL_DEBT_ALLOC (
+                ID               VARCHAR(36) NOT NULL PRIMARY KEY,
+                DEBT_DOCUMENT_ID VARCHAR(36) NOT NULL,
+                DEBT_ENTRY_ID    VARCHAR(36) NOT NULL,
+                AMOUNT           NUMERIC(18,2),
+                STATUS           SMALLINT,
+                CREATED_AT       TIMESTAMP,
+                UPDATED_AT       TIMESTAMP
+            )
+            """);
+    }
+
+    /// <summary>
+    /// A retail schema created by this class is at version 6; a table that already holds a version
+    /// row is left as it is.
+    /// </summary>
+    private static void SeedRetailDbVersionIfEmpty(FbConnection connection)
+    {
+        using var transaction = connection.BeginTransaction();
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            INSERT INTO WELMEDEX_RETAIL_DB_VERSION (VERSION_NO, APPLIED_AT)
+            SELECT CAST(@version AS INTEGER), CURRENT_TIMESTAMP FROM RDB$DATABASE
+            WHERE NOT EXISTS (SELECT 1 FROM WELMEDEX_RETAIL_DB_VERSION)
+            """;
+        command.Parameters.Add("@version", FbDbType.Integer).Value = 6;
+        command.ExecuteNonQuery();
+        transaction.Commit();
     }
 
     private static void EnsureHrSchema(FbConnection connection, FbTransaction transaction)

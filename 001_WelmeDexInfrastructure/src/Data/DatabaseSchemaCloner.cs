@@ -187,13 +187,13 @@ internal static class DatabaseSchemaCloner
             var type    = MapType(col);
             var notNull = col.IsNotNull ? " NOT NULL" : string.Empty;
             // DefaultSource already holds the full "DEFAULT ..." clause text, so it is appended as
-            // is after the NOT NULL part.
+            // is before the NOT NULL part, as Firebird's column syntax requires.
             var def     = col.DefaultSource != null ? " " + col.DefaultSource : string.Empty;
             // A comma follows the last column only when a PRIMARY KEY clause comes after it;
             // otherwise the statement would end with a dangling comma.
             var comma   = (i < columns.Count - 1 || pks.Count > 0) ? "," : string.Empty;
 
-            sb.AppendLine($"    {col.Name} {type}{notNull}{def}{comma}");
+            sb.AppendLine($"    {col.Name} {type}{def}{notNull}{comma}");
         }
 
         if (pks.Count > 0)

@@ -38,10 +38,12 @@ public sealed class ZoneRepository : IZoneRepository
             ? "WHERE " + string.Join(" AND ", whereClauses)
             : string.Empty;
 
-        // The sort column is cast to text so numeric and text layouts order alike; rows with no
-        // value sort after the others as '999999', and ties fall back to the name.
+        // A text sort column holds zero-padded positions and a numeric one is ordered as a number;
+        // rows with no value sort after the others as 999999, and ties fall back to the name.
         var orderClause = zoneSchema.SortOrderColumn is not null
-            ? $"COALESCE(TRIM(CAST({zoneSchema.SortOrderColumn} AS VARCHAR(100))), '999999'), {zoneSchema.NameColumn}"
+            ? (IsTextColumn(conn, "DKHUVUC", zoneSchema.SortOrderColumn)
+                ? $"COALESCE(TRIM(CAST({zoneSchema.SortOrderColumn} AS VARCHAR(100))), '999999'), {zoneSchema.NameColumn}"
+                : $"COALESCE({zoneSchema.SortOrderColumn}, 999999), {zoneSchema.NameColumn}")
             : zoneSchema.NameColumn;
 
         cmd.CommandText = $"""
