@@ -84,7 +84,7 @@ public sealed class OrderTests(ApiFixture fixture)
         var split = await ReadAsync(await client.PostAsJsonAsync($"/orders/{orderId}/split", new { targetTableExternalId = first, lineIds = new[] { cakeLine } }));
         var splitOrderId = split.GetProperty("orderId").GetString()!;
         Assert.Equal(30000m, split.GetProperty("total").GetDecimal());
-        Assert.Single(Lines(await ReadAsync(await client.GetAsync($"/orders/{orderId}"))));
+        Assert.Single((await ReadAsync(await client.GetAsync($"/orders/{orderId}"))).GetProperty("lines").EnumerateArray());
 
         await client.PostAsJsonAsync($"/orders/{splitOrderId}/merge", new { targetOrderId = orderId });
 

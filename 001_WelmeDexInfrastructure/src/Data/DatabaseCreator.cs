@@ -754,6 +754,7 @@ namespace WelmeDex.Infrastructure.Data
                 "CREATE TABLE TNHAPXUAT (\n" +
                 "    ID          VARCHAR(100) NOT NULL,\n" +
                 "    LAPHIEUNHAP INTEGER      NOT NULL,\n" +
+                "    NGAYLAP     TIMESTAMP    DEFAULT CURRENT_TIMESTAMP,\n" +
                 "    STATUS      INTEGER      DEFAULT 30,\n" +
                 "    PRIMARY KEY (ID)\n" +
                 ")",
@@ -763,6 +764,7 @@ namespace WelmeDex.Infrastructure.Data
                 "    TNHAPXUATID VARCHAR(100)   NOT NULL,\n" +
                 "    DMATHANGID  VARCHAR(100)   NOT NULL,\n" +
                 "    SOLUONG     NUMERIC(18, 3) DEFAULT 0,\n" +
+                "    DONGIA      NUMERIC(15, 2) DEFAULT 0,\n" +
                 "    STATUS      INTEGER        DEFAULT 30,\n" +
                 "    PRIMARY KEY (ID)\n" +
                 ")"
