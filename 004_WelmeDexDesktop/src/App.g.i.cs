@@ -151,7 +151,7 @@ namespace WelmeDex.Desktop
         {
             if (loading is null) return;
             loading.SetStatus(status);
-            await Application.Current.Dispatcher.InvokeAsync(static () => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(static () => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
 
         private static WelmeDex.Desktop.Views.Common.StartupLoadingWindow? CloseStartupLoading(
@@ -160,8 +160,8 @@ namespace WelmeDex.Desktop
             if (loading is null) return null;
             try
             {
-                if (Application.Current.MainWindow == loading)
-                    Application.Current.MainWindow = null;
+                if (System.Windows.Application.Current.MainWindow == loading)
+                    System.Windows.Application.Current.MainWindow = null;
                 if (loading.IsVisible)
                     loading.Close();
             }
@@ -273,7 +273,7 @@ namespace WelmeDex.Desktop
             try
             {
                 await GetService<Services.RevocationService>().RefreshInBackgroundAsync().ConfigureAwait(false);
-                await Application.Current.Dispatcher.InvokeAsync(() =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     var state = GetService<Licensing.LicenseManager>().Refresh();
                     if (state.IsRevoked)
@@ -313,7 +313,7 @@ namespace WelmeDex.Desktop
                 ? p.GetHardwareId() : string.Empty;
             var dialog = new Views.Common.RevokedLicenseDialog(
                 GetService<Licensing.LicenseManager>(), hardwareId);
-            if (Application.Current.MainWindow is { IsVisible: true } owner)
+            if (System.Windows.Application.Current.MainWindow is { IsVisible: true } owner)
             {
                 dialog.Owner = owner;
                 dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -321,7 +321,7 @@ namespace WelmeDex.Desktop
             }
             bool ready = dialog.ShowDialog() == true;
             if (!ready)
-                Application.Current.Shutdown();
+                System.Windows.Application.Current.Shutdown();
             return ready;
         }
 

@@ -75,7 +75,7 @@ namespace WelmeDex.Desktop.Services
             {
                 // Each call puts a new brush object under the key. Only DynamicResource references
                 // pick up the change; StaticResource keeps the old brush.
-                Application.Current.Resources[key] = new SolidColorBrush(ParseColor(color));
+                System.Windows.Application.Current.Resources[key] = new SolidColorBrush(ParseColor(color));
             }
 
             SetBrush("RetailThemeSidebarBrush", preset.SidebarColor);
@@ -92,9 +92,9 @@ namespace WelmeDex.Desktop.Services
             SetBrush("RetailThemeProductHoverBrush", WithAlpha(preset.PrimaryColor, 16));
             SetBrush("RetailThemeHeaderBrush", preset.PrimaryColor);
 
-            Application.Current.Resources["RetailThemeAppIconKind"] = ParseIcon(preset.AppIconName, PackIconKind.Store);
-            Application.Current.Resources["RetailThemeProductIconKind"] = ParseIcon(preset.ProductIconName, PackIconKind.Package);
-            Application.Current.Resources["RetailThemeCategoryIconKind"] = ParseIcon(preset.CategoryIconName, PackIconKind.Tag);
+            System.Windows.Application.Current.Resources["RetailThemeAppIconKind"] = ParseIcon(preset.AppIconName, PackIconKind.Store);
+            System.Windows.Application.Current.Resources["RetailThemeProductIconKind"] = ParseIcon(preset.ProductIconName, PackIconKind.Package);
+            System.Windows.Application.Current.Resources["RetailThemeCategoryIconKind"] = ParseIcon(preset.CategoryIconName, PackIconKind.Tag);
         }
 
         private static Color ParseColor(string value)

@@ -36,7 +36,7 @@ public sealed class ProductImportService
 
         // Names are grouped before the dictionary is built, so two stored names that normalize to
         // the same key do not make ToDictionary throw; the first one wins.
-        var categoryLookup = _repo.GetCategories(includeDeleted: false)
+        var categoryLookup = _repo.GetCategories(orderVisibleOnly: false)
             .GroupBy(item => NormalizeKey(item.Name), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
@@ -44,7 +44,7 @@ public sealed class ProductImportService
             .GroupBy(item => NormalizeKey(item.Name), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
-        var existingProducts = _repo.GetByCategory(0, includeDeleted: false)
+        var existingProducts = _repo.GetByCategory(0, orderVisibleOnly: false)
             .Select(item => BuildProductKey(item.Name, item.CategoryName))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -122,7 +122,7 @@ public sealed class ProductImportService
                 // The product is read back by trimmed name and category ExternalId because the
                 // product's ExternalId is needed for the default variant. If no match is found,
                 // the row fails, but the product saved by AddProduct is not removed.
-                var savedProduct = _repo.GetByCategory(0, includeDeleted: false)
+                var savedProduct = _repo.GetByCategory(0, orderVisibleOnly: false)
                                        .FirstOrDefault(product =>
                                            string.Equals(product.Name.Trim(), row.Name.Trim(), StringComparison.OrdinalIgnoreCase) &&
                                            string.Equals(product.CategoryExternalId.Trim(), category.ExternalId.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -147,7 +147,7 @@ public sealed class ProductImportService
     private ProductCategory FindOrCreateCategory(string name)
     {
         var normalized = NormalizeKey(name);
-        var existing = _repo.GetCategories(includeDeleted: false)
+        var existing = _repo.GetCategories(orderVisibleOnly: false)
                             .FirstOrDefault(item => NormalizeKey(item.Name) == normalized);
         if (existing is not null)
             return existing;
@@ -161,7 +161,7 @@ public sealed class ProductImportService
         // The category is read back after it is added so the caller gets the Id and ExternalId
         // that the repository assigned. The lookup matches on the normalized key, not on the exact
         // text.
-        return _repo.GetCategories(includeDeleted: false)
+        return _repo.GetCategories(orderVisibleOnly: false)
                    .FirstOrDefault(item => NormalizeKey(item.Name) == normalized)
                ?? throw new InvalidOperationException($"Không tạo được nhóm sản phẩm '{name}'.");
     }
@@ -187,7 +187,7 @@ public sealed class ProductImportService
 
     private bool ProductExists(string productKey)
     {
-        return _repo.GetByCategory(0, includeDeleted: false)
+        return _repo.GetByCategory(0, orderVisibleOnly: false)
             .Any(item => BuildProductKey(item.Name, item.CategoryName)
                 .Equals(productKey, StringComparison.OrdinalIgnoreCase));
     }

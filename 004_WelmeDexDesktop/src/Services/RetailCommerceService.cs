@@ -1,6 +1,5 @@
 using WelmeDex.Core.Enums;
 using WelmeDex.Core.Models;
-using WelmeDex.Core.Services;
 using WelmeDex.Infrastructure.Data;
 using FirebirdSql.Data.FirebirdClient;
 using System;
@@ -19,7 +18,7 @@ namespace WelmeDex.Desktop.Services
         public decimal DiscountAmount { get; set; }
         public ShopSettings DiscountSettings { get; set; }
         public RetailCategoryDiscountSettings CategoryDiscountSettings { get; set; }
-        public PaymentMethod PaymentMethod { get; set; } = PaymentMethod.CASH;
+        public PaymentMethod PaymentMethod { get; set; } = PaymentMethod.Cash;
         public string DebtNote { get; set; } = string.Empty;
         public string OrderId { get; set; } = string.Empty;
         public string CreatedBy { get; set; } = string.Empty;

@@ -1,4 +1,3 @@
-using WelmeDex.Desktop.Data;
 
 namespace WelmeDex.Desktop.Services;
 

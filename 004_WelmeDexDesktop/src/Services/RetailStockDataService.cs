@@ -370,7 +370,7 @@ ORDER BY LINE_NO
             }
             else
             {
-                // With requireCompleteCost false, goods-out is allowed even where cost layers
+                // With allowNegativeStock true, goods-out is allowed even where cost layers
                 // cannot fully cover the quantity. The costs returned are what the voucher lines
                 // record.
                 var movements = _fifoService.ReplaceOutboundDocument(
@@ -379,7 +379,7 @@ ORDER BY LINE_NO
                     InventorySourceType,
                     document.Id,
                     fifoLines,
-                    requireCompleteCost: false);
+                    allowNegativeStock: true);
                 // This must run before UpsertDocument and ReplaceDocumentLines, so that the stored
                 // line amounts hold the FIFO cost and not the cost the caller entered.
                 ApplyOutboundCosts(document.Lines, movements);

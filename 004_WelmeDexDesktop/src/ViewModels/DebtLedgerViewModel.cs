@@ -211,12 +211,12 @@ namespace WelmeDex.Desktop.ViewModels
                     Ledger.Add(row);
                 }
 
-                foreach (var document in _service.GetDocuments(DebtType, party.PartyId, outstandingOnly: true))
+                foreach (var document in _service.GetDocuments(DebtType, party.PartyId, activeOnly: true))
                 {
                     Documents.Add(document);
                 }
 
-                foreach (var entry in _service.GetEntries(DebtType, party.PartyId, all: true))
+                foreach (var entry in _service.GetEntries(DebtType, party.PartyId, includeCanceled: true))
                 {
                     Entries.Add(entry);
                 }

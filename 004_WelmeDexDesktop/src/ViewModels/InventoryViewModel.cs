@@ -486,7 +486,7 @@ public partial class InventoryViewModel : ObservableObject
                     };
                     // Pricing is always enabled here, so lines from export slips also carry prices
                     // on their labels.
-                    return new RetailStockDraftLineViewModel(catalog, pricingEnabled: true)
+                    return new RetailStockDraftLineViewModel(catalog, isImport: true)
                     {
                         Quantity = group.Sum(item => item.Line.Quantity),
                         UnitCost = catalog.LastUnitCost,

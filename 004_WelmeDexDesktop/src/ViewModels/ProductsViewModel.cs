@@ -58,14 +58,14 @@ public partial class ProductsViewModel : ObservableObject
             ErrorMessage = string.Empty;
 
             _allItems.Clear();
-            var products = _repo.GetByCategory(0, includeInactive: false);
+            var products = _repo.GetByCategory(0, orderVisibleOnly: false);
             _allItems.AddRange(products);
             // AllItems returns the same list instance, which is changed in place, so no change
             // notification happens on its own and it must be raised here.
             OnPropertyChanged(nameof(AllItems));
 
             Categories.Clear();
-            foreach (var c in _categoryRepo.GetCategories(includeInactive: false))
+            foreach (var c in _categoryRepo.GetCategories(orderVisibleOnly: false))
                 Categories.Add(c);
 
             ApplyFilter();

@@ -1,6 +1,3 @@
-using WelmeDex.Application.DTOs;
-using WelmeDex.Application.Services;
-using WelmeDex.Core.Entities;
 using WelmeDex.Core.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 

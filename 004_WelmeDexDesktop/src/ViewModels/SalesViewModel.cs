@@ -413,7 +413,7 @@ public partial class SalesViewModel : ObservableObject
             SelectedCategory = Categories.FirstOrDefault();
             _suppressCategoryFilter = false;
             ApplyProductFilter();
-            ServingTableCount = data.openSummary.TableCount;
+            ServingTableCount = data.openSummary.Count;
             ServingTotal = data.openSummary.Total;
             return true;
         }
@@ -1179,7 +1179,7 @@ public partial class SalesViewModel : ObservableObject
         try
         {
             var summary = await Task.Run(_retailSalesDataService.GetOpenSalesSummary);
-            ServingTableCount = summary.TableCount;
+            ServingTableCount = summary.Count;
             ServingTotal = summary.Total;
         }
         catch

@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelmeDex.Core.Models;
-using WelmeDex.Application.Services;
 using WelmeDex.Desktop.Services;
 using Microsoft.Win32;
 using System.Drawing.Printing;

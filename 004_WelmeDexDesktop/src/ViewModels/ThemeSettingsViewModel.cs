@@ -47,7 +47,7 @@ public partial class ThemeSettingsViewModel : ObservableObject
             return;
         }
 
-        _themeService.ApplyTheme(SelectedPreset.Id, saveToConfigurations: true);
+        _themeService.ApplyTheme(SelectedPreset.Id, save: true);
         StatusMessage = $"Đã áp dụng giao diện {SelectedPreset.Name}.";
     }
 
