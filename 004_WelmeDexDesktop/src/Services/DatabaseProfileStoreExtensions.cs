@@ -1,4 +1,4 @@
-namespace WelmeDex.Desktop.Services;
+namespace WelmeDex.Desktop;
 
 public static class DatabaseProfileStoreExtensions
 {
@@ -6,7 +6,7 @@ public static class DatabaseProfileStoreExtensions
     /// Stamps the profile of this database as used now, adding it when the list lacks it, so the
     /// chooser lists it first.
     /// </summary>
-    public static void MarkUsed(this DatabaseProfileStore store, string path)
+    public static void MarkUsed(this Services.DatabaseProfileStore store, string path)
     {
         var profiles = store.Load();
         var profile = profiles.FirstOrDefault(p => p.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase));

@@ -289,13 +289,13 @@ namespace WelmeDex.Desktop.ViewModels
         private PrinterProfile EnsureWindowsPrinterProfile(string printerName)
         {
             PrinterProfile? existing = _store.GetAll().FirstOrDefault(profile =>
-                profile.ConnectionType == PrinterConnectionType.WindowsPrinter
+                profile.ConnectionType == PrinterConnectionType.Windows
                 && string.Equals(profile.PrinterName, printerName, StringComparison.CurrentCultureIgnoreCase));
             if (existing != null)
             {
                 existing.Name = printerName;
                 existing.PrinterName = printerName;
-                existing.ConnectionType = PrinterConnectionType.WindowsPrinter;
+                existing.ConnectionType = PrinterConnectionType.Windows;
                 existing.IpAddress = null;
                 existing.SerialPort = null;
                 _store.Save(existing);
@@ -318,7 +318,7 @@ namespace WelmeDex.Desktop.ViewModels
             {
                 Name = printerName.Trim(),
                 PrinterName = printerName.Trim(),
-                ConnectionType = PrinterConnectionType.WindowsPrinter,
+                ConnectionType = PrinterConnectionType.Windows,
                 PaperWidthMm = 80
             };
 

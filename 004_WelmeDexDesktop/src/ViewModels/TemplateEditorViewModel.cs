@@ -29,7 +29,7 @@ public partial class TemplateEditorViewModel : ObservableObject
     public string Title => $"Chỉnh sửa mẫu in: {TemplateName}";
     public IReadOnlyList<TemplateSectionTypeOption> SectionTypes { get; }
     public bool IsCupLabelTemplate => _templateType == PrintTemplateType.CupLabel;
-    public bool ShowShopSectionButtons => _templateType == PrintTemplateType.Receipt;
+    public bool ShowShopSectionButtons => _templateType == PrintTemplateType.Bill;
     public bool ShowCupLabelSectionButtons => IsCupLabelTemplate;
     public bool ShowReceiptLayoutButtons => !IsCupLabelTemplate;
     public bool ShowCupLabelSizeOptions => IsCupLabelTemplate;
@@ -113,7 +113,7 @@ public partial class TemplateEditorViewModel : ObservableObject
     private void EnsureDefaultReceiptSections()
     {
         // Only default receipt templates get the customer and note rows.
-        if (_templateType != PrintTemplateType.Receipt || !_isDefaultTemplate) return;
+        if (_templateType != PrintTemplateType.Bill || !_isDefaultTemplate) return;
         InsertDefaultSectionBefore("{{CUSTOMER_NAME}}", "lineItems", new TemplateSection { Type = "text", Text = "Khách hàng: {{CUSTOMER_NAME}}", Align = "left" });
         InsertDefaultSectionBefore("{{CUSTOMER_PHONE}}", "lineItems", new TemplateSection { Type = "text", Text = "SĐT: {{CUSTOMER_PHONE}}", Align = "left" });
         InsertDefaultSectionBefore("{{ORDER_NOTE}}", "total", new TemplateSection { Type = "text", Text = "Ghi chú: {{ORDER_NOTE}}", Align = "left" });

@@ -4,7 +4,7 @@ namespace WelmeDex.Core.Models;
 /// The property names are a storage format: 006 writes them into WELMEDEX_ORDER_DISCOUNT.SETTINGS_SNAPSHOT
 /// and reads them back.
 /// </summary>
-public class ShopSettings
+public partial class ShopSettings
 {
     public string ShopName { get; set; } = string.Empty;
     public string ShopAddress { get; set; } = string.Empty;
