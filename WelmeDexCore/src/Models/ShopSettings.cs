@@ -12,6 +12,10 @@ public class ShopSettings
     public string LogoPath { get; set; } = string.Empty;
     public string TaxCode { get; set; } = string.Empty;
     public string WifiPassword { get; set; } = string.Empty;
+    public bool AutoPrintAfterPayment { get; set; } = true;
+    public bool PhoneOrderEnabled { get; set; }
+    public decimal VatPercent { get; set; }
+    public string DefaultGuestName { get; set; } = "Khách lẻ";
     public bool AllowDiscount { get; set; }
     public decimal DefaultDiscountPercent { get; set; }
     public decimal MaxDiscountPercent { get; set; } = 100m;
