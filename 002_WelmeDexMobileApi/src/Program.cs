@@ -148,8 +148,8 @@ internal class Program
         {
             var profiles = store.GetAll();
             var routing = store.GetRoutingSettings();
-            var installed = PrinterSettings.InstalledPrinters
-                .Cast<string>()
+            // The installed printers are known only on Windows; elsewhere a Windows profile is offline.
+            var installed = (OperatingSystem.IsWindows() ? PrinterSettings.InstalledPrinters.Cast<string>() : [])
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             return Results.Ok(new
             {

@@ -24,7 +24,7 @@ public sealed class OrderTests(ApiFixture fixture)
         var byId = await ReadAsync(await client.GetAsync($"/catalog/products?categoryId={category.GetProperty("id").GetInt32()}"));
 
         Assert.Equal("Tầng 1", zones.GetProperty("zones")[0].GetProperty("name").GetString());
-        Assert.Equal(5, tables.GetProperty("tables").GetArrayLength());
+        Assert.Equal(7, tables.GetProperty("tables").GetArrayLength());
         Assert.False(status.GetProperty("hasOrder").GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/tables/khong-co/status")).StatusCode);
         Assert.Equal("Đồ uống", category.GetProperty("name").GetString());
@@ -126,11 +126,11 @@ public sealed class OrderTests(ApiFixture fixture)
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/printed-bills/khong-co")).StatusCode);
     }
 
-    private static async Task<string> OpenAsync(HttpClient client, string table) =>
+    internal static async Task<string> OpenAsync(HttpClient client, string table) =>
         (await ReadAsync(await client.PostAsJsonAsync("/orders/open-table", new { tableId = "", tableExternalId = table, note = "" })))
         .GetProperty("orderId").GetString()!;
 
-    private static async Task<JsonElement> AddAsync(HttpClient client, string orderId, WelmeDex.Core.Models.Product product, decimal quantity) =>
+    internal static async Task<JsonElement> AddAsync(HttpClient client, string orderId, WelmeDex.Core.Models.Product product, decimal quantity) =>
         await ReadAsync(await client.PostAsJsonAsync($"/orders/{orderId}/lines", new
         {
             productId = product.ExternalId,
@@ -140,7 +140,7 @@ public sealed class OrderTests(ApiFixture fixture)
             note = ""
         }));
 
-    private static JsonElement[] Lines(JsonElement mutation) =>
+    internal static JsonElement[] Lines(JsonElement mutation) =>
         mutation.GetProperty("order").GetProperty("lines").EnumerateArray().ToArray();
 
     private static string[] Names(JsonElement products) =>
