@@ -1,5 +1,9 @@
 // Test stand-ins for the WPF members the linked desktop classes call: the file dialogs answer with
-// the path a test sets, message boxes are recorded and answered No, and App serves the test's stores.
+// the path a test sets, message boxes are recorded and answered No, App serves the test's stores, the
+// application resources are a dictionary the theme writes its brushes to, the preview image types are
+// shells (System.Drawing's preview bitmap can't be drawn here), and the receipt logo keeps the path it
+// is given (the program shrinks the image with WPF imaging).
+using System.Globalization;
 using Microsoft.Win32;
 
 namespace Microsoft.Win32
@@ -33,6 +37,13 @@ namespace System.Windows
     public enum MessageBoxImage { None, Error, Information, Question, Warning }
     public enum MessageBoxResult { None, OK, Yes, No }
 
+    public sealed class Application
+    {
+        public static Application Current { get; } = new();
+
+        public Dictionary<object, object?> Resources { get; } = [];
+    }
+
     public static class MessageBox
     {
         public static List<string> Shown { get; } = [];
@@ -52,5 +63,56 @@ namespace WelmeDex.Desktop
         public static Dictionary<Type, object> Services { get; } = [];
 
         public static T GetService<T>() where T : class => (T)Services[typeof(T)];
+    }
+}
+
+// Named by a using in TemplateSectionTypeOption, which takes nothing from it.
+namespace System.Windows.Controls
+{
+}
+
+namespace System.Windows.Media
+{
+    public readonly record struct Color(byte A, byte R, byte G, byte B);
+
+    public sealed record SolidColorBrush(Color Color);
+
+    public static class ColorConverter
+    {
+        public static object ConvertFromString(string value)
+        {
+            var hex = value.Trim().TrimStart('#');
+            var argb = uint.Parse(hex.Length == 6 ? "FF" + hex : hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            return new Color((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+        }
+    }
+
+    public abstract class ImageSource;
+}
+
+namespace System.Windows.Media.Imaging
+{
+    public enum BitmapCacheOption { OnLoad }
+
+    public sealed class BitmapImage : System.Windows.Media.ImageSource
+    {
+        public BitmapCacheOption CacheOption { get; set; }
+        public Stream? StreamSource { get; set; }
+        public void BeginInit() { }
+        public void EndInit() { }
+        public void Freeze() { }
+    }
+}
+
+namespace MaterialDesignThemes.Wpf
+{
+    public enum PackIconKind { Package, Store, Tag }
+}
+
+namespace WelmeDex.Desktop.Services
+{
+    public static class ReceiptLogoService
+    {
+        public static string NormalizeForReceipt(string sourcePath) => sourcePath.Trim().Trim('"');
     }
 }

@@ -66,7 +66,10 @@ public partial class ReportsViewModel : ObservableObject
             case 2:
                 TopProducts.LoadCommand.Execute(null);
                 break;
-            // Any index outside 0 to 2 loads the overview, and History is never loaded from here.
+            case 3:
+                History.LoadCommand.Execute(null);
+                break;
+            // Any index outside 0 to 3 loads the overview.
             default:
                 Overview.LoadCommand.Execute(null);
                 break;
