@@ -16,16 +16,15 @@ public partial class PrinterSettingsView : UserControl
     {
         InitializeComponent();
         // Subscribed only while shown, so a page left behind by the settings tabs opens no editor.
-        Loaded += (_, _) =>
-        {
-            _vm = DataContext as PrinterSettingsViewModel;
-            if (_vm != null) _vm.TemplateEditorRequested += OpenTemplateEditor;
-        };
-        Unloaded += (_, _) =>
-        {
-            if (_vm != null) _vm.TemplateEditorRequested -= OpenTemplateEditor;
-            _vm = null;
-        };
+        Loaded += (_, _) => Attach(DataContext as PrinterSettingsViewModel);
+        Unloaded += (_, _) => Attach(null);
+    }
+
+    private void Attach(PrinterSettingsViewModel? vm)
+    {
+        if (_vm != null) _vm.TemplateEditorRequested -= OpenTemplateEditor;
+        _vm = vm;
+        if (_vm != null) _vm.TemplateEditorRequested += OpenTemplateEditor;
     }
 
     private void OpenTemplateEditor(TemplateEditorViewModel editor)
