@@ -24,7 +24,11 @@ namespace Microsoft.Win32
 
     public sealed class SaveFileDialog : FileDialogStandIn;
 
-    public sealed class OpenFileDialog : FileDialogStandIn;
+    public sealed class OpenFileDialog : FileDialogStandIn
+    {
+        public bool Multiselect { get; set; }
+        public bool CheckFileExists { get; set; }
+    }
 }
 
 namespace System.Windows

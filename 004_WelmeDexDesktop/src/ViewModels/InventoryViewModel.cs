@@ -524,10 +524,11 @@ public partial class InventoryViewModel : ObservableObject
             // The direction handler is suppressed here because it would clear lines and overwrite
             // DocumentNo with a fresh number; the slip's own type, number and lines are applied
             // right after.
+            // First throws when the stored direction is neither 30 nor 20, before the flag is set;
+            // the catch below shows it as an error.
+            var direction = DirectionOptions.First(option => option.Direction == document.Direction);
             _isChangingDirection = true;
-            // First throws when the stored direction is neither 30 nor 20; the catch below shows
-            // it as an error.
-            SelectedDirection = DirectionOptions.First(option => option.Direction == document.Direction);
+            SelectedDirection = direction;
             RefreshDocumentTypes(document.DocumentType);
             _isChangingDirection = false;
 

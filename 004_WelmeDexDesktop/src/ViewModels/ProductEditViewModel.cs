@@ -441,11 +441,14 @@ namespace WelmeDex.Desktop.ViewModels
 
         private void AddDefaultVariant()
         {
-            // The barcode is carried over from the current first row, else from the Barcode field.
+            // The Id and barcode are carried over from the current first row (the barcode else
+            // from the Barcode field), so a saved default variant is updated rather than added again.
+            string id = Variants.FirstOrDefault()?.Id ?? string.Empty;
             string barcode = Variants.FirstOrDefault()?.Barcode ?? Barcode;
             Variants.Clear();
             Variants.Add(new ProductVariantEditViewModel
             {
+                Id = id,
                 VariantCode = string.IsNullOrWhiteSpace(ProductCode)
                     ? (!string.IsNullOrWhiteSpace(Barcode) ? Barcode : Sku)
                     : ProductCode.Trim(),
