@@ -216,7 +216,13 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
 
         // A voucher of an unknown direction fails to open and leaves the direction choice working.
         var voucher = inventory.Documents.Single();
-        db.Scratch.Scalar($"UPDATE WELMEDEX_RETAIL_STOCK_DOC SET DIRECTION = 99 WHERE ID = '{voucher.Id}'");
+        using (var connection = db.Scratch.Factory.CreateConnection())
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE WELMEDEX_RETAIL_STOCK_DOC SET DIRECTION = 99 WHERE ID = @id";
+            command.Parameters.AddWithValue("@id", voucher.Id);
+            command.ExecuteNonQuery();
+        }
         inventory.EditDocumentCommand.Execute(voucher);
         Assert.StartsWith("Không thể mở phiếu kho", inventory.ErrorMessage);
         inventory.SelectedDirection = inventory.DirectionOptions.Single(option => option.Direction == 30);
