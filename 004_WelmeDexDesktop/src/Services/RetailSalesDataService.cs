@@ -388,9 +388,8 @@ WHERE dh.{orderSchema.PaidColumn} = 0
 
         private static IReadOnlyList<RetailOrderLineVariantUpdate> NormalizeVariantUpdates(IReadOnlyList<RetailOrderLineVariantUpdate>? updates)
         {
-            // Every field is trimmed once here, so matching and storage see the same values.
-            // ProductName, Sku, Barcode and the attribute values are trimmed directly, so they
-            // must not be null.
+            // Every field is trimmed once here, so matching and storage see the same values; a
+            // missing SKU, barcode or attribute value becomes empty.
             return (updates ?? Array.Empty<RetailOrderLineVariantUpdate>())
                 .Where(update => !string.IsNullOrWhiteSpace(update.ProductId) && !string.IsNullOrWhiteSpace(update.VariantId))
                 .Select(update => update with
@@ -398,10 +397,10 @@ WHERE dh.{orderSchema.PaidColumn} = 0
                     ProductId = update.ProductId.Trim(),
                     ProductName = update.ProductName.Trim(),
                     VariantId = update.VariantId.Trim(),
-                    Sku = update.Sku.Trim(),
-                    Barcode = update.Barcode.Trim(),
-                    Attr1Value = update.Attr1Value.Trim(),
-                    Attr2Value = update.Attr2Value.Trim()
+                    Sku = update.Sku?.Trim() ?? string.Empty,
+                    Barcode = update.Barcode?.Trim() ?? string.Empty,
+                    Attr1Value = update.Attr1Value?.Trim() ?? string.Empty,
+                    Attr2Value = update.Attr2Value?.Trim() ?? string.Empty
                 })
                 .ToList();
         }

@@ -613,7 +613,9 @@ public partial class PaymentViewModel : ObservableObject
         {
             var printContext = BuildPrintContext();
 
-            await _printServiceFacade.PrintBillAsync(new PrintOrderRequest(_order.Id, printContext));
+            // The paid bill is forced past the facade's duplicate window, which a provisional
+            // print just before payment would otherwise trip.
+            await _printServiceFacade.PrintBillAsync(new PrintOrderRequest(_order.Id, printContext, Force: WasPaid));
             return true;
         }
         catch (Exception ex)

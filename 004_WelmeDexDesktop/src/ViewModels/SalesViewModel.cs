@@ -644,8 +644,8 @@ public partial class SalesViewModel : ObservableObject
             if (_allVariantsByProductId.TryGetValue(productId, out var allVariants) && allVariants.Any(HasVariantAttributes))
             {
                 // Selection is offered among sellable variants. All variants are offered only when
-                // the product has no sellable entry at all.
-                var selectableVariants = _variantsByProductId.GetValueOrDefault(productId) ?? allVariants;
+                // the product has no sellable variant at all.
+                var selectableVariants = _variantsByProductId.GetValueOrDefault(productId) is { Count: > 0 } sellable ? sellable : allVariants;
                 variant = VariantSelectionRequested?.Invoke(product, selectableVariants);
                 if (variant is null)
                 {
