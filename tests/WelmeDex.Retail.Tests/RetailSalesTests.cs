@@ -114,6 +114,8 @@ public sealed class RetailSalesTests : IDisposable
         Assert.Equal((orderId, "Chị Lan", 300000m), (invoice.OrderId, invoice.CustomerName, invoice.Total));
         orders.SelectedInvoice = invoice;
         Assert.Equal(3m, Assert.Single(orders.SelectedLines).Quantity);
+        orders.SelectedDate = DateTime.Today.AddDays(-1);
+        Assert.Empty(orders.Invoices);
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public partial class OrdersViewModel : ObservableObject
     private readonly RetailSalesDataService _salesData;
     private readonly RetailFifoCostService _fifoCostService;
     private bool _isDirty = true;
+    private InvoiceDatePreset? _dayPreset;
 
     public ObservableCollection<InvoiceDatePreset> DatePresets { get; } =
     [
@@ -40,6 +41,8 @@ public partial class OrdersViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(ReprintCommand), nameof(EditInvoiceCommand), nameof(CancelInvoiceCommand))]
     private InvoiceSummary? _selectedInvoice;
     [ObservableProperty] private string _errorMessage = string.Empty;
+    /// <summary>A day picked on the calendar lists that day's invoices.</summary>
+    [ObservableProperty] private DateTime? _selectedDate;
 
     /// <summary>Raised when an invoice change moved stock, so the shell refreshes sales and stock.</summary>
     public event Action? InventoryChanged;
@@ -97,6 +100,17 @@ public partial class OrdersViewModel : ObservableObject
     }
 
     partial void OnSelectedDatePresetChanged(InvoiceDatePreset value) => Load();
+
+    partial void OnSelectedDateChanged(DateTime? value)
+    {
+        if (value is not { } day) return;
+        // The day joins the presets in place of a day picked earlier, so the list shows it chosen.
+        var previous = _dayPreset;
+        _dayPreset = new InvoiceDatePreset(day.ToString("dd/MM/yyyy"), day.Date, day.Date);
+        DatePresets.Add(_dayPreset);
+        SelectedDatePreset = _dayPreset;
+        if (previous is not null) DatePresets.Remove(previous);
+    }
 
     partial void OnSelectedInvoiceChanged(InvoiceSummary? value)
     {
@@ -220,7 +234,7 @@ public partial class OrdersViewModel : ObservableObject
                     UnitName = line.UnitName,
                     UnitPrice = line.UnitPrice,
                     LineTotal = line.LineTotal,
-                    Note = line.Note
+                    Note = line.Note ?? string.Empty
                 }).ToList()
             });
         }

@@ -1,6 +1,7 @@
 using System.Windows;
 using WelmeDex.Desktop.Services;
 using WelmeDex.Desktop.ViewModels;
+using WelmeDex.Desktop.Views.Sales;
 using WelmeDex.Infrastructure.Data;
 using WelmeDex.Infrastructure.Repositories;
 
@@ -32,6 +33,9 @@ public partial class MainView : Window
 
         vm.LogoutRequested += OnLogoutRequested;
         vm.ChangeDataRequested += OnChangeDataRequested;
+        // One sale view model serves both sale layouts, so its payment and variant windows open from here.
+        vm.SalesDashboard.PaymentWindowRequested += payment => new PaymentWindow(payment) { Owner = this }.ShowDialog();
+        vm.SalesDashboard.VariantSelectionRequested += (product, variants) => ProductVariantSelectionDialog.Choose(this, product, variants);
         DataContext = vm;
     }
 
