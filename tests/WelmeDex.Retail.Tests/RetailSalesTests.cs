@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using FirebirdSql.Data.FirebirdClient;
 using WelmeDex.Application.Caching;
 using WelmeDex.Application.Concurrency;
@@ -6,6 +9,7 @@ using WelmeDex.Application.Orders;
 using WelmeDex.Application.Payments;
 using WelmeDex.Application.Printing;
 using WelmeDex.Core.Formatting;
+using WelmeDex.Core.Interfaces;
 using WelmeDex.Core.Models;
 using WelmeDex.Desktop;
 using WelmeDex.Desktop.Services;
@@ -33,11 +37,13 @@ public sealed class RetailSalesTests : IDisposable
     private readonly RetailInvoiceEditService _invoiceEdit;
     private readonly SalesViewModel _sales;
     private readonly ProductVariantRecord _shirt;
+    private readonly PrinterProfileStore _printers = new();
+    private readonly TcpListener _printerPort = new(IPAddress.Loopback, 0);
 
     static RetailSalesTests()
     {
-        if (Environment.GetEnvironmentVariable("WELMEDEX_CONFIG_DIR") is null)
-            Environment.SetEnvironmentVariable("WELMEDEX_CONFIG_DIR", Path.Combine(Path.GetTempPath(), "welmedex-tests", "retail-config-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("WELMEDEX_CONFIG_DIR", Path.Combine(Path.GetTempPath(), "welmedex-tests", "retail-config-" + Guid.NewGuid().ToString("N")));
+        App.Services[typeof(IPrintService)] = new PrintService();
         App.Services[typeof(ShopSettingsStore)] = new ShopSettingsStore();
         App.Services[typeof(RetailCategoryDiscountSettingsStore)] = new RetailCategoryDiscountSettingsStore();
     }
@@ -52,6 +58,7 @@ public sealed class RetailSalesTests : IDisposable
         UserSession.Instance.SetDatabase(_path);
         _factory = new DbConnectionFactory(_path);
         UserSession.Instance.Login(new UserRepository(_factory).Authenticate("admin", string.Empty)!);
+        App.Services[typeof(PrinterProfileStore)] = _printers;
 
         _products = new RetailProductRepository(new ProductRepository(_factory), _factory);
         _variants = new ProductVariantDataService(_factory);
@@ -65,7 +72,7 @@ public sealed class RetailSalesTests : IDisposable
         var stock = new RetailStockDataService(_factory, _products, _variants, _fifo, _debts);
         _sales = new SalesViewModel(_products, new OrderRepository(_factory), new OrderMutationService(_factory, locks, schema),
             new PaymentService(_factory, locks, schema, new IdempotencyService()), new RetailSaleSettlementService(_factory, schema, movement, _debts),
-            new PrintServiceFacade(_factory, locks, schema, new PrinterProfileStore(), new PrintService()), _salesData, _variants, _fifo);
+            new PrintServiceFacade(_factory, locks, schema, _printers, new PrintService()), _salesData, _variants, _fifo);
 
         _products.AddCategory(new ProductCategory { Name = "Áo" });
         var category = _products.GetCategories().Single();
@@ -86,6 +93,8 @@ public sealed class RetailSalesTests : IDisposable
 
     public void Dispose()
     {
+        _printerPort.Stop();
+        _printers.GetAll().ForEach(printer => _printers.Delete(printer.Id));
         UserSession.Instance.Logout();
         FbConnection.ClearAllPools();
         FbConnection.DropDatabase(new FbConnectionStringBuilder { DataSource = "localhost", Database = _path, UserID = "SYSDBA", Password = Environment.GetEnvironmentVariable("WELMEDEX_FIREBIRD_PASSWORD") ?? "masterkey" }.ToString());
@@ -95,12 +104,14 @@ public sealed class RetailSalesTests : IDisposable
     public async Task ScannedSaleWithCustomerPaidInCashMovesStockAndFifoCost()
     {
         var orderId = await StartOrderAsync("Chị Lan", quantity: 3m);
+        var bills = StartPrinter();
         string? change = null;
         _sales.PaymentWindowRequested += payment =>
         {
+            payment.PrintTrialCommand.ExecuteAsync(null).GetAwaiter().GetResult();
             payment.CashReceivedText = "500000";
             change = payment.ChangeDisplay;
-            payment.ConfirmWithoutPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            payment.ConfirmAndPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
         };
 
         await _sales.OpenPaymentCommand.ExecuteAsync(null);
@@ -114,6 +125,10 @@ public sealed class RetailSalesTests : IDisposable
         Assert.Equal((orderId, "Chị Lan", 300000m), (invoice.OrderId, invoice.CustomerName, invoice.Total));
         orders.SelectedInvoice = invoice;
         Assert.Equal(3m, Assert.Single(orders.SelectedLines).Quantity);
+        await orders.ReprintCommand.ExecuteAsync(null);
+        // The provisional bill, the paid bill right after it, and the reprint.
+        Assert.True(SpinWait.SpinUntil(() => bills.Count == 3, 5000), $"{bills.Count} bills");
+        Assert.All(bills, bill => Assert.Contains("Áo thun", Encoding.GetEncoding(1258).GetString(bill).Normalize(NormalizationForm.FormC)));
         orders.SelectedDate = DateTime.Today.AddDays(-1);
         Assert.Empty(orders.Invoices);
     }
@@ -202,6 +217,25 @@ public sealed class RetailSalesTests : IDisposable
         var orders = new OrdersViewModel(new RetailReportRepository(new ReportRepository(_factory), _factory), _products, _invoiceEdit, _variants, _salesData, _fifo);
         orders.EnsureLoaded();
         return orders;
+    }
+
+    /// <summary>A network printer on a free local port, set as the default; it keeps each job's bytes.</summary>
+    private List<byte[]> StartPrinter()
+    {
+        _printerPort.Start();
+        _printers.Save(new PrinterProfile { Name = "Quầy", ConnectionType = PrinterConnectionType.Network, IpAddress = "127.0.0.1", Port = ((IPEndPoint)_printerPort.LocalEndpoint).Port, IsDefault = true });
+        var jobs = new List<byte[]>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await _printerPort.AcceptTcpClientAsync();
+                using var job = new MemoryStream();
+                await client.GetStream().CopyToAsync(job);
+                if (job.Length > 0) lock (jobs) jobs.Add(job.ToArray());
+            }
+        });
+        return jobs;
     }
 
     private decimal StockLeft() => _fifo.GetSellableStocks()[_shirt.Id].CurrentStock;
