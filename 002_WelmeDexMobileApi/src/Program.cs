@@ -50,7 +50,8 @@ internal class Program
                 retainedFileCountLimit: 30)
             .CreateLogger();
 
-        var builder = WebApplication.CreateBuilder(args);
+        // Settings are read from the program's folder, where POST /cloud-sync/config writes them.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Host.UseWindowsService(options =>
         {
             options.ServiceName = "WelmeDex Mobile API";

@@ -27,14 +27,14 @@ public sealed class CloudSyncHeartbeatService
 
         try
         {
-            var (ok, _, error) = await _signer.PostAsync(_httpClientFactory, options, "/sync/heartbeat", new
+            var (ok, body, error) = await _signer.PostAsync(_httpClientFactory, options, "/sync/heartbeat", new
             {
                 tenantId = options.TenantId,
                 storeId = options.StoreId,
                 sentAt = DateTimeOffset.Now,
                 service = "WelmeDex.Mobile.Api"
             }, cancellationToken).ConfigureAwait(false);
-            return new CloudSyncHeartbeatResult(ok, false, ok ? null : error);
+            return new CloudSyncHeartbeatResult(ok, false, ok ? null : string.IsNullOrWhiteSpace(body) ? error : $"{error}: {body}");
         }
         catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
