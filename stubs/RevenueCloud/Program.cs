@@ -1,4 +1,4 @@
-// Stand-in for the revenue cloud: `dotnet run --project stubs/RevenueCloud -- [port] <sync key>`.
+// Stand-in for the revenue cloud: `dotnet run --project stubs/RevenueCloud -- <port> <sync key>`.
 using WelmeDex.Stubs.RevenueCloud;
 
 if (args.Length < 2)

@@ -80,7 +80,7 @@ public sealed class RevenueCloudStandIn
             }
             catch (JsonException)
             {
-                reply = new { ok = false, error = "invalid_json" };
+                reply = new Refusal("invalid_json");
             }
 
             if (reply is Refusal) status = StatusCodes.Status400BadRequest;

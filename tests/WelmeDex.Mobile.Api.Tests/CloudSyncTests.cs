@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using cloud::WelmeDex.Stubs.RevenueCloud;
 using WelmeDex.Core.Models;
 using WelmeDex.Infrastructure.Repositories;
