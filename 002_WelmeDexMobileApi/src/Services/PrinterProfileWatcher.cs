@@ -40,9 +40,13 @@ public sealed class PrinterProfileWatcher : IHostedService, IDisposable
         return Task.CompletedTask;
     }
 
+    /// <summary>A host stopped by its owner and by its own Run at once calls this twice together.</summary>
     public void Dispose()
     {
-        foreach (var watcher in _watchers) watcher.Dispose();
-        _watchers.Clear();
+        lock (_watchers)
+        {
+            foreach (var watcher in _watchers) watcher.Dispose();
+            _watchers.Clear();
+        }
     }
 }
