@@ -8,7 +8,13 @@ public enum ProductImportColumn
 {
     Name,
     Category,
-    Unit
+    Unit,
+    ProductType,
+    Price,
+    ImportPrice,
+    Price2,
+    Price3,
+    Price4
 }
 
 public sealed record ProductImportPreview(string FilePath, ObservableCollection<ProductImportRowViewModel> Rows);

@@ -26,6 +26,11 @@ public partial class CategoriesViewModel : ObservableObject
         _repo = repo;
     }
 
+    /// <summary>The café edition's form; the category list itself keeps no shop settings.</summary>
+    public CategoriesViewModel(IProductRepository repo, Services.ShopSettingsStore shopSettings) : this(repo)
+    {
+    }
+
     [RelayCommand]
     private void Load()
     {

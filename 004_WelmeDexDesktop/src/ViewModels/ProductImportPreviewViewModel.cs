@@ -81,6 +81,20 @@ public partial class ProductImportRowViewModel : ObservableObject
     public string Name { get; init; } = string.Empty;
     public string Category { get; init; } = string.Empty;
     public string Unit { get; init; } = string.Empty;
+    // The café sheet's product type and prices, as read and as parsed.
+    public string ProductTypeText { get; init; } = string.Empty;
+    public string RawPrice { get; init; } = string.Empty;
+    public string RawImportPrice { get; init; } = string.Empty;
+    public string RawPrice2 { get; init; } = string.Empty;
+    public string RawPrice3 { get; init; } = string.Empty;
+    public string RawPrice4 { get; init; } = string.Empty;
+    public int ProductType { get; set; }
+    public string ProductTypeName { get; set; } = string.Empty;
+    public decimal Price { get; set; }
+    public decimal ImportPrice { get; set; }
+    public decimal Price2 { get; set; }
+    public decimal Price3 { get; set; }
+    public decimal Price4 { get; set; }
     public bool WillCreateCategory { get; set; }
     public bool WillCreateUnit { get; set; }
 

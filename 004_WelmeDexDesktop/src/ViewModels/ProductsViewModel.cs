@@ -81,6 +81,13 @@ public partial class ProductsViewModel : ObservableObject
         }
     }
 
+    /// <summary>Takes the categories screen's list, so editors opened next offer the current categories.</summary>
+    public void SyncCategories(IEnumerable<ProductCategory> categories)
+    {
+        Categories.Clear();
+        foreach (var category in categories) Categories.Add(category);
+    }
+
     [RelayCommand]
     private void AddNew()
     {

@@ -44,6 +44,12 @@ public partial class UnitEditViewModel : ObservableObject
 
     public event Action<string>? Saved;
 
+    /// <summary>
+    /// For dialogs that tell a cancel apart. Cancel reports the selection through Saved, as Done does,
+    /// because units saved before cancelling stay saved; so nothing here raises it.
+    /// </summary>
+    public event Action? Cancelled;
+
     public UnitEditViewModel(IProductRepository repo, ProductUnit? existing = null)
     {
         _repo = repo;
