@@ -42,7 +42,11 @@ public sealed class PrinterProfileWatcher : IHostedService, IDisposable
 
     public void Dispose()
     {
-        foreach (var watcher in _watchers) watcher.Dispose();
-        _watchers.Clear();
+        // app.Run's own shutdown wait stops the host again while the first stop is under way.
+        lock (_watchers)
+        {
+            foreach (var watcher in _watchers) watcher.Dispose();
+            _watchers.Clear();
+        }
     }
 }

@@ -60,9 +60,11 @@ public partial class SalesViewModel : ObservableObject
         _orderMutation = orderMutation;
         _paymentService = paymentService;
         _printService = printService;
+        // Sales is the shell's first screen for most users, so it loads at once.
+        EnsureInitialized();
     }
 
-    /// <summary>Loads zones, tables and catalogue on the first visit only.</summary>
+    /// <summary>Loads zones, tables and catalogue once; later visits keep what is shown.</summary>
     public void EnsureInitialized()
     {
         if (_initialized) return;
