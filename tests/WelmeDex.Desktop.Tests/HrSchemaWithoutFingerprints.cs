@@ -5,11 +5,14 @@ namespace WelmeDex.Desktop.Services;
 /// <summary>
 /// The HR services migrate on every connection with DatabaseRuntimeMigrator.Ensure(path, true), which needs
 /// Firebird 4: Firebird 3 refuses the table WELMEDEX_HR_FINGERPRINT_TEMPLATE (32 characters). Compiled beside
-/// them, this class is the one their name finds here: it runs the real migration, then creates the rest of the
-/// HR schema as the real one declares it. Tests that need the fingerprint table are skipped.
+/// them, this class is the one their name finds here: it runs the real migration and, where Firebird refuses it,
+/// the migration without HR, then the other HR tables and their unique keys as the real one declares them.
+/// Tests that need the fingerprint table are skipped.
 /// </summary>
 internal static class DatabaseRuntimeMigrator
 {
+    private static readonly HashSet<string> Refused = [];
+
     private static readonly string[] HrTables =
     [
         """
@@ -66,13 +69,29 @@ internal static class DatabaseRuntimeMigrator
             NET_SALARY NUMERIC(18,0) DEFAULT 0 NOT NULL, NOTE VARCHAR(500), STATUS SMALLINT DEFAULT 0 NOT NULL,
             TIMECREATED TIMESTAMP DEFAULT CURRENT_TIMESTAMP, TIMEMODIFIED TIMESTAMP)
         """,
-        "CREATE UNIQUE INDEX UX_HR_ATT_LOG_DEDUP ON WELMEDEX_HR_ATTENDANCE_LOG (DEVICE_USER_ID, PUNCH_TIME)"
+        "CREATE UNIQUE INDEX UX_HR_ATT_LOG_DEDUP ON WELMEDEX_HR_ATTENDANCE_LOG (DEVICE_USER_ID, PUNCH_TIME)",
+        "CREATE UNIQUE INDEX UX_HR_SCHED_USER_DATE ON WELMEDEX_HR_SCHEDULE (USERID, WORK_DATE)",
+        "CREATE UNIQUE INDEX UX_HR_DAY_USER_DATE ON WELMEDEX_HR_ATTENDANCE_DAY (USERID, WORK_DATE)",
+        "CREATE UNIQUE INDEX UX_HR_SAL_USER_PERIOD ON WELMEDEX_HR_SALARY_RECORD (USERID, PERIOD_YEAR, PERIOD_MONTH)"
     ];
 
     public static void Ensure(string databasePath, bool includeHr = false)
     {
+        if (!includeHr || !Refused.Contains(databasePath))
+        {
+            try
+            {
+                Infrastructure.Data.DatabaseRuntimeMigrator.Ensure(databasePath, includeHr);
+                return;
+            }
+            catch (FbException) when (includeHr)
+            {
+                // Firebird 3: the migration's one transaction rolled back; the rest is made below.
+                Refused.Add(databasePath);
+            }
+        }
+
         Infrastructure.Data.DatabaseRuntimeMigrator.Ensure(databasePath);
-        if (!includeHr) return;
         using var connection = new Infrastructure.Data.DbConnectionFactory(databasePath).CreateConnection();
         using var check = new FbCommand("SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME = 'WELMEDEX_HR_EMPLOYEE'", connection);
         if (Convert.ToInt32(check.ExecuteScalar()) > 0) return;
