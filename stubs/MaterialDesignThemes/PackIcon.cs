@@ -1,5 +1,5 @@
 // Stand-in for the MaterialDesignThemes package (not served by NuGet here): the PackIcon control and
-// the icon kinds the retail desktop names. The shapes come from the Material.Icons package, which
+// the icon kinds the two desktops name. The shapes come from the Material.Icons package, which
 // carries the same icon set.
 using System.Windows;
 using System.Windows.Controls;
@@ -27,6 +27,8 @@ public enum PackIconKind
     Tag,
     TagOutline,
     TshirtCrewOutline,
+    Warning,
+    WindowClose,
 }
 
 /// <summary>An icon of the given kind, filled with the foreground brush and scaled to its size.</summary>
