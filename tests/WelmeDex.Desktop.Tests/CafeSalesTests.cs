@@ -119,7 +119,10 @@ public sealed class CafeSalesTests : IDisposable
         Assert.Equal((2, 45000m), (_sales.OrderLines.Count, _sales.OrderTotal));
         Assert.Null(Table("Bàn 3").OrderId);
 
-        // Short cash and a short split are refused; cash and card that make the total are taken.
+        // The provisional bill; then short cash and a short split are refused, and cash and card
+        // that make the total are taken, with the paid bill.
+        await _sales.PrintBillCommand.ExecuteAsync(null);
+        WaitForJobs(4);
         var refusals = new List<string>();
         _sales.PaymentWindowRequested += payment =>
         {
@@ -132,19 +135,20 @@ public sealed class CafeSalesTests : IDisposable
             refusals.Add(payment.ErrorMessage);
             payment.AddSplitPaymentCommand.Execute(null);
             payment.SplitPayments[1].Method = PaymentMethod.Card;
-            payment.ConfirmWithoutPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            payment.ConfirmAndPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
         };
         _sales.OpenPaymentCommand.Execute(null);
         Assert.Equal(["Tiền khách đưa chưa đủ 45.000đ.", "Tổng các khoản thanh toán 20.000đ chưa khớp số khách phải trả 45.000đ."], refusals);
         Assert.Null(_sales.CurrentOrder);
         Assert.Equal("cash:20000 card:25000", string.Join(" ", PaymentRows(orderId)));
+        WaitForJobs(5);
 
         // Listed, reprinted, edited to two bánh mì and cancelled.
         _orders.EnsureLoaded();
         var invoice = Assert.Single(_orders.Invoices);
         Assert.Equal(("Bàn 2", 45000m, 2), (invoice.TableName, invoice.Total, _orders.SelectedLines.Count));
         await _orders.ReprintCommand.ExecuteAsync(null);
-        WaitForJobs(4);
+        WaitForJobs(6);
         _orders.EditInvoiceRequested += editor =>
         {
             editor.IncreaseLineCommand.Execute(editor.Lines.Single(line => line.ProductName == "Bánh mì"));
@@ -160,7 +164,7 @@ public sealed class CafeSalesTests : IDisposable
     }
 
     [Fact]
-    public async Task CupLabelsPrintOnceThenOnlyAsAReprintAndACancelledTableTakesBackWhatTheKitchenHad()
+    public async Task CupLabelsPrintOnceThenOnlyAsAReprintAndPartOfTheBillIsPaidBeforeTheTableIsCancelled()
     {
         var routing = _printers.GetRoutingSettings();
         routing.CupLabel.PrintFood = false;
@@ -179,16 +183,27 @@ public sealed class CafeSalesTests : IDisposable
         await _sales.PrintCupLabelsCommand.ExecuteAsync(null);
         Assert.True(reprintAsked);
 
-        // Cancelling the table after the kitchen printed asks first, then cancels what was printed.
+        // The bánh mì paid on its own; cancelling the table after the kitchen printed asks first,
+        // then takes back the printed coffees.
         await _sales.SendKitchenCommand.ExecuteAsync(null);
+        var coffee = Line("Cà phê sữa").LineId;
+        _sales.PartialPaymentWindowRequested += payment =>
+        {
+            payment.Lines.Single(line => line.ProductName == "Bánh mì").IsSelected = true;
+            payment.ConfirmWithoutPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+        };
+        _sales.OpenPartialPaymentCommand.Execute(null);
+        Assert.Equal((coffee, 50000m), (Assert.Single(_sales.OrderLines).LineId, Table("Bàn 1").Total));
+        _orders.EnsureLoaded();
+        Assert.Equal(20000m, Assert.Single(_orders.Invoices).Total);
         _sales.CancelTableConfirmationRequested += () => true;
-        _sales.KitchenCancelPrintRequested += request => request.Lines.Count == 2 ? KitchenCancelPrintDecision.PrintCancelTicket : KitchenCancelPrintDecision.CancelOperation;
+        _sales.KitchenCancelPrintRequested += request => request.Lines.Single().Quantity == 2m ? KitchenCancelPrintDecision.PrintCancelTicket : KitchenCancelPrintDecision.CancelOperation;
         await _sales.CancelTableCommand.ExecuteAsync(null);
         Assert.Equal(string.Empty, _sales.ErrorMessage);
         Assert.Null(_sales.CurrentOrder);
         Assert.Null(Table("Bàn 1").OrderId);
         WaitForJobs(4);
-        Assert.Equal([0m, 0m], Printed(orderId));
+        Assert.Equal(0m, _kitchen.GetPrintedQuantities(orderId)[coffee]);
     }
 
     /// <summary>Bàn chosen on the sale screen, a coffee and a bánh mì added, the coffees typed.</summary>

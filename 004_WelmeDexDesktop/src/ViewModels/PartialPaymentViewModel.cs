@@ -185,6 +185,7 @@ public partial class PartialPaymentViewModel : ObservableObject
 
             var paidOrder = new Order
             {
+                Id = Guid.NewGuid().ToString("D").ToUpperInvariant(),
                 TableId = _sourceOrder.TableId,
                 TableExternalId = _sourceOrder.TableExternalId,
                 UserId = UserSession.Instance.CurrentUser?.Id ?? _sourceOrder.UserId,
