@@ -49,7 +49,7 @@ public partial class SalesViewModel : ObservableObject
     [ObservableProperty] private Zone? _selectedZone;
     [ObservableProperty] private CatalogCategoryNodeViewModel? _selectedCategory;
     [ObservableProperty] private string _productSearchText = string.Empty;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasTable), nameof(OrderHeaderText))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(OrderHeaderText))]
     private TableSummary? _currentTable;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(OrderHeaderText))]
     private Order? _currentOrder;
@@ -61,7 +61,6 @@ public partial class SalesViewModel : ObservableObject
     private decimal _servingTotal;
     [ObservableProperty] private string _errorMessage = string.Empty;
 
-    public bool HasTable => CurrentTable is not null;
     public bool HasLines => OrderLines.Count > 0;
     public string OrderHeaderText => CurrentTable is null
         ? "Chọn bàn để gọi món"
@@ -671,7 +670,6 @@ public partial class SalesViewModel : ObservableObject
         var product = _catalog.FirstOrDefault(product => ProductKey(product) == line.ProductId);
         return new OrderLineViewModel
         {
-            LineNumber = OrderLines.Count + 1,
             LineId = line.Id,
             OrderId = line.OrderId,
             ProductId = line.ProductId,
