@@ -1,8 +1,8 @@
 // Test stand-ins for the WPF members the linked desktop classes call: the file dialogs answer with
-// the path a test sets, message boxes are recorded and answered No, App serves the test's stores, the
-// application resources are a dictionary the theme writes its brushes to, the preview image types are
-// shells (System.Drawing's preview bitmap can't be drawn here), and the receipt logo keeps the path it
-// is given (the program shrinks the image with WPF imaging).
+// the path a test sets, message boxes are recorded and answered No, the clipboard keeps its text, App
+// serves the test's stores, the application resources are a dictionary the theme writes its brushes
+// to, the preview image types are shells (System.Drawing's preview bitmap can't be drawn here), and
+// the receipt logo keeps the path it is given (the program shrinks the image with WPF imaging).
 using System.Globalization;
 using Microsoft.Win32;
 
@@ -48,6 +48,13 @@ namespace System.Windows
         public Dictionary<object, object?> Resources { get; } = [];
     }
 
+    public static class Clipboard
+    {
+        public static string Text { get; private set; } = string.Empty;
+
+        public static void SetText(string text) => Text = text;
+    }
+
     public static class MessageBox
     {
         public static List<string> Shown { get; } = [];
@@ -79,7 +86,17 @@ namespace System.Windows.Media
 {
     public readonly record struct Color(byte A, byte R, byte G, byte B);
 
-    public sealed record SolidColorBrush(Color Color);
+    public abstract record Brush;
+
+    public sealed record SolidColorBrush(Color Color) : Brush;
+
+    // The café tests' licence page: the status colours it names.
+    public static class Brushes
+    {
+        public static Brush DarkOrange { get; } = new SolidColorBrush(new Color(0xFF, 0xFF, 0x8C, 0x00));
+        public static Brush Firebrick { get; } = new SolidColorBrush(new Color(0xFF, 0xB2, 0x22, 0x22));
+        public static Brush ForestGreen { get; } = new SolidColorBrush(new Color(0xFF, 0x22, 0x8B, 0x22));
+    }
 
     public static class ColorConverter
     {

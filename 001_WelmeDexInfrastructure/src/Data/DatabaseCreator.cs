@@ -750,12 +750,15 @@ namespace WelmeDex.Infrastructure.Data
                 "    PRIMARY KEY (ID)\n" +
                 ")",
 
-                // Manual stock documents; LAPHIEUNHAP is 30 for goods in and 20 for goods out.
+                // Manual stock documents; LAPHIEUNHAP is 30 for goods in and 20 for goods out; SOPHIEU and
+                // GHICHU are the number and note the stock screen gives them.
                 "CREATE TABLE TNHAPXUAT (\n" +
                 "    ID          VARCHAR(100) NOT NULL,\n" +
                 "    LAPHIEUNHAP INTEGER      NOT NULL,\n" +
                 "    NGAYLAP     TIMESTAMP    DEFAULT CURRENT_TIMESTAMP,\n" +
                 "    STATUS      INTEGER      DEFAULT 30,\n" +
+                "    SOPHIEU     VARCHAR(50),\n" +
+                "    GHICHU      VARCHAR(500),\n" +
                 "    PRIMARY KEY (ID)\n" +
                 ")",
 

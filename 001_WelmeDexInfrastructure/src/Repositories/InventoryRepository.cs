@@ -85,6 +85,205 @@ public sealed class InventoryRepository : IInventoryRepository
             .ToList();
     }
 
+    /// <summary>
+    /// Every active product with its stock now (manual documents in and out, less sale movements),
+    /// its last import price and its stock settings. Where categories carry the stock flags, as
+    /// InventorySalesMovementService reads them, the category decides the mode.
+    /// </summary>
+    public IReadOnlyList<InventoryStockItem> GetStockItems()
+    {
+        var products = new ProductRepository(_factory).GetByCategory(0);
+        using var conn = _factory.CreateConnection();
+        var modes = ReadInventoryProducts(conn);
+        var categoryConfigured = FirebirdMetadataCache.HasTable(conn, "WELMEDEX_CATEGORY_CONFIG");
+        var stock = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var lastPrices = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (productId, _, direction, quantity, price) in ReadManualLines(conn, EndOfTime))
+        {
+            stock[productId] = stock.GetValueOrDefault(productId) + (direction == 30 ? quantity : -quantity);
+            if (direction == 30) lastPrices[productId] = price > 0m ? price : lastPrices.GetValueOrDefault(productId);
+        }
+
+        foreach (var (productId, _, quantity) in ReadSaleMovements(conn, EndOfTime))
+        {
+            stock[productId] = stock.GetValueOrDefault(productId) - quantity;
+        }
+
+        return products.Select(product =>
+        {
+            modes.TryGetValue(product.ExternalId, out var setting);
+            var mode = categoryConfigured
+                ? product.CategoryInventoryEnabled ? product.CategoryOrderVisible ? InventoryStockModes.WholeItem : InventoryStockModes.Ingredient : InventoryStockModes.Unmanaged
+                : InventoryStockModes.Normalize(setting.Mode);
+            var lastPrice = lastPrices.GetValueOrDefault(product.ExternalId);
+            return new InventoryStockItem
+            {
+                ProductExternalId = product.ExternalId,
+                ProductName = product.Name,
+                CategoryName = product.CategoryName,
+                UnitName = product.UnitName,
+                CurrentStock = stock.GetValueOrDefault(product.ExternalId),
+                LastImportPrice = lastPrice > 0m ? lastPrice : product.ImportPrice,
+                SalePrice = product.Price,
+                HasImportMovement = lastPrices.ContainsKey(product.ExternalId),
+                IsInventoryCategory = product.CategoryInventoryEnabled,
+                IsOrderVisible = product.CategoryOrderVisible,
+                CategoryDefaultStockMode = product.CategoryDefaultStockMode,
+                StockMode = mode,
+                IsManaged = mode != InventoryStockModes.Unmanaged,
+                MinStock = setting.MinStock,
+            };
+        }).ToList();
+    }
+
+    /// <summary>
+    /// Keeps the product's mode and minimum stock. Where categories carry the stock flags, the mode
+    /// is set on the product's category, since sales take stock out by category: a whole item is
+    /// tracked and ordered, an ingredient is tracked and hidden from ordering.
+    /// </summary>
+    public void SaveStockConfig(string productExternalId, int stockMode, decimal minStock)
+    {
+        var mode = InventoryStockModes.Normalize(stockMode);
+        var categoryId = new ProductRepository(_factory).GetByCategory(0)
+            .FirstOrDefault(product => string.Equals(product.ExternalId, productExternalId.Trim(), StringComparison.OrdinalIgnoreCase))
+            ?.CategoryExternalId;
+        using var conn = _factory.CreateConnection();
+        using var tx = conn.BeginTransaction();
+        Execute(conn, tx, $"""
+            UPDATE OR INSERT INTO {InventoryProductTable} (DMATHANGID, MODE, MIN_STOCK, STATUS, TIMEMODIFIED)
+            VALUES (@p0, @p1, @p2, 30, CURRENT_TIMESTAMP) MATCHING (DMATHANGID)
+            """, productExternalId.Trim(), mode, Math.Max(0m, minStock));
+        if (!string.IsNullOrWhiteSpace(categoryId) && FirebirdMetadataCache.HasTable(conn, tx, "WELMEDEX_CATEGORY_CONFIG"))
+        {
+            Execute(conn, tx, """
+                UPDATE OR INSERT INTO WELMEDEX_CATEGORY_CONFIG (CATEGORYID, INVENTORY_ENABLED, ORDER_VISIBLE, DEFAULT_STOCK_MODE, STATUS, TIMEMODIFIED)
+                VALUES (@p0, @p1, @p2, @p3, 30, CURRENT_TIMESTAMP) MATCHING (CATEGORYID)
+                """, categoryId.Trim(), mode == InventoryStockModes.Unmanaged ? 0 : 1, mode == InventoryStockModes.Ingredient ? 0 : 1, mode);
+        }
+
+        tx.Commit();
+    }
+
+    /// <summary>
+    /// Saves a document (direction 30 in, 20 out) with its lines of positive quantity, numbered
+    /// PN/PX, the day and its place in the day; returns the number.
+    /// </summary>
+    public string CreateDocument(int direction, string note, IReadOnlyList<InventoryDocumentLine> lines)
+    {
+        var saved = lines.Where(line => line.Quantity > 0m && !string.IsNullOrWhiteSpace(line.ProductExternalId)).ToList();
+        if (saved.Count == 0) throw new InvalidOperationException("Phiếu chưa có mặt hàng nào có số lượng.");
+
+        using var conn = _factory.CreateConnection();
+        using var tx = conn.BeginTransaction();
+        var now = DateTime.Now;
+        using var count = conn.CreateCommand();
+        count.Transaction = tx;
+        count.CommandText = "SELECT COUNT(*) FROM TNHAPXUAT WHERE LAPHIEUNHAP = @direction AND NGAYLAP >= @day";
+        count.Parameters.Add("@direction", FbDbType.Integer).Value = direction;
+        count.Parameters.Add("@day", FbDbType.TimeStamp).Value = now.Date;
+        var number = $"{(direction == 30 ? "PN" : "PX")}{now:yyMMdd}-{Convert.ToInt32(count.ExecuteScalar()) + 1:000}";
+        var documentId = Guid.NewGuid().ToString("D").ToUpperInvariant();
+        Execute(conn, tx, "INSERT INTO TNHAPXUAT (ID, LAPHIEUNHAP, NGAYLAP, STATUS, SOPHIEU, GHICHU) VALUES (@p0, @p1, @p2, 30, @p3, @p4)",
+            documentId, direction, now, number, note.Trim());
+        foreach (var line in saved)
+        {
+            Execute(conn, tx, "INSERT INTO TNHAPXUATCHITIET (ID, TNHAPXUATID, DMATHANGID, SOLUONG, DONGIA, STATUS) VALUES (@p0, @p1, @p2, @p3, @p4, 30)",
+                Guid.NewGuid().ToString("D").ToUpperInvariant(), documentId, line.ProductExternalId.Trim(), line.Quantity, line.UnitPrice);
+        }
+
+        tx.Commit();
+        return number;
+    }
+
+    /// <summary>Documents dated from <paramref name="from"/> up to (not including) <paramref name="to"/>, newest first.</summary>
+    public IReadOnlyList<InventoryDocumentSummary> GetDocuments(DateTime from, DateTime to)
+    {
+        using var conn = _factory.CreateConnection();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            SELECT nx.ID, nx.LAPHIEUNHAP, nx.NGAYLAP, nx.SOPHIEU, nx.GHICHU, COALESCE(SUM(ct.SOLUONG * ct.DONGIA), 0)
+            FROM TNHAPXUAT nx
+            LEFT JOIN TNHAPXUATCHITIET ct ON ct.TNHAPXUATID = nx.ID AND ct.STATUS = 30
+            WHERE nx.STATUS = 30 AND nx.NGAYLAP >= @from AND nx.NGAYLAP < @to
+            GROUP BY nx.ID, nx.LAPHIEUNHAP, nx.NGAYLAP, nx.SOPHIEU, nx.GHICHU
+            ORDER BY nx.NGAYLAP DESC
+            """;
+        cmd.Parameters.Add("@from", FbDbType.TimeStamp).Value = from;
+        cmd.Parameters.Add("@to", FbDbType.TimeStamp).Value = to;
+        var list = new List<InventoryDocumentSummary>();
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+        {
+            list.Add(new InventoryDocumentSummary
+            {
+                ExternalId = reader.GetString(0).Trim(),
+                DirectionName = Convert.ToInt32(reader.GetValue(1)) == 30 ? "Nhập kho" : "Xuất kho",
+                DocumentDate = reader.IsDBNull(2) ? DateTime.MinValue : reader.GetDateTime(2),
+                DocumentNo = reader.IsDBNull(3) ? string.Empty : reader.GetString(3).Trim(),
+                Note = reader.IsDBNull(4) ? string.Empty : reader.GetString(4).Trim(),
+                TotalAmount = Convert.ToDecimal(reader.GetValue(5), CultureInfo.InvariantCulture),
+            });
+        }
+
+        return list;
+    }
+
+    /// <summary>Every active recipe line, named from the catalogue and costed at the ingredient's last import price.</summary>
+    public IReadOnlyList<InventoryRecipeLine> GetRecipeLines()
+    {
+        var items = GetStockItems().ToDictionary(item => item.ProductExternalId, StringComparer.OrdinalIgnoreCase);
+        using var conn = _factory.CreateConnection();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT ID, DMATHANGID, DVATTUID, SOLUONG FROM DDINHLUONG WHERE STATUS = 30 ORDER BY DMATHANGID, ID";
+        var list = new List<InventoryRecipeLine>();
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+        {
+            var dish = items.GetValueOrDefault(reader.GetString(1).Trim());
+            var ingredient = items.GetValueOrDefault(reader.GetString(2).Trim());
+            if (dish is null || ingredient is null) continue;
+            list.Add(new InventoryRecipeLine
+            {
+                RecipeId = reader.GetString(0).Trim(),
+                DishProductExternalId = dish.ProductExternalId,
+                DishProductName = dish.ProductName,
+                IngredientProductExternalId = ingredient.ProductExternalId,
+                IngredientProductName = ingredient.ProductName,
+                IngredientUnitName = ingredient.UnitName,
+                QuantityPerUnit = Convert.ToDecimal(reader.GetValue(3), CultureInfo.InvariantCulture),
+                IngredientLastImportPrice = ingredient.LastImportPrice,
+            });
+        }
+
+        return list;
+    }
+
+    /// <summary>Replaces the dish's recipe with the lines of positive quantity.</summary>
+    public void SaveRecipe(string dishProductExternalId, IReadOnlyList<InventoryRecipeLine> lines)
+    {
+        using var conn = _factory.CreateConnection();
+        using var tx = conn.BeginTransaction();
+        Execute(conn, tx, "DELETE FROM DDINHLUONG WHERE DMATHANGID = @p0", dishProductExternalId.Trim());
+        foreach (var line in lines.Where(line => line.QuantityPerUnit > 0m))
+        {
+            Execute(conn, tx, "INSERT INTO DDINHLUONG (ID, DMATHANGID, DVATTUID, SOLUONG, STATUS) VALUES (@p0, @p1, @p2, @p3, 30)",
+                Guid.NewGuid().ToString("D").ToUpperInvariant(), dishProductExternalId.Trim(), line.IngredientProductExternalId.Trim(), line.QuantityPerUnit);
+        }
+
+        tx.Commit();
+    }
+
+    private static readonly DateTime EndOfTime = new(9999, 1, 1);
+
+    private static void Execute(FbConnection conn, FbTransaction tx, string sql, params object[] values)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = sql;
+        for (var i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue($"@p{i}", values[i]);
+        cmd.ExecuteNonQuery();
+    }
+
     private static Dictionary<string, (int Mode, decimal MinStock)> ReadInventoryProducts(FbConnection conn)
     {
         var modes = new Dictionary<string, (int, decimal)>(StringComparer.OrdinalIgnoreCase);

@@ -3,7 +3,7 @@ using WelmeDex.Core.Interfaces;
 
 namespace WelmeDex.Desktop.ViewModels;
 
-/// <summary>The reports hub: the day's overview and the order history, on the sales tables.</summary>
+/// <summary>The reports hub: the day's overview, revenue, best sellers and order history, on the sales tables.</summary>
 public partial class ReportsViewModel : ObservableObject
 {
     /// <summary>Starts dirty so the first visit loads the shown tab.</summary>
@@ -12,11 +12,15 @@ public partial class ReportsViewModel : ObservableObject
     [ObservableProperty] private int _selectedTabIndex;
 
     public OverviewViewModel Overview { get; }
+    public RevenueViewModel Revenue { get; }
+    public TopProductsViewModel TopProducts { get; }
     public OrderHistoryViewModel History { get; }
 
     public ReportsViewModel(IReportRepository repo)
     {
         Overview = new OverviewViewModel(repo);
+        Revenue = new RevenueViewModel(repo);
+        TopProducts = new TopProductsViewModel(repo);
         History = new OrderHistoryViewModel(repo);
     }
 
@@ -28,8 +32,14 @@ public partial class ReportsViewModel : ObservableObject
     public void RefreshCurrentTab(bool forceRefresh = false)
     {
         if (!forceRefresh && !_isDirty) return;
-        if (SelectedTabIndex == 1) History.LoadCommand.Execute(null);
-        else Overview.LoadCommand.Execute(null);
+        switch (SelectedTabIndex)
+        {
+            case 1: Revenue.LoadCommand.Execute(null); break;
+            case 2: TopProducts.LoadCommand.Execute(null); break;
+            case 3: History.LoadCommand.Execute(null); break;
+            default: Overview.LoadCommand.Execute(null); break;
+        }
+
         _isDirty = false;
     }
 }

@@ -6,7 +6,10 @@ using WelmeDex.Licensing;
 
 namespace WelmeDex.Desktop.ViewModels;
 
-/// <summary>The settings hub: shop details, sale settings, printers, licence and about, one page per tab.</summary>
+/// <summary>
+/// The settings hub, one page per tab: shop details, sale settings (with phone ordering), discounts,
+/// colour theme, printers (bill, kitchen and bar, cup labels) and templates, licence, about.
+/// </summary>
 public partial class SettingsViewModel : ObservableObject
 {
     [ObservableProperty] private int _selectedTabIndex;
@@ -14,6 +17,8 @@ public partial class SettingsViewModel : ObservableObject
 
     public ShopInfoViewModel ShopInfo { get; }
     public SaleSettingsViewModel SaleSettings { get; }
+    public DiscountSettingsViewModel DiscountSettings { get; }
+    public ThemeSettingsViewModel ThemeSettings { get; }
     public PrinterSettingsViewModel PrinterSettings { get; }
     public LicenseViewModel License { get; }
     public AboutViewModel About { get; }
@@ -26,8 +31,13 @@ public partial class SettingsViewModel : ObservableObject
         LicenseActivationService licenseActivationService)
     {
         ShopInfo = new ShopInfoViewModel(shopStore);
-        SaleSettings = new SaleSettingsViewModel(shopStore);
-        PrinterSettings = new PrinterSettingsViewModel(printerStore, printService, shopStore);
+        SaleSettings = new SaleSettingsViewModel(shopStore) { HasPhoneOrder = true };
+        DiscountSettings = new DiscountSettingsViewModel(shopStore);
+        // The saved theme is applied first, so the page shows it chosen.
+        var themeService = new AppThemeService(new ThemeSettingsStore());
+        themeService.ApplySavedTheme();
+        ThemeSettings = new ThemeSettingsViewModel(themeService);
+        PrinterSettings = new PrinterSettingsViewModel(printerStore, printService, shopStore) { HasKitchenRoute = true };
         License = new LicenseViewModel(licenseManager, licenseActivationService, shopStore);
         About = new AboutViewModel();
         _currentPage = ShopInfo;
@@ -36,9 +46,11 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnSelectedTabIndexChanged(int value) => CurrentPage = value switch
     {
         1 => SaleSettings,
-        2 => PrinterSettings,
-        3 => License,
-        4 => About,
+        2 => DiscountSettings,
+        3 => ThemeSettings,
+        4 => PrinterSettings,
+        5 => License,
+        6 => About,
         _ => ShopInfo,
     };
 }

@@ -13,6 +13,7 @@ public partial class CategoryEditViewModel : ObservableObject
     private readonly string _originalExternalId = string.Empty;
     private readonly bool   _isNew;
     private readonly int    _originalId;
+    private readonly ProductCategory? _existing;
 
     public string Title => _isNew ? "Thêm nhóm sản phẩm" : "Sửa nhóm sản phẩm";
     public bool CanSave => !string.IsNullOrWhiteSpace(Name);
@@ -37,6 +38,7 @@ public partial class CategoryEditViewModel : ObservableObject
     {
         _repo   = repo;
         _isNew  = existing == null;
+        _existing = existing;
         if (existing != null)
         {
             _originalId   = existing.Id;
@@ -51,17 +53,17 @@ public partial class CategoryEditViewModel : ObservableObject
         try
         {
             ErrorMessage = string.Empty;
-            // Inventory, visibility and stock mode are always written as these fixed values, on
-            // edit as well as add.
+            // A new category is not stock-tracked and shows on the order screens; an edit keeps the
+            // stock flags the café's stock screen set.
             var c = new ProductCategory
             {
                 Id                = _isNew ? 0 : _originalId,
                 ExternalId        = _isNew ? string.Empty : _originalExternalId,
                 CreatedByExternalId = UserSession.Instance.CurrentUser?.ExternalId ?? string.Empty,
                 Name              = Name.Trim(),
-                InventoryEnabled  = false,
-                OrderVisible      = true,
-                DefaultStockMode  = 0
+                InventoryEnabled  = _existing?.InventoryEnabled ?? false,
+                OrderVisible      = _existing?.OrderVisible ?? true,
+                DefaultStockMode  = _existing?.DefaultStockMode ?? 0
             };
             if (_isNew) _repo.AddCategory(c); else _repo.UpdateCategory(c);
             Saved?.Invoke();

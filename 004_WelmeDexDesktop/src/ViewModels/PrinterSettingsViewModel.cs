@@ -24,6 +24,16 @@ namespace WelmeDex.Desktop.ViewModels
         [ObservableProperty] private bool _cupRouteEnabled = true;
         [ObservableProperty] private string? _cupRoutePrinterName;
         [ObservableProperty] private string? _cupRouteTemplateId;
+        [ObservableProperty] private bool _kitchenRouteEnabled;
+        [ObservableProperty] private string? _kitchenRoutePrinterName;
+        [ObservableProperty] private string? _kitchenRouteTemplateId;
+        [ObservableProperty] private bool _kitchenPrintFood;
+        [ObservableProperty] private bool _kitchenPrintDrink;
+        [ObservableProperty] private bool _kitchenPrintOther;
+
+        /// <summary>The café edition prints kitchen and bar tickets and edits their route; retail writes it off.</summary>
+        public bool HasKitchenRoute { get; init; }
+        public ObservableCollection<PrintTemplate> KitchenTemplates { get; } = new();
 
         public bool IsAdmin => WelmeDex.Desktop.Services.UserSession.Instance.CurrentUser?.IsAdmin ?? false;
         public ObservableCollection<string> InstalledPrinters { get; } = new();
@@ -99,6 +109,8 @@ namespace WelmeDex.Desktop.ViewModels
                 StatusMessage = string.Empty;
                 ValidateRoute("In bill", BillRouteEnabled, BillRoutePrinterName, BillRouteTemplateId, BillTemplates);
                 ValidateRoute("In tem", CupRouteEnabled, CupRoutePrinterName, CupRouteTemplateId, CupTemplates);
+                if (HasKitchenRoute)
+                    ValidateRoute("In bếp/bar", KitchenRouteEnabled, KitchenRoutePrinterName, KitchenRouteTemplateId, KitchenTemplates);
 
                 // ValidateRoute has already thrown if an enabled route has a blank or uninstalled
                 // printer name, so the name reaching here is non-blank.
@@ -108,8 +120,11 @@ namespace WelmeDex.Desktop.ViewModels
                 PrinterProfile? cupPrinter = CupRouteEnabled
                     ? EnsureWindowsPrinterProfile(CupRoutePrinterName!)
                     : null;
-                // The kitchen ticket route is always written disabled, with no printer, template
-                // or item categories, whatever was stored before.
+                PrinterProfile? kitchenPrinter = HasKitchenRoute && KitchenRouteEnabled
+                    ? EnsureWindowsPrinterProfile(KitchenRoutePrinterName!)
+                    : null;
+                // Without the café's kitchen route, it is written disabled, with no printer,
+                // template or item types, whatever was stored before.
                 _store.SaveRoutingSettings(new PrintRoutingSettings
                 {
                     Bill = new PrintRouteTarget
@@ -124,15 +139,25 @@ namespace WelmeDex.Desktop.ViewModels
                         PrinterId = cupPrinter?.Id,
                         TemplateId = CupRouteTemplateId
                     },
-                    KitchenTicket = new PrintRouteTarget
-                    {
-                        IsEnabled = false,
-                        PrinterId = null,
-                        TemplateId = null,
-                        PrintFood = false,
-                        PrintDrink = false,
-                        PrintOther = false
-                    }
+                    KitchenTicket = HasKitchenRoute
+                        ? new PrintRouteTarget
+                        {
+                            IsEnabled = KitchenRouteEnabled,
+                            PrinterId = kitchenPrinter?.Id,
+                            TemplateId = KitchenRouteTemplateId,
+                            PrintFood = KitchenPrintFood,
+                            PrintDrink = KitchenPrintDrink,
+                            PrintOther = KitchenPrintOther
+                        }
+                        : new PrintRouteTarget
+                        {
+                            IsEnabled = false,
+                            PrinterId = null,
+                            TemplateId = null,
+                            PrintFood = false,
+                            PrintDrink = false,
+                            PrintOther = false
+                        }
                 });
                 // The settings are read back from the store so the screen shows what was actually
                 // persisted, including any template fallback.
@@ -211,13 +236,19 @@ namespace WelmeDex.Desktop.ViewModels
             // The check uses the current on-screen selection, which may not be saved yet. A
             // template chosen for either route cannot be deleted.
             if (string.Equals(BillRouteTemplateId, template.Id, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(CupRouteTemplateId, template.Id, StringComparison.OrdinalIgnoreCase))
+                || string.Equals(CupRouteTemplateId, template.Id, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(KitchenRouteTemplateId, template.Id, StringComparison.OrdinalIgnoreCase))
             {
                 ErrorMessage = "Mẫu đang được sử dụng. Vui lòng chọn mẫu khác và lưu cài đặt trước khi xóa.";
                 return;
             }
             ObservableCollection<PrintTemplate> sameType =
-                template.Type == PrintTemplateType.Bill ? BillTemplates : CupTemplates;
+                template.Type switch
+                {
+                    PrintTemplateType.Bill => BillTemplates,
+                    PrintTemplateType.KitchenTicket => KitchenTemplates,
+                    _ => CupTemplates
+                };
             // Each print type must keep at least one template, so the last one of a type is
             // refused.
             if (sameType.Count <= 1)
@@ -243,6 +274,7 @@ namespace WelmeDex.Desktop.ViewModels
             // rebuilt. A name that is no longer installed is kept, so the warning can show it.
             string? billSelection = BillRoutePrinterName;
             string? cupSelection = CupRoutePrinterName;
+            string? kitchenSelection = KitchenRoutePrinterName;
             InstalledPrinters.Clear();
             // Blank names are skipped. Duplicates that differ only in case collapse to the first
             // one seen. The list is sorted ignoring case.
@@ -254,6 +286,7 @@ namespace WelmeDex.Desktop.ViewModels
                 InstalledPrinters.Add(name);
             BillRoutePrinterName = billSelection;
             CupRoutePrinterName = cupSelection;
+            KitchenRoutePrinterName = kitchenSelection;
             // The route names may come back unchanged, and then their setters raise nothing. The
             // installed list did change, so both warnings are raised here by hand.
             OnPropertyChanged(nameof(BillPrinterWarning));
@@ -264,6 +297,7 @@ namespace WelmeDex.Desktop.ViewModels
         {
             BillTemplates.Clear(); foreach (PrintTemplate t in _store.GetTemplates(PrintTemplateType.Bill)) BillTemplates.Add(t);
             CupTemplates.Clear(); foreach (PrintTemplate t in _store.GetTemplates(PrintTemplateType.CupLabel)) CupTemplates.Add(t);
+            KitchenTemplates.Clear(); foreach (PrintTemplate t in _store.GetTemplates(PrintTemplateType.KitchenTicket)) KitchenTemplates.Add(t);
         }
 
         private void ApplyRoutingSettings(PrintRoutingSettings settings)
@@ -279,6 +313,12 @@ namespace WelmeDex.Desktop.ViewModels
             CupRoutePrinterName = ResolvePrinterName(settings.CupLabel.PrinterId, profiles)
                 ?? InstalledPrinters.FirstOrDefault();
             CupRouteTemplateId = ResolveTemplateId(settings.CupLabel.TemplateId, CupTemplates);
+            KitchenRouteEnabled = settings.KitchenTicket.IsEnabled;
+            KitchenRoutePrinterName = ResolvePrinterName(settings.KitchenTicket.PrinterId, profiles)
+                ?? InstalledPrinters.FirstOrDefault();
+            KitchenRouteTemplateId = ResolveTemplateId(settings.KitchenTicket.TemplateId, KitchenTemplates);
+            (KitchenPrintFood, KitchenPrintDrink, KitchenPrintOther) =
+                (settings.KitchenTicket.PrintFood, settings.KitchenTicket.PrintDrink, settings.KitchenTicket.PrintOther);
         }
 
         /// <summary>

@@ -38,6 +38,13 @@ namespace WelmeDex.Desktop.ViewModels
         [ObservableProperty]
         private decimal _importPrice;
 
+        // The café's product type (0 food, 1 drink, 2 other: kitchen or bar) and extra prices; a new
+        // product starts as "other" with no extra prices, as retail saves every product.
+        [ObservableProperty] private int _productType = 2;
+        [ObservableProperty] private decimal _price2;
+        [ObservableProperty] private decimal _price3;
+        [ObservableProperty] private decimal _price4;
+
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(CanEditProductCode))]
         private bool _autoGenerateProductCode;
@@ -102,8 +109,8 @@ namespace WelmeDex.Desktop.ViewModels
             ProductVariantDataService? variantService = null)
         {
             _repo = repo;
-            // May still be null despite the field type. Every use checks for null, and
-            // GenerateProductCode throws when it is null.
+            // May still be null despite the field type (the café edition passes none). Every use
+            // checks for null; without it a product has no code.
             _variantService = variantService!;
             _isNew = existing == null;
             Categories = new ObservableCollection<ProductCategory>(categories);
@@ -112,8 +119,7 @@ namespace WelmeDex.Desktop.ViewModels
             Variants.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasVisibleVariants));
 
             // New product: the code is generated before AddDefaultVariant so the default row takes
-            // it as its variant code. Generation needs the variant service, so a missing service
-            // makes this constructor throw.
+            // it as its variant code. Without the variant service the code stays empty.
             if (_isNew)
             {
                 SelectedCategory = Categories.FirstOrDefault();
@@ -132,6 +138,10 @@ namespace WelmeDex.Desktop.ViewModels
                 Name = existing.Name;
                 Price = existing.Price;
                 ImportPrice = existing.ImportPrice;
+                ProductType = existing.ProductType;
+                Price2 = existing.Price2;
+                Price3 = existing.Price3;
+                Price4 = existing.Price4;
                 // Any one test is enough; the first category in list order that passes any test is
                 // selected.
                 SelectedCategory = Categories.FirstOrDefault(c =>
@@ -252,11 +262,11 @@ namespace WelmeDex.Desktop.ViewModels
                     ExternalId = _isNew ? string.Empty : _originalExternalId,
                     Name = Name.Trim(),
                     Price = Price,
-                    Price2 = 0,
-                    Price3 = 0,
-                    Price4 = 0,
+                    Price2 = Price2,
+                    Price3 = Price3,
+                    Price4 = Price4,
                     ImportPrice = ImportPrice,
-                    ProductType = 2,
+                    ProductType = ProductType,
                     CategoryId = SelectedCategory!.Id,
                     CategoryExternalId = SelectedCategory.ExternalId,
                     UnitId = SelectedUnit!.Id,
@@ -499,6 +509,8 @@ namespace WelmeDex.Desktop.ViewModels
         private bool ValidateProductCode(out string productCode)
         {
             productCode = ProductCode.Trim();
+            // Without the variant service (the café edition) a product has no code to check.
+            if (_variantService == null) return true;
             if (string.IsNullOrWhiteSpace(productCode))
             {
                 ShowValidationError("Vui lòng nhập Mã sản phẩm hoặc tick Tự tạo.");
@@ -624,7 +636,9 @@ namespace WelmeDex.Desktop.ViewModels
 
         private string GenerateProductCode()
         {
-            string? productCode = _variantService?.GenerateNextProductCode();
+            // The café edition has no variant service and no product codes.
+            if (_variantService == null) return string.Empty;
+            string? productCode = _variantService.GenerateNextProductCode();
             if (productCode == null)
             {
                 throw new InvalidOperationException(

@@ -13,6 +13,10 @@ public partial class SaleSettingsViewModel : ObservableObject
     [ObservableProperty] private bool _allowNegativeInventorySale;
     [ObservableProperty] private decimal _vatPercent;
     [ObservableProperty] private string  _defaultGuestName = string.Empty;
+    /// <summary>The café's phone ordering through the Mobile API; the page shows it where HasPhoneOrder is set.</summary>
+    [ObservableProperty] private bool    _phoneOrderEnabled;
+
+    public bool HasPhoneOrder { get; init; }
     [ObservableProperty] private bool    _isSaved;
     [ObservableProperty] private string  _errorMessage = string.Empty;
 
@@ -24,6 +28,7 @@ public partial class SaleSettingsViewModel : ObservableObject
         AllowNegativeInventorySale = s.AllowNegativeInventorySale;
         VatPercent                 = s.VatPercent;
         DefaultGuestName          = s.DefaultGuestName;
+        PhoneOrderEnabled          = s.PhoneOrderEnabled;
     }
 
     /// <summary>
@@ -34,6 +39,7 @@ public partial class SaleSettingsViewModel : ObservableObject
     partial void OnAllowNegativeInventorySaleChanged(bool value) => IsSaved = false;
     partial void OnVatPercentChanged(decimal value) => IsSaved = false;
     partial void OnDefaultGuestNameChanged(string value) => IsSaved = false;
+    partial void OnPhoneOrderEnabledChanged(bool value) => IsSaved = false;
 
     [RelayCommand]
     private async Task SaveAsync()
@@ -50,6 +56,7 @@ public partial class SaleSettingsViewModel : ObservableObject
             s.VatPercent                 = VatPercent;
             // Only the stored name is trimmed; the field keeps what was typed.
             s.DefaultGuestName          = DefaultGuestName.Trim();
+            s.PhoneOrderEnabled          = PhoneOrderEnabled;
             _store.Save(s);
             IsSaved = true;
             // The saved notice stays up for two seconds.
