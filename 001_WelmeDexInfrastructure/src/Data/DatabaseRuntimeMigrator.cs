@@ -177,12 +177,13 @@ public static class DatabaseRuntimeMigrator
             bool unitTableExisted = TableExists(connection, transaction, "DDONVITINH");
             bool unitColumnExisted = unitTableExisted && ColumnExists(connection, transaction, "DDONVITINH", "ALLOW_DECIMAL_QTY");
             EnsureColumn(connection, transaction, "DDONVITINH", "ALLOW_DECIMAL_QTY", "INTEGER DEFAULT 0");
-            // The stock screen numbers and annotates its documents.
-            EnsureColumn(connection, transaction, "TNHAPXUAT", "SOPHIEU", "VARCHAR(50)");
-            EnsureColumn(connection, transaction, "TNHAPXUAT", "GHICHU", "VARCHAR(500)");
             // A missing DDONVITINH table means no column is added and nothing is seeded, because
             // EnsureColumn skips absent tables.
             shouldSeedDecimalUnits = unitTableExisted && !unitColumnExisted;
+
+            // The stock screen numbers and annotates its documents.
+            EnsureColumn(connection, transaction, "TNHAPXUAT", "SOPHIEU", "VARCHAR(50)");
+            EnsureColumn(connection, transaction, "TNHAPXUAT", "GHICHU", "VARCHAR(500)");
 
             if (includeHr)
             {
