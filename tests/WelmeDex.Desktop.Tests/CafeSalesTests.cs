@@ -235,10 +235,14 @@ public sealed class CafeSalesTests : IDisposable
         return rows;
     }
 
-    /// <summary>A network printer on a free local port, set as the default; it keeps each job's bytes.</summary>
+    /// <summary>
+    /// A network printer on a free local port, set as the default with every route on (the settings
+    /// tests share the config folder); it keeps each job's bytes.
+    /// </summary>
     private void StartPrinter()
     {
         _printerPort.Start();
+        _printers.SaveRoutingSettings(new PrintRoutingSettings());
         _printers.Save(new PrinterProfile { Name = "Quầy", ConnectionType = PrinterConnectionType.Network, IpAddress = "127.0.0.1", Port = ((IPEndPoint)_printerPort.LocalEndpoint).Port, IsDefault = true });
         _ = Task.Run(async () =>
         {
@@ -252,5 +256,5 @@ public sealed class CafeSalesTests : IDisposable
         });
     }
 
-    private void WaitForJobs(int count) => Assert.True(SpinWait.SpinUntil(() => { lock (_jobs) return _jobs.Count == count; }, 5000), $"{_jobs.Count} print jobs");
+    private void WaitForJobs(int count) => Assert.True(SpinWait.SpinUntil(() => { lock (_jobs) return _jobs.Count == count; }, 5000), $"{_jobs.Count} print jobs; {_sales.ErrorMessage}");
 }

@@ -181,6 +181,10 @@ public static class DatabaseRuntimeMigrator
             // EnsureColumn skips absent tables.
             shouldSeedDecimalUnits = unitTableExisted && !unitColumnExisted;
 
+            // The stock screen numbers and annotates its documents.
+            EnsureColumn(connection, transaction, "TNHAPXUAT", "SOPHIEU", "VARCHAR(50)");
+            EnsureColumn(connection, transaction, "TNHAPXUAT", "GHICHU", "VARCHAR(500)");
+
             if (includeHr)
             {
                 EnsureHrSchema(connection, transaction);
