@@ -37,10 +37,13 @@ public sealed class CafeBackOfficeTests : IDisposable
         _management = new ManagementViewModel(new ZoneRepository(_db.Factory), new TableRepository(_db.Factory), _products, new UserRepository(_db.Factory), new ShopSettingsStore());
     }
 
+    /// <summary>The settings these tests save would reach the next test class through the shared config folder.</summary>
     public void Dispose()
     {
         UserSession.Instance.Logout();
         _db.Dispose();
+        var config = WelmeDex.Core.IO.WelmeDexConfigPaths.DirectoryPath;
+        if (Directory.Exists(config)) Directory.Delete(config, true);
     }
 
     [Fact]
