@@ -1,3 +1,5 @@
+// Stand-in for the attendance clock (a fingerprint time clock the café desktop reads over the network):
+// answers the users and punches of a records file to the requests AttendanceDeviceClient sends.
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
