@@ -15,6 +15,14 @@ public sealed class LicenseValidator
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAExqusBQSv0WXyFJsJlWOuyGtCv5drVtlFriPzXyWIRAChO71jfXkDOee4bDuEBBRA/sLRSaAMuJ5WNsROOr/Cvg==";
 
     private static readonly JsonSerializerOptions PayloadOptions = new(JsonSerializerDefaults.Web);
+    private readonly string _publicKey;
+
+    public LicenseValidator() : this(VendorPublicKey)
+    {
+    }
+
+    /// <summary>For the API's tests alone: trusts the given public key (base64 SubjectPublicKeyInfo) instead of the vendor's.</summary>
+    internal LicenseValidator(string publicKey) => _publicKey = publicKey;
 
     public LicenseValidationResult Validate(string licenseKey, string hardwareId, IEnumerable<string>? hardwareIdAliases = null)
     {
@@ -36,7 +44,7 @@ public sealed class LicenseValidator
 
         var parts = key.Split('.');
         using var vendorKey = ECDsa.Create();
-        vendorKey.ImportSubjectPublicKeyInfo(Convert.FromBase64String(VendorPublicKey), out _);
+        vendorKey.ImportSubjectPublicKeyInfo(Convert.FromBase64String(_publicKey), out _);
         if (!vendorKey.VerifyData(LicenseFormat.DecodePart(parts[0]), LicenseFormat.DecodePart(parts[1]), HashAlgorithmName.SHA256))
         {
             return LicenseValidationResult.Invalid("Chữ ký License Key không hợp lệ.");

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using WelmeDex.Licensing;
 using static WelmeDex.Mobile.Api.Tests.ApiFixture;
 
 namespace WelmeDex.Mobile.Api.Tests;
@@ -74,5 +75,29 @@ public sealed class AuthAndLicenseTests(ApiFixture fixture)
         Assert.Equal(HttpStatusCode.Forbidden, zones.StatusCode);
         Assert.Equal("license_invalid", (await ReadAsync(zones)).GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.Forbidden, open.StatusCode);
+    }
+
+    [Fact]
+    public async Task WithNoStoredKeyAnAllowingLicenseServerIsNotEnoughUntilTheKeyIsActivated()
+    {
+        using var api = fixture.CreateApi(licensed: true);
+        var client = await SignInAsync(api);
+        var storage = new LicenseStorage(new HardwareIdProvider(null), null);
+        storage.Save(string.Empty);
+        try
+        {
+            var zones = await client.GetAsync("/zones");
+            Assert.Equal(HttpStatusCode.Forbidden, zones.StatusCode);
+            Assert.Equal("not_activated", (await ReadAsync(zones)).GetProperty("license").GetString());
+
+            var activate = await client.PostAsJsonAsync("/license/activate", new { licenseKey = fixture.LicenseKey, hardwareId = "" });
+
+            Assert.Equal(HttpStatusCode.OK, activate.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/zones")).StatusCode);
+        }
+        finally
+        {
+            storage.Save(fixture.LicenseKey);
+        }
     }
 }

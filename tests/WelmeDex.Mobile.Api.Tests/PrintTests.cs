@@ -19,7 +19,7 @@ public sealed class PrintTests(ApiFixture fixture) : IDisposable
     private readonly TestPrinter _printer = new();
 
     [Fact]
-    public async Task PrintersBillAndCupLabelsAndADisabledRoute()
+    public async Task PrintersBillAndCupLabelsAnOfflinePrinterAndADisabledRoute()
     {
         WritePrinterFiles(billEnabled: true);
         using var api = fixture.CreateApi(licensed: true);
@@ -43,6 +43,11 @@ public sealed class PrintTests(ApiFixture fixture) : IDisposable
         Assert.True((await PrintAsync(client, orderId, "cup-label", new { quantity = 2 })).GetProperty("printed").GetBoolean());
         var labels = await _printer.NextJobAsync();
         Assert.Equal(2, labels.Split("Cà phê sữa").Length - 1);
+
+        _printer.Dispose();
+        var offline = await client.PostAsync($"/orders/{orderId}/print/bill", Json(new { force = true }));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, offline.StatusCode);
+        Assert.Equal("printer_offline", (await ReadAsync(offline)).GetProperty("error").GetString());
 
         // The running API sees the changed routing file (PrinterProfileWatcher drops the cached settings).
         WritePrinterFiles(billEnabled: false);

@@ -117,6 +117,8 @@ public sealed class RetailReportsAndSettingsTests : IDisposable
         Assert.Equal((true, 30m, true, 10m), (discountAgain.AllowDiscount, discountAgain.MaxDiscountPercent, discountAgain.CategoryDiscountEnabled, discountAgain.CategoryDiscountPercent));
         Assert.Equal(["Gia dụng"], discountAgain.Categories.Where(category => category.IsSelected).Select(category => category.Name));
         Assert.Equal("Cửa hàng Minh An", shopStore.Load().ShopName);
+        // The Mobile API reads the shop's settings from shop.json in the same folder.
+        Assert.Equal(30m, System.Text.Json.JsonSerializer.Deserialize<ShopSettings>(File.ReadAllText(WelmeDex.Core.IO.WelmeDexConfigPaths.GetFilePath("shop.json")))!.MaxDiscountPercent);
 
         var theme = new ThemeSettingsViewModel(new AppThemeService(new ThemeSettingsStore()));
         theme.SelectedPreset = theme.Presets.Single(preset => preset.Id == "fashion");

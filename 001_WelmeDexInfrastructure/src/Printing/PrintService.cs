@@ -80,7 +80,20 @@ public sealed class PrintService : IPrintService
         }
     }
 
+    /// <summary>A printer that can't be reached (refused, timed out, no such port) is an InvalidOperationException naming it.</summary>
     private static async Task SendAsync(PrinterProfile printer, byte[] data)
+    {
+        try
+        {
+            await SendRawAsync(printer, data).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is SocketException or IOException or OperationCanceledException or UnauthorizedAccessException or TimeoutException)
+        {
+            throw new InvalidOperationException($"Không kết nối được máy in '{printer.Name}': {ex.Message}", ex);
+        }
+    }
+
+    private static async Task SendRawAsync(PrinterProfile printer, byte[] data)
     {
         switch (printer.ConnectionType)
         {

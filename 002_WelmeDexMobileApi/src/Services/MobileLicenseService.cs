@@ -1,7 +1,6 @@
 using System.Text.Json;
 using WelmeDex.Application.Caching;
 using WelmeDex.Licensing;
-using WelmeDex.Licensing.Models;
 
 namespace WelmeDex.Mobile.Api.Services;
 
@@ -18,7 +17,7 @@ public sealed record MobileLicenseState(
 /// <summary>
 /// Whether this server may take orders. The decision is per machine (the café edition's hardware id and
 /// its stored key): a stored key must pass the offline validator, and the licence server must allow the
-/// machine. An answer is kept for LicenseCacheService's five minutes; nothing here throws for the network.
+/// machine; with no stored key the machine is not activated and the server is not asked. An answer is kept for LicenseCacheService's five minutes; nothing here throws for the network.
 /// </summary>
 public sealed class MobileLicenseService
 {
@@ -48,15 +47,12 @@ public sealed class MobileLicenseService
         var hardwareId = _hardware.GetHardwareId();
         if (_cache.TryGet(hardwareId, out _) && _last is { } cached) return cached;
 
-        LicenseInfo? info = null;
         var key = _storage.Load();
-        if (!string.IsNullOrWhiteSpace(key))
-        {
-            var hardware = _hardware.GetHardwareInfo();
-            var offline = _validator.Validate(key, hardwareId, hardware.HardwareIdAliases);
-            if (!offline.IsValid) return Remember(hardwareId, Refused("invalid", offline.Message, hardwareId));
-            info = offline.Info;
-        }
+        if (string.IsNullOrWhiteSpace(key)) return Remember(hardwareId, Refused("not_activated", "Máy này chưa kích hoạt bản quyền.", hardwareId));
+
+        var offline = _validator.Validate(key, hardwareId, _hardware.GetHardwareInfo().HardwareIdAliases);
+        if (!offline.IsValid) return Remember(hardwareId, Refused("invalid", offline.Message, hardwareId));
+        var info = offline.Info;
 
         var reply = await _online.CheckAsync(hardwareId, info?.LicenseId, cancellationToken).ConfigureAwait(false);
         var state = reply.Ok
