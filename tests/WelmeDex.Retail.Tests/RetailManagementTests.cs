@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using WelmeDex.Core.Models;
@@ -174,6 +175,48 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
     }
 
     [Fact]
+    public void SupplierAddedOnAStockVoucherGoesIntoTheDefaultGroup()
+    {
+        var inventory = new InventoryViewModel(db.Stock, db.Suppliers, new InventorySettingsStore());
+        inventory.Load();
+        inventory.SupplierEditRequested += supplier => { supplier.Name = "Chợ Bến Thành"; supplier.SaveCommand.Execute(null); };
+        inventory.AddSupplierCommand.Execute(null);
+        Assert.Equal("Mặc định", inventory.SelectedSupplier?.GroupName);
+    }
+
+    [Fact]
+    public void CustomerTakenAtTheTillIsListedInTheDefaultGroup()
+    {
+        db.Customers.SaveCustomerProfile("Anh Minh", "0912345678", null, null);
+        var customers = db.Management().Customers;
+        customers.Load();
+        Assert.Equal(("Mặc định", "Anh Minh"), (customers.SelectedGroup?.Name, Assert.Single(customers.VisibleCustomers).Name));
+    }
+
+    [Fact]
+    public void ReasonTypedOnAStockVoucherIsKept()
+    {
+        db.Products.AddCategory(new ProductCategory { Name = "Túi" });
+        db.Products.AddUnit(new ProductUnit { Name = "Túi" });
+        var category = db.Products.GetCategories().Single(item => item.Name == "Túi");
+        var unit = db.Products.GetUnits().Single(item => item.Name == "Túi");
+        db.Products.AddProduct(new Product { Name = "Túi vải", CategoryId = category.Id, CategoryExternalId = category.ExternalId, UnitId = unit.Id, UnitExternalId = unit.ExternalId });
+        var inventory = new InventoryViewModel(db.Stock, db.Suppliers, new InventorySettingsStore());
+        inventory.Load();
+        inventory.SelectedDocumentType = inventory.DocumentTypes.Single(type => type.Name == "Điều chỉnh tăng");
+        inventory.AddCatalogProductCommand.Execute(inventory.ProductCatalog.Single(item => item.ProductName == "Túi vải"));
+        var line = Assert.Single(inventory.DraftLines);
+        (line.UnitCost, line.SalePrice) = (20_000, 35_000);
+
+        // Typed into the box InventoryView.xaml shows as "Lý do".
+        var label = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "InventoryView.xaml")).Descendants().Single(element => (string?)element.Attribute("Text") == "Lý do");
+        var property = ((string)label.ElementsAfterSelf().First().Attribute("Text")!).Split(' ', '}')[1];
+        typeof(InventoryViewModel).GetProperty(property)!.SetValue(inventory, "Kiểm kê thừa");
+        inventory.SaveDocumentCommand.Execute(null);
+        Assert.Equal("Kiểm kê thừa", inventory.Documents.Single(document => document.DocumentType == "INCREASE").Reason);
+    }
+
+    [Fact]
     public void PurchaseOnCreditIsSettledInPartAndAnEntryCancelledWhileExportsStayWithinStock()
     {
         db.Products.AddCategory(new ProductCategory { Name = "Giày" });
@@ -215,7 +258,7 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
         Assert.StartsWith("Không thể lưu phiếu kho: Số lượng xuất của Giày vải không được vượt quá tồn kho", inventory.ErrorMessage);
 
         // A voucher of an unknown direction fails to open and leaves the direction choice working.
-        var voucher = inventory.Documents.Single();
+        var voucher = inventory.Documents.Single(document => document.DocumentType == "PURCHASE");
         using (var connection = db.Scratch.Factory.CreateConnection())
         using (var command = connection.CreateCommand())
         {

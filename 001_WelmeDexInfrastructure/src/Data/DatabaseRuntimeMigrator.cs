@@ -19,6 +19,7 @@ public static class DatabaseRuntimeMigrator
     public static void Ensure(FbConnection connection, bool includeHr = false, bool allowCreateIndexes = true)
     {
         bool shouldSeedDecimalUnits = false;
+        IReadOnlyList<string> newGroupTables = [];
 
         // All table, column and index creation shares one transaction, so a failure rolls back the
         // whole schema step rather than leaving a partial upgrade.
@@ -169,7 +170,7 @@ public static class DatabaseRuntimeMigrator
                     """);
             }
 
-            EnsureRetailSchema(connection, transaction);
+            newGroupTables = EnsureRetailSchema(connection, transaction);
 
             // The column's prior absence is captured before EnsureColumn adds it, so the unit
             // seeding runs only once, on the first upgrade that introduces ALLOW_DECIMAL_QTY;
@@ -224,6 +225,10 @@ public static class DatabaseRuntimeMigrator
         // so existing trial values are never reset.
         SeedTrialConfigIfEmpty(connection);
         SeedRetailDbVersionIfEmpty(connection);
+        foreach (string groupTable in newGroupTables)
+        {
+            SeedDefaultPartnerGroup(connection, groupTable);
+        }
 
         // Employee seeding also runs in its own transaction after the schema commit, so the HR
         // tables it reads and inserts into are already visible.
@@ -236,10 +241,12 @@ public static class DatabaseRuntimeMigrator
     /// <summary>
     /// The retail edition's tables, at the version RetailFifoCostService requires (6, seeded after
     /// the schema commit). Ids the retail services make are GUIDs; product, order and source ids
-    /// come from the legacy tables.
+    /// come from the legacy tables. Returns the partner group tables it made, which get their default
+    /// group after the schema commit.
     /// </summary>
-    private static void EnsureRetailSchema(FbConnection connection, FbTransaction transaction)
+    private static IReadOnlyList<string> EnsureRetailSchema(FbConnection connection, FbTransaction transaction)
     {
+        var newGroupTables = new List<string>();
         EnsureTable(connection, transaction, "WELMEDEX_RETAIL_DB_VERSION", """
             CREATE TABLE WELMEDEX_RETAIL_DB_VERSION (
                 VERSION_NO INTEGER NOT NULL PRIMARY KEY,
@@ -360,6 +367,11 @@ public static class DatabaseRuntimeMigrator
         // Suppliers and customers each sit in groups kept in SORT_ORDER.
         foreach (string groupTable in new[] { "WELMEDEX_RETAIL_SUPPLIER_GROUP", "WELMEDEX_RETAIL_CUSTOMER_GROUP" })
         {
+            if (!TableExists(connection, transaction, groupTable))
+            {
+                newGroupTables.Add(groupTable);
+            }
+
             EnsureTable(connection, transaction, groupTable, $"""
                 CREATE TABLE {groupTable} (
                     ID         VARCHAR(36) NOT NULL PRIMARY KEY,
@@ -531,6 +543,29 @@ public static class DatabaseRuntimeMigrator
                 UPDATED_AT       TIMESTAMP
             )
             """);
+
+        return newGroupTables;
+    }
+
+    /// <summary>
+    /// The active (30) first group of a new supplier or customer group table: a supplier saved
+    /// without a group, and a customer taken at the till, go into it.
+    /// </summary>
+    private static void SeedDefaultPartnerGroup(FbConnection connection, string groupTable)
+    {
+        using var transaction = connection.BeginTransaction();
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = $"""
+            INSERT INTO {groupTable} (ID, NAME, SORT_ORDER, STATUS, CREATED_AT, UPDATED_AT)
+            VALUES (@id, @name, @sortOrder, @status, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP)
+            """;
+        command.Parameters.Add("@id", FbDbType.VarChar).Value = Guid.NewGuid().ToString("D").ToUpperInvariant();
+        command.Parameters.Add("@name", FbDbType.VarChar).Value = "Mặc định";
+        command.Parameters.Add("@sortOrder", FbDbType.Integer).Value = 1;
+        command.Parameters.Add("@status", FbDbType.Integer).Value = 30;
+        command.ExecuteNonQuery();
+        transaction.Commit();
     }
 
     /// <summary>

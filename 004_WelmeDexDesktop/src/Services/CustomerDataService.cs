@@ -141,14 +141,15 @@ public sealed class CustomerDataService
 
     /// <summary>
     /// The customer a sale names: the active customer with this phone (or, without a phone, this
-    /// name) gets the details typed at the till; otherwise a new customer without a group is added.
+    /// name) gets the details typed at the till; otherwise a new customer is added to the first group,
+    /// the default one, as a supplier without a group is.
     /// </summary>
     public CustomerRecord SaveCustomerProfile(string name, string? phone, string? address, string? note)
     {
         var existing = GetCustomers().FirstOrDefault(customer => string.IsNullOrWhiteSpace(phone)
             ? string.IsNullOrWhiteSpace(customer.Phone) && customer.Name.Equals(name.Trim(), StringComparison.CurrentCultureIgnoreCase)
             : customer.Phone.Equals(phone.Trim(), StringComparison.OrdinalIgnoreCase));
-        var record = existing ?? new CustomerRecord();
+        var record = existing ?? new CustomerRecord { GroupId = GetGroups().FirstOrDefault()?.Id ?? string.Empty };
         record.Name = name.Trim();
         record.Phone = phone?.Trim() ?? string.Empty;
         record.Address = string.IsNullOrWhiteSpace(address) ? record.Address : address.Trim();
