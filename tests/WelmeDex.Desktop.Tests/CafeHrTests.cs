@@ -52,6 +52,12 @@ public sealed class CafeHrTests : IDisposable
         SetSalary(an);
         var row = Assert.Single(_vm.SalaryConfigs);
         Assert.Equal(("An", "Ca hành chính", "Theo ca", 200000m), (row.EmployeeName, row.ShiftName, row.SalaryTypeName, row.BaseSalary));
+
+        // A monthly salary, the type the payroll computes for any other type, is offered and kept.
+        (_vm.SelectedSalaryConfig, _vm.SalaryType) = (row, _vm.SalaryTypes.Single(type => type.Value == "Theo tháng").Key);
+        _vm.SaveSalaryConfigCommand.Execute(null);
+        _vm.SelectedSalaryConfig = Assert.Single(_vm.SalaryConfigs);
+        Assert.Equal((0, "Theo tháng"), (_vm.SalaryType, _vm.SelectedSalaryConfig.SalaryTypeName));
     }
 
     [Fact]
@@ -95,11 +101,11 @@ public sealed class CafeHrTests : IDisposable
             .Select(row => (row.Day.WorkDate.Day, row.Day.WorkMins, row.Day.LateMins, row.Day.OtMins, row.Day.LastOut.HasValue));
         Assert.Equal([(2, 487, 0, 5, true), (3, 455, 15, 0, true), (4, 0, 0, 0, false), (5, 480, 0, 0, true)], days);
 
-        // 3.5 days at 200,000; a minute is 200,000 / 26 / 480: 5 overtime minutes at 1.5 added, 15 late taken off.
+        // 3.5 days at 200,000 a shift, so a minute is 200,000 / 480: 5 overtime minutes at 1.5 added, 15 late taken off.
         (_vm.PayrollYear, _vm.PayrollMonth) = (2025, 6);
         _vm.ComputePayrollCommand.Execute(null);
         var pay = Assert.Single(_vm.PayrollRows);
-        Assert.Equal(("An", 3.5m, 23, 700120m, 240m, 699880m), (pay.EmployeeName, pay.WorkDays, pay.WorkHours, pay.GrossSalary, pay.Deductions, pay.NetSalary));
+        Assert.Equal(("An", 3.5m, 23, 703125m, 6250m, 696875m), (pay.EmployeeName, pay.WorkDays, pay.WorkHours, pay.GrossSalary, pay.Deductions, pay.NetSalary));
     }
 
     [Fact(Skip = "Firebird 3 refuses the 32-character table name WELMEDEX_HR_FINGERPRINT_TEMPLATE (Firebird 4 or later takes it).")]

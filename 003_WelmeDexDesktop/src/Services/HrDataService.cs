@@ -641,9 +641,16 @@ ORDER BY USERID, CAST(PUNCH_TIME AS DATE)
                 // day. This gives 0 when the standard days are not positive, so every rate-based
                 // term becomes 0.
                 var monthlyStd = employeeConfig.StdDaysPerMonth <= 0 ? 0 : employeeConfig.BaseSalary / employeeConfig.StdDaysPerMonth;
-                // The per-minute rate assumes an 8-hour day. Example: 200,000 / 8 / 60 ≈ 416.67
-                // per minute, even though the variable is named hourly.
-                var hourlyRate = monthlyStd <= 0 ? 0 : monthlyStd / 8m / 60m;
+                // The per-minute rate follows the salary type: a daily base (type 1) over an 8-hour
+                // day, an hourly base (type 2) over 60 minutes, and otherwise the monthly daily rate
+                // over an 8-hour day. Example: 200,000 / 8 / 60 ≈ 416.67 per minute, even though the
+                // variable is named hourly.
+                var hourlyRate = employeeConfig.SalaryType switch
+                {
+                    1 => employeeConfig.BaseSalary / 480m,
+                    2 => employeeConfig.BaseSalary / 60m,
+                    _ => monthlyStd <= 0 ? 0 : monthlyStd / 8m / 60m,
+                };
                 decimal gross;
                 // Type 1 treats BASE_SALARY as a daily rate and type 2 as an hourly rate. Any
                 // other value treats it as a monthly salary, prorated by days worked.
@@ -659,10 +666,8 @@ ORDER BY USERID, CAST(PUNCH_TIME AS DATE)
                         gross = monthlyStd * workDays;
                         break;
                 }
-                // Overtime is always paid at the monthly-derived minute rate times OtRate,
-                // whatever the salary type. For types 1 and 2 it therefore depends on
-                // StdDaysPerMonth rather than on the rate in use. Example: 60 minutes × 416.67 ×
-                // 1.5 ≈ 37,500.
+                // Overtime is paid at the type's minute rate times OtRate. Example: 60 minutes ×
+                // 416.67 × 1.5 ≈ 37,500.
                 gross += hourlyRate * otMins * employeeConfig.OtRate;
                 gross = Math.Round(gross, 0);
                 // Lateness and early-leave minutes are both deducted at the same minute rate,

@@ -42,10 +42,10 @@ public sealed class HrSalaryConfigRow
 
             : "Chưa chọn ca";
 
-        // Zero or negative becomes type 1. Any type other than 2 is labelled per-shift.
-        SalaryType = record.SalaryType is <= 0 ? 1 : record.SalaryType;
+        // The types HrDataService pays: 1 per shift, 2 per hour, any other a monthly salary (shown as 0).
+        SalaryType = record.SalaryType is 1 or 2 ? record.SalaryType : 0;
 
-        SalaryTypeName = SalaryType == 2 ? "Theo giờ" : "Theo ca";
+        SalaryTypeName = SalaryType switch { 1 => "Theo ca", 2 => "Theo giờ", _ => "Theo tháng" };
 
         BaseSalary = record.BaseSalary;
 

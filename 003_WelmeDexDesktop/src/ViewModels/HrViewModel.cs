@@ -32,8 +32,8 @@ public partial class HrViewModel : ObservableObject
     public ObservableCollection<AttendanceStoredLogRecord> StoredLogs { get; } = [];
     public ObservableCollection<HrPayrollRow> PayrollRows { get; } = [];
 
-    /// <summary>The salary types HrSalaryConfigRow names: a base salary per shift worked, or per hour.</summary>
-    public IReadOnlyList<KeyValuePair<int, string>> SalaryTypes { get; } = [new(1, "Theo ca"), new(2, "Theo giờ")];
+    /// <summary>The salary types HrSalaryConfigRow names: a base salary per month, per shift worked, or per hour.</summary>
+    public IReadOnlyList<KeyValuePair<int, string>> SalaryTypes { get; } = [new(0, "Theo tháng"), new(1, "Theo ca"), new(2, "Theo giờ")];
 
     public IReadOnlyList<int> Months { get; } = Enumerable.Range(1, 12).ToList();
 
