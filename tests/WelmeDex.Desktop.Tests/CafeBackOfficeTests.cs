@@ -238,7 +238,7 @@ public sealed class CafeBackOfficeTests : IDisposable
         Assert.Equal("Đã lưu cài đặt máy in và mẫu in.", printers.StatusMessage);
 
         var again = NewSettings();
-        again.SelectedTabIndex = 4;
+        again.SelectedTabIndex = 3;
         Assert.Same(again.PrinterSettings, again.CurrentPage);
         Assert.Equal(("Quán Mộc", true), (again.ShopInfo.ShopName, again.SaleSettings.PhoneOrderEnabled));
         Assert.Equal((true, 10m, true, false), (again.DiscountSettings.CategoryDiscountEnabled, again.DiscountSettings.CategoryDiscountPercent, again.DiscountSettings.CategoryDiscountDrink, again.DiscountSettings.CategoryDiscountFood));

@@ -8,7 +8,7 @@ namespace WelmeDex.Desktop.ViewModels;
 
 /// <summary>
 /// The settings hub, one page per tab: shop details, sale settings (with phone ordering), discounts,
-/// colour theme, printers (bill, kitchen and bar, cup labels) and templates, licence, about.
+/// printers (bill, kitchen and bar, cup labels) and templates, licence, about.
 /// </summary>
 public partial class SettingsViewModel : ObservableObject
 {
@@ -18,7 +18,6 @@ public partial class SettingsViewModel : ObservableObject
     public ShopInfoViewModel ShopInfo { get; }
     public SaleSettingsViewModel SaleSettings { get; }
     public DiscountSettingsViewModel DiscountSettings { get; }
-    public ThemeSettingsViewModel ThemeSettings { get; }
     public PrinterSettingsViewModel PrinterSettings { get; }
     public LicenseViewModel License { get; }
     public AboutViewModel About { get; }
@@ -33,10 +32,6 @@ public partial class SettingsViewModel : ObservableObject
         ShopInfo = new ShopInfoViewModel(shopStore);
         SaleSettings = new SaleSettingsViewModel(shopStore) { HasPhoneOrder = true };
         DiscountSettings = new DiscountSettingsViewModel(shopStore);
-        // The saved theme is applied first, so the page shows it chosen.
-        var themeService = new AppThemeService(new ThemeSettingsStore());
-        themeService.ApplySavedTheme();
-        ThemeSettings = new ThemeSettingsViewModel(themeService);
         PrinterSettings = new PrinterSettingsViewModel(printerStore, printService, shopStore) { HasKitchenRoute = true };
         License = new LicenseViewModel(licenseManager, licenseActivationService, shopStore);
         About = new AboutViewModel();
@@ -47,10 +42,9 @@ public partial class SettingsViewModel : ObservableObject
     {
         1 => SaleSettings,
         2 => DiscountSettings,
-        3 => ThemeSettings,
-        4 => PrinterSettings,
-        5 => License,
-        6 => About,
+        3 => PrinterSettings,
+        4 => License,
+        5 => About,
         _ => ShopInfo,
     };
 }
