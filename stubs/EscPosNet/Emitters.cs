@@ -7,7 +7,6 @@ namespace ESCPOS_NET.Emitters;
 
 public enum CodePage
 {
-    PC437_USA_STANDARD_EUROPE_DEFAULT = 0,
     WPC1258_VIETNAMESE = 52,
 }
 
@@ -67,7 +66,7 @@ public class EPSON
     /// <summary>ESC t n; later text is encoded in that code page.</summary>
     public byte[] CodePage(CodePage codePage)
     {
-        _encoding = codePage == Emitters.CodePage.WPC1258_VIETNAMESE ? Encoding.GetEncoding(1258) : Encoding.GetEncoding(437);
+        _encoding = Encoding.GetEncoding(1258);
         return [Esc, (byte)'t', (byte)codePage];
     }
 

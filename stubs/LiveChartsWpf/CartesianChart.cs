@@ -1,5 +1,5 @@
 // Stand-in for the CartesianChart of the LiveChartsCore.SkiaSharpView.WPF package (not served by NuGet
-// here). It takes the series and axes as the package's control does and draws them with the in-memory
+// here). It takes the series and x axes as the package's control does and draws them with the in-memory
 // chart of LiveChartsCore.SkiaSharpView, as one still image the size of the control: no animation,
 // tooltips or zoom.
 using System.Windows;
@@ -15,7 +15,6 @@ public class CartesianChart : FrameworkElement
 {
     public static readonly DependencyProperty SeriesProperty = Register<IEnumerable<ISeries>>(nameof(Series));
     public static readonly DependencyProperty XAxesProperty = Register<IEnumerable<ICartesianAxis>>(nameof(XAxes));
-    public static readonly DependencyProperty YAxesProperty = Register<IEnumerable<ICartesianAxis>>(nameof(YAxes));
 
     public IEnumerable<ISeries>? Series
     {
@@ -29,12 +28,6 @@ public class CartesianChart : FrameworkElement
         set => SetValue(XAxesProperty, value);
     }
 
-    public IEnumerable<ICartesianAxis>? YAxes
-    {
-        get => (IEnumerable<ICartesianAxis>?)GetValue(YAxesProperty);
-        set => SetValue(YAxesProperty, value);
-    }
-
     protected override void OnRender(DrawingContext drawingContext)
     {
         int width = (int)ActualWidth, height = (int)ActualHeight;
@@ -42,7 +35,6 @@ public class CartesianChart : FrameworkElement
 
         var chart = new SKCartesianChart { Series = Series, Width = width, Height = height, Background = SKColors.Transparent };
         if (XAxes is not null) chart.XAxes = XAxes;
-        if (YAxes is not null) chart.YAxes = YAxes;
         using var image = chart.GetImage();
         using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         var bitmap = new BitmapImage();
