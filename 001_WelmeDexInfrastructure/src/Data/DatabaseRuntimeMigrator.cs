@@ -367,12 +367,7 @@ public static class DatabaseRuntimeMigrator
         // Suppliers and customers each sit in groups kept in SORT_ORDER.
         foreach (string groupTable in new[] { "WELMEDEX_RETAIL_SUPPLIER_GROUP", "WELMEDEX_RETAIL_CUSTOMER_GROUP" })
         {
-            if (!TableExists(connection, transaction, groupTable))
-            {
-                newGroupTables.Add(groupTable);
-            }
-
-            EnsureTable(connection, transaction, groupTable, $"""
+            if (EnsureTable(connection, transaction, groupTable, $"""
                 CREATE TABLE {groupTable} (
                     ID         VARCHAR(36) NOT NULL PRIMARY KEY,
                     NAME       VARCHAR(200) NOT NULL,
@@ -382,7 +377,10 @@ public static class DatabaseRuntimeMigrator
                     CREATED_AT TIMESTAMP,
                     UPDATED_AT TIMESTAMP
                 )
-                """);
+                """))
+            {
+                newGroupTables.Add(groupTable);
+            }
         }
 
         EnsureTable(connection, transaction, "WELMEDEX_RETAIL_SUPPLIER", """
@@ -947,17 +945,19 @@ public static class DatabaseRuntimeMigrator
         transaction.Commit();
     }
 
-    private static void EnsureTable(FbConnection connection, FbTransaction transaction, string tableName, string createSql)
+    /// <summary>Creates the table when it is missing; true when it did.</summary>
+    private static bool EnsureTable(FbConnection connection, FbTransaction transaction, string tableName, string createSql)
     {
         if (TableExists(connection, transaction, tableName))
         {
-            return;
+            return false;
         }
 
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = createSql;
         command.ExecuteNonQuery();
+        return true;
     }
 
     private static void EnsureIndex(FbConnection connection, FbTransaction transaction, string indexName, string tableName, params string[] columns)
