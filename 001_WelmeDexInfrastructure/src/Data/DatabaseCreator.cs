@@ -137,7 +137,8 @@ namespace WelmeDex.Infrastructure.Data
             // key are removed after the rows that referenced them are gone. Up to Count+1 passes
             // allows for a worst-case chain that frees one table per pass; tables still failing
             // after the last pass are left as they are, with no error raised.
-            for (var pass = 0; pass <= pending.Count; pass++)
+            var maxPasses = pending.Count;
+            for (var pass = 0; pass <= maxPasses; pass++)
             {
                 var next = new List<string>();
                 foreach (var table in pending)
