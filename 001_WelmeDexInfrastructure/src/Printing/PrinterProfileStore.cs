@@ -223,7 +223,7 @@ public sealed class PrinterProfileStore
             var json = File.ReadAllText(PrintersFilePath);
             return JsonSerializer.Deserialize<List<PrinterProfile>>(json, _jsonOptions) ?? [];
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             return [];
         }
@@ -276,7 +276,7 @@ public sealed class PrinterProfileStore
                 if (template is not null)
                     result.Add(template);
             }
-            catch { }
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException) { }
         }
 
         return result;
@@ -462,7 +462,7 @@ public sealed class PrinterProfileStore
             var json = File.ReadAllText(RoutingFilePath);
             return JsonSerializer.Deserialize<PrintRoutingSettings>(json, _jsonOptions);
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             return null;
         }
@@ -500,8 +500,8 @@ public sealed class PrinterProfileStore
         _routingCache = null;
         if (File.Exists(RoutingFilePath))
         {
-            // An unreadable routing file is replaced by normalized defaults rather than left as
-            // is.
+            // A routing file that doesn't parse is replaced by normalized defaults rather than
+            // left as is; one that can't be read right now throws instead.
             var routing = LoadRoutingSettings() ?? new PrintRoutingSettings();
             SaveRoutingSettings(routing);
         }
