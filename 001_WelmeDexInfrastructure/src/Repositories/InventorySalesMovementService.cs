@@ -647,12 +647,14 @@ WHERE CAST({schema.OrderIdColumn} AS VARCHAR(100)) = @orderId
             insertColumns.Add(schema.ModifiedAtColumn);
             parameters.Add("CURRENT_TIMESTAMP");
         }
-        if (schema.UserCreatedIdColumn is not null)
+        if (schema.UserCreatedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn))
         {
             insertColumns.Add(schema.UserCreatedIdColumn);
             parameters.Add("@userCreatedId");
         }
-        if (schema.UserModifiedIdColumn is not null)
+        if (schema.UserModifiedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn))
         {
             insertColumns.Add(schema.UserModifiedIdColumn);
             parameters.Add("@userModifiedId");
@@ -679,9 +681,11 @@ WHERE CAST({schema.OrderIdColumn} AS VARCHAR(100)) = @orderId
             cmd.Parameters.Add("@cost", FbDbType.Decimal).Value = cost;
         if (schema.NoteColumn is not null)
             cmd.Parameters.Add("@note", FbDbType.VarChar).Value = note;
-        if (schema.UserCreatedIdColumn is not null)
+        if (schema.UserCreatedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn))
             AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn, "@userCreatedId", "SYSTEM");
-        if (schema.UserModifiedIdColumn is not null)
+        if (schema.UserModifiedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn))
             AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn, "@userModifiedId", "SYSTEM");
         if (schema.SortOrderColumn is not null)
             AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.SortOrderColumn, "@sortOrder",
