@@ -57,7 +57,7 @@ public sealed class TableRepository : ITableRepository
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
         {
-            var zoneKeyRaw = reader.IsDBNull(2) ? null : reader.GetValue(2);
+            var zoneKeyRaw = reader.IsDBNull(2) ? null : reader.GetValue(2) is string zoneText ? zoneText.Trim() : reader.GetValue(2);
             var actualZoneId = ConvertToInt(zoneKeyRaw);
             // Keeps a row when SQL already filtered by zone, when no zone was asked for, or when
             // the row's converted key matches. Text zone keys cannot be filtered in SQL, because
@@ -69,7 +69,7 @@ public sealed class TableRepository : ITableRepository
 
             list.Add(new Table
             {
-                Id = reader.IsDBNull(0) ? 0 : ConvertToInt(reader.GetValue(0)),
+                Id = reader.IsDBNull(0) ? 0 : ConvertToInt(reader.GetValue(0) is string idText ? idText.Trim() : reader.GetValue(0)),
                 Name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1).Trim(),
                 ZoneId = actualZoneId
             });

@@ -60,7 +60,7 @@ public sealed class ZoneRepository : IZoneRepository
         {
             list.Add(new Zone
             {
-                Id = reader.IsDBNull(0) ? 0 : ConvertToInt(reader.GetValue(0)),
+                Id = reader.IsDBNull(0) ? 0 : ConvertToInt(reader.GetValue(0) is string idText ? idText.Trim() : reader.GetValue(0)),
                 ExternalId = reader.IsDBNull(0) ? string.Empty : Convert.ToString(reader.GetValue(0))?.Trim() ?? string.Empty,
                 Name = reader.IsDBNull(1) ? string.Empty : reader.GetString(1).Trim()
             });
