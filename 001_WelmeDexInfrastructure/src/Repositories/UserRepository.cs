@@ -368,11 +368,18 @@ public sealed class UserRepository : IUserRepository
             }
         }
 
-        if (user.Permissions.Count == 0)
+        // Cashier defaults stand only for a group that has no role of its own for any WelmeDex
+        // permission; a group whose WelmeDex roles are all revoked keeps none.
+        if (user.Permissions.Count == 0 && !GroupHasPermissionRoles(conn, user.GroupExternalId.Trim()))
         {
             user.Permissions.UnionWith(UserPermissionCatalog.CashierDefaults);
         }
     }
+
+    private static bool GroupHasPermissionRoles(FbConnection conn, string groupId) =>
+        UserPermissionCatalog.All.Any(permission =>
+            TryResolveFunctionId(conn, permission.Key, permission.Name) is { } functionId
+            && TryResolveGroupRoleId(conn, groupId, functionId) is not null);
 
     private static string ResolveUserPermissionGroupId(FbConnection conn, UserSchemaColumns columns, AppUser user, string? existingUserExternalId)
     {
@@ -564,7 +571,7 @@ public sealed class UserRepository : IUserRepository
             var existingRoleId = TryResolveGroupRoleId(conn, groupId, item.FunctionId!);
             if (existingRoleId is null)
             {
-                if (allow)
+                if (allow || keySet.Count == 0)
                 {
                     InsertGroupRole(conn, groupId, item.FunctionId!, allow);
                 }
