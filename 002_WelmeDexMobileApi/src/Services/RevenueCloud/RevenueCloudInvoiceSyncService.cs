@@ -148,6 +148,12 @@ public sealed class RevenueCloudInvoiceSyncService
         }
 
         var parsed = ParseBatchResponse(body);
+        if (parsed.Errors.Any(error => error.InvoiceId.Length == 0 && error.Error == "invalid_cloud_response"))
+        {
+            MarkBatchFailed(batch, "invalid_cloud_response");
+            return RevenueCloudInvoiceSyncResult.Failed("invalid_cloud_response", seededVersions, queued, batch.Count);
+        }
+
         // Error entries without an invoiceId are dropped. Duplicates are matched
         // case-insensitively and only the first message per invoice is kept.
         var errorsByInvoice = parsed.Errors
@@ -280,6 +286,18 @@ public sealed class RevenueCloudInvoiceSyncService
             }
 
             var parsed = ParseBatchResponse(body);
+            if (parsed.Errors.Any(error => error.InvoiceId.Length == 0 && error.Error == "invalid_cloud_response"))
+            {
+                lastError = "invalid_cloud_response";
+                foreach (var version in sentVersions)
+                {
+                    MarkVersionError(connection, version.OrderId, version.Version, lastError);
+                }
+
+                failed += sentVersions.Count;
+                continue;
+            }
+
             var errorsByInvoice = parsed.Errors
                 .Where(error => !string.IsNullOrWhiteSpace(error.InvoiceId))
                 .GroupBy(error => error.InvoiceId, StringComparer.OrdinalIgnoreCase)
@@ -952,8 +970,8 @@ VALUES (@id, @eventType, @message, CURRENT_TIMESTAMP)";
         }
         catch (Exception)
         {
-            // This error has no invoiceId, so it matches no item, and the caller's per-item loop
-            // marks nothing as failed from it.
+            // This error has no invoiceId, so it matches no item. The callers detect it and mark
+            // the whole batch as failed.
             return new CloudBatchResponse(false, 0, 0, 1, [new CloudBatchError(string.Empty, "invalid_cloud_response")]);
         }
     }
