@@ -422,9 +422,9 @@ public partial class MainViewModel : ObservableObject
     partial void OnIsTouchModeChanged(bool value)
     {
         OnPropertyChanged(nameof(IsDesktopMode));
-        // Turning touch mode on always switches to the sales screen. Turning it off keeps the
-        // current screen.
-        if (value && CurrentViewModel is not SalesViewModel)
+        // Turning touch mode on switches to the sales screen when the user may access it. Turning
+        // it off keeps the current screen.
+        if (value && CurrentViewModel is not SalesViewModel && CanAccessSales)
             NavigateSales();
     }
 
