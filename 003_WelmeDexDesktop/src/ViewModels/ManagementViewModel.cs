@@ -531,6 +531,9 @@ public partial class ManagementViewModel : ObservableObject
         }
         if (unassignedNode != null)
             CatalogTree.Add(unassignedNode);
+        if (unassignedNode != null &&
+            string.Equals(selectedCategoryId, UnassignedCatalogNodeKey, StringComparison.OrdinalIgnoreCase))
+            restoredNode = unassignedNode;
         var nextSelected = restoredNode ?? CatalogTree.FirstOrDefault();
         if (!ReferenceEquals(SelectedCatalogNode, nextSelected))
             SelectedCatalogNode = nextSelected;
