@@ -158,7 +158,7 @@ SET PRODUCT_ID = @productId,
     UPDATED_AT = CURRENT_TIMESTAMP
 WHERE ID = @id
 """;
-            AddVariantParameters(update, variantId, productId, sku, barcode, priceOverride);
+            AddVariantParameters(update, variantId, productId, sku, barcode, priceOverride ?? current.PriceOverride);
             update.ExecuteNonQuery();
         }
 
@@ -239,6 +239,7 @@ ORDER BY IS_DEFAULT DESC, ATTR1_VALUE, ATTR2_VALUE, UPDATED_AT DESC
         {
             var existing = ReadVariantIds(connection, transaction, productId);
             var writtenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var writtenRows = new List<(string Id, ProductVariantInput Row)>();
             var defaultId = string.Empty;
             foreach (var row in rows)
             {
@@ -251,8 +252,7 @@ ORDER BY IS_DEFAULT DESC, ATTR1_VALUE, ATTR2_VALUE, UPDATED_AT DESC
                     ? row with { Barcode = GenerateInternalBarcode(connection, transaction) }
                     : row;
                 if (materializedRow.IsDefault) defaultId = id;
-                EnsureUniqueVariantCode(connection, transaction, materializedRow.Sku, id);
-                EnsureUniqueVariantCode(connection, transaction, materializedRow.Barcode, id);
+                writtenRows.Add((id, materializedRow));
                 // The check is by Id regardless of product or status, so an Id from an inactive
                 // row is revived and moved to this product.
                 if (VariantExists(connection, transaction, id))
@@ -264,6 +264,14 @@ ORDER BY IS_DEFAULT DESC, ATTR1_VALUE, ATTR2_VALUE, UPDATED_AT DESC
 
             foreach (var id in existing.Where(id => !writtenIds.Contains(id)))
                 DeactivateVariant(connection, transaction, id);
+
+            // Codes are checked once every row is written and removed rows are deactivated, so
+            // swapped or reused codes within this save are accepted.
+            foreach (var (id, writtenRow) in writtenRows)
+            {
+                EnsureUniqueVariantCode(connection, transaction, writtenRow.Sku, id);
+                EnsureUniqueVariantCode(connection, transaction, writtenRow.Barcode, id);
+            }
 
             // Only runs when some row ended up default. Otherwise existing default flags on rows
             // written with IsDefault = 0 are already cleared by the update itself.
