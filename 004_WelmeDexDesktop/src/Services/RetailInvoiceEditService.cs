@@ -400,7 +400,7 @@ ORDER BY APPLIEDAT DESC
             // or under Source. Source is where this service's own BuildEditSnapshot places the
             // previous record. Records written by earlier edits are therefore unwrapped level by
             // level.
-            if (document.RootElement.TryGetProperty("CategoryDiscountSettings", out var categoryElement)
+            if (document.RootElement.TryGetProperty("CategorySettings", out var categoryElement)
                 && categoryElement.ValueKind == JsonValueKind.Object)
             {
                 settings = JsonSerializer.Deserialize<RetailCategoryDiscountSettings>(categoryElement.GetRawText())?.Normalize() ?? new RetailCategoryDiscountSettings();
@@ -749,9 +749,11 @@ VALUES (
     private static string BuildEditSnapshot(DiscountSnapshot source, DiscountBreakdown pricing)
     {
         var settings = ReadSettingsSnapshot(source);
+        var hasCategorySettings = TryReadCategoryDiscountSettings(source.SettingsSnapshot, out var categorySettings);
         var json = JsonSerializer.Serialize(new
         {
-            Source = source,
+            Source = source with { SettingsSnapshot = string.Empty },
+            CategorySettings = hasCategorySettings ? categorySettings : null,
             settings.InventoryManagementEnabled,
             settings.AllowNegativeInventorySale,
             pricing.Subtotal,
