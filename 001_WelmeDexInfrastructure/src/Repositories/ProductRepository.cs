@@ -476,10 +476,19 @@ public sealed class ProductRepository : IProductRepository
         throw new InvalidOperationException(missingMessage);
     }
 
-    /// <summary>A GUID for text keys; else the first existing generator, or MAX+1.</summary>
+    /// <summary>
+    /// A GUID for text keys, as hex digits cut to the column's length where it is shorter than 36
+    /// characters; else the first existing generator, or MAX+1.
+    /// </summary>
     private static string NewKey(FbConnection conn, string table, string idColumn, params string[] generators)
     {
-        if (IsTextColumn(conn, table, idColumn)) return Guid.NewGuid().ToString("D").ToUpperInvariant();
+        if (IsTextColumn(conn, table, idColumn))
+        {
+            var length = ColumnLength(conn, table, idColumn);
+            return length is > 0 and < 36
+                ? Guid.NewGuid().ToString("N").ToUpperInvariant()[..Math.Min(length, 32)]
+                : Guid.NewGuid().ToString("D").ToUpperInvariant();
+        }
 
         foreach (var generator in generators)
         {
@@ -587,6 +596,20 @@ public sealed class ProductRepository : IProductRepository
         }
 
         cmd.Parameters.Add(name, FbDbType.VarChar).Value = value;
+    }
+
+    private static int ColumnLength(FbConnection conn, string table, string column)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            SELECT COALESCE(f.RDB$CHARACTER_LENGTH, f.RDB$FIELD_LENGTH)
+            FROM RDB$RELATION_FIELDS rf
+            JOIN RDB$FIELDS f ON f.RDB$FIELD_NAME = rf.RDB$FIELD_SOURCE
+            WHERE TRIM(rf.RDB$RELATION_NAME) = @table AND TRIM(rf.RDB$FIELD_NAME) = @column
+            """;
+        cmd.Parameters.Add("@table", FbDbType.VarChar).Value = table.ToUpperInvariant();
+        cmd.Parameters.Add("@column", FbDbType.VarChar).Value = column.ToUpperInvariant();
+        return cmd.ExecuteScalar() is { } length and not DBNull ? Convert.ToInt32(length, CultureInfo.InvariantCulture) : 0;
     }
 
     private static string? FirstExistingColumn(FbConnection conn, string table, params string[] candidates) =>

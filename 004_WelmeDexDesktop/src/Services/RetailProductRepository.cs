@@ -456,11 +456,15 @@ public sealed class RetailProductRepository : IProductRepository
         params string[] generators)
     {
         // Text keys never consult generators or MAX(). A fresh GUID in "D" format is 36
-        // characters, so the key column must hold at least that many.
+        // characters; a shorter key column receives the hex digits cut to its declared length.
         if (isText)
         {
             // Text ID vào RETAIL vẫn nhận UUID, không tạo số tự tăng số học.
-            return Guid.NewGuid().ToString("D");
+            var guid = Guid.NewGuid();
+            var maxLength = GetColumnLength(connection, table, idColumn);
+            if (maxLength <= 0 || maxLength >= 36) return guid.ToString("D");
+            var compact = guid.ToString("N");
+            return maxLength < compact.Length ? compact[..maxLength] : compact;
         }
 
         // Generators are tried in the order given, and the first one present in RDB$GENERATORS is
@@ -486,6 +490,22 @@ public sealed class RetailProductRepository : IProductRepository
         using var maxNext = connection.CreateCommand();
         maxNext.CommandText = $"SELECT COALESCE(MAX({idColumn}), 0) + 1 FROM {table}";
         return Convert.ToInt32(maxNext.ExecuteScalar(), CultureInfo.InvariantCulture);
+    }
+
+    private static int GetColumnLength(FbConnection connection, string table, string column)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT COALESCE(f.RDB$CHARACTER_LENGTH, f.RDB$FIELD_LENGTH)
+            FROM RDB$RELATION_FIELDS rf
+            JOIN RDB$FIELDS f ON f.RDB$FIELD_NAME = rf.RDB$FIELD_SOURCE
+            WHERE TRIM(rf.RDB$RELATION_NAME) = @tableName
+              AND TRIM(rf.RDB$FIELD_NAME) = @columnName
+            """;
+        command.Parameters.Add("@tableName", FbDbType.VarChar).Value = table.ToUpperInvariant();
+        command.Parameters.Add("@columnName", FbDbType.VarChar).Value = column.ToUpperInvariant();
+        var result = command.ExecuteScalar();
+        return result is null or DBNull ? 0 : Convert.ToInt32(result, CultureInfo.InvariantCulture);
     }
 
     private static object ResolveExistingKey(string externalId, int id)
