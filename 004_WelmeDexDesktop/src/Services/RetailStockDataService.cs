@@ -690,7 +690,8 @@ VALUES
     }
 
     /// <summary>
-    /// Sets each line's unit cost to its variant's FIFO total divided by its quantity. Example:
+    /// Splits each variant's FIFO total across that variant's lines by quantity and sets each
+    /// line's unit cost to its share divided by its quantity. Example:
     /// movements of 2 at 10 and 3 at 12 give 56 for a 5-unit line, so the unit cost is 11.2 and the
     /// line amount is 56. A variant with no movements gets 0.
     /// </summary>
@@ -701,9 +702,16 @@ VALUES
         var amounts = movements
             .GroupBy(movement => movement.VariantId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.Sum(item => item.Quantity * item.UnitCost), StringComparer.OrdinalIgnoreCase);
-        foreach (var line in lines)
+        var lineList = lines.ToList();
+        var quantities = lineList
+            .GroupBy(line => line.VariantId, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Sum(item => item.Quantity), StringComparer.OrdinalIgnoreCase);
+        foreach (var line in lineList)
         {
-            var totalAmount = amounts.GetValueOrDefault(line.VariantId);
+            var variantQuantity = quantities.GetValueOrDefault(line.VariantId);
+            var totalAmount = variantQuantity <= 0M
+                ? 0M
+                : amounts.GetValueOrDefault(line.VariantId) * line.Quantity / variantQuantity;
             line.UnitCost = line.Quantity <= 0M ? 0M : totalAmount / line.Quantity;
             line.StoredLineAmount = totalAmount;
         }
