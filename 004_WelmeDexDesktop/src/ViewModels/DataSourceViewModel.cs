@@ -64,16 +64,29 @@ public partial class DataSourceViewModel : ObservableObject
         }
         // The new database replaces any file already at this path. The save dialog is where the
         // user agrees to overwrite it.
-        if (File.Exists(path))
-            File.Delete(path);
-
+        // The old file is moved aside first and put back if creation fails.
+        string? backup = null;
         try
         {
+            if (File.Exists(path))
+            {
+                backup = path + "." + Guid.NewGuid().ToString("N") + ".bak";
+                File.Move(path, backup);
+            }
             DatabaseCreator.CreateNew(path);
+            if (backup is not null)
+            {
+                try { File.Delete(backup); } catch (Exception) { }
+                backup = null;
+            }
             AddOrSelectPath(path);
         }
         catch (Exception ex)
         {
+            if (backup is not null && File.Exists(backup))
+            {
+                try { File.Move(backup, path, true); } catch (Exception) { }
+            }
             MessageBox.Show($"Không thể tạo cơ sở dữ liệu:\n{ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
