@@ -65,9 +65,10 @@ public partial class InvoiceEditViewModel : ObservableObject
         var selectedUnitPrice = NormalizePrice(selectedVariant.PriceOverride is > 0 ? selectedVariant.PriceOverride.Value : SelectedProduct.Price);
         // A product added again with the same variant and price increases that line's quantity.
         // This includes lines loaded from the saved invoice. A different price starts a new line.
-        var existing = Lines.FirstOrDefault(line => SameProduct(line.ProductId, SelectedProduct.ExternalId) && SameVariant(line.VariantId, selectedVariant.Id) && SamePrice(line.UnitPrice, selectedUnitPrice));
+        var productId = string.IsNullOrWhiteSpace(SelectedProduct.ExternalId) ? SelectedProduct.Id.ToString() : SelectedProduct.ExternalId.Trim();
+        var existing = Lines.FirstOrDefault(line => SameProduct(line.ProductId, productId) && SameVariant(line.VariantId, selectedVariant.Id) && SamePrice(line.UnitPrice, selectedUnitPrice));
         if (existing is not null) { existing.Quantity++; RefreshTotals(); ErrorMessage = string.Empty; return; }
-        AddLine(new InvoiceEditLineViewModel { ProductId = SelectedProduct.ExternalId, ProductName = BuildVariantProductName(SelectedProduct.Name, selectedVariant), VariantId = selectedVariant.Id, VariantSku = selectedVariant.Sku, VariantBarcode = selectedVariant.Barcode, VariantAttr1Value = selectedVariant.Attr1Value, VariantAttr2Value = selectedVariant.Attr2Value, UnitName = SelectedProduct.UnitName, AllowDecimalQuantity = SelectedProduct.UnitAllowsDecimalQuantity, UnitPrice = selectedUnitPrice, ProductType = ProductTypes.Normalize(SelectedProduct.ProductType), Quantity = 1 });
+        AddLine(new InvoiceEditLineViewModel { ProductId = productId, ProductName = BuildVariantProductName(SelectedProduct.Name, selectedVariant), VariantId = selectedVariant.Id, VariantSku = selectedVariant.Sku, VariantBarcode = selectedVariant.Barcode, VariantAttr1Value = selectedVariant.Attr1Value, VariantAttr2Value = selectedVariant.Attr2Value, UnitName = SelectedProduct.UnitName, AllowDecimalQuantity = SelectedProduct.UnitAllowsDecimalQuantity, UnitPrice = selectedUnitPrice, ProductType = ProductTypes.Normalize(SelectedProduct.ProductType), Quantity = 1 });
         ErrorMessage = string.Empty;
     }
     [RelayCommand]
