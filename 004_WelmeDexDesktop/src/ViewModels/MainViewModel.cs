@@ -390,8 +390,8 @@ public partial class MainViewModel : ObservableObject
     partial void OnIsTouchModeChanged(bool value)
     {
         OnPropertyChanged(nameof(IsDesktopMode));
-        // Entering touch mode forces the sales screen. The returned task is not awaited.
-        if (value && CurrentViewModel is not SalesViewModel)
+        // Entering touch mode forces the sales screen when sales is permitted. The returned task is not awaited.
+        if (value && CurrentViewModel is not SalesViewModel && CanAccessSales)
             NavigateSales();
     }
 
