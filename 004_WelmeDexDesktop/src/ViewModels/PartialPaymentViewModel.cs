@@ -170,6 +170,7 @@ public partial class PartialPaymentViewModel : ObservableObject
     {
         ErrorMessage = string.Empty;
         IsBusy = true;
+        bool paymentRecorded = false;
 
         try
         {
@@ -236,6 +237,7 @@ public partial class PartialPaymentViewModel : ObservableObject
             // The payment is marked done before income is recorded. An income failure below only
             // sets a message and does not undo the payment.
             WasPaid = true;
+            paymentRecorded = true;
             try
             {
                 // With no user signed in, the shift id is 0.
@@ -273,8 +275,11 @@ public partial class PartialPaymentViewModel : ObservableObject
         catch (Exception ex)
         {
             // Any exception reaches this point, including one from the source-order update after
-            // payment, and it clears WasPaid.
-            WasPaid = false;
+            // payment, and it clears WasPaid only if the payment was not yet recorded.
+            if (!paymentRecorded)
+            {
+                WasPaid = false;
+            }
             ErrorMessage = "Lỗi xử lý thanh toán một phần: " + ex.Message;
         }
         finally
