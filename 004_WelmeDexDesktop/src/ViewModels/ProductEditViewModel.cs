@@ -24,6 +24,7 @@ namespace WelmeDex.Desktop.ViewModels
         private readonly bool _isNew;
         private readonly int _originalId;
         private readonly string _originalExternalId = string.Empty;
+        private Product? _addedProduct;
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(CanSave))]
@@ -276,9 +277,17 @@ namespace WelmeDex.Desktop.ViewModels
                 };
 
                 // The product is written before its variants because SaveVariants needs the
-                // product's external id, which a new product only has once stored.
-                if (_isNew) _repo.AddProduct(p);
+                // product's external id, which a new product only has once stored. A new product
+                // that an earlier attempt added before its variants failed is updated, not added
+                // again.
+                if (_isNew && _addedProduct != null)
+                {
+                    p.ExternalId = ResolveNewProductExternalId(_addedProduct);
+                    _repo.UpdateProduct(p);
+                }
+                else if (_isNew) _repo.AddProduct(p);
                 else _repo.UpdateProduct(p);
+                if (_isNew) _addedProduct = p;
 
                 SaveVariants(p);
 
