@@ -258,10 +258,18 @@ public partial class TemplateEditorViewModel : ObservableObject
         }
         // A qrcode section keeps its type when given an image. Once ImagePath is set, the editor
         // shows image size options instead of code size options.
-        if (!SelectedSection.Type.Equals("image", StringComparison.OrdinalIgnoreCase) && !SelectedSection.Type.Equals("qrcode", StringComparison.OrdinalIgnoreCase))
-            SelectedSection.Type = "image";
-        SelectedSection.ImagePath = CopyTemplateImage(dialog.FileName);
-        RefreshPreview();
+        try
+        {
+            var imagePath = CopyTemplateImage(dialog.FileName);
+            if (!SelectedSection.Type.Equals("image", StringComparison.OrdinalIgnoreCase) && !SelectedSection.Type.Equals("qrcode", StringComparison.OrdinalIgnoreCase))
+                SelectedSection.Type = "image";
+            SelectedSection.ImagePath = imagePath;
+            RefreshPreview();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
