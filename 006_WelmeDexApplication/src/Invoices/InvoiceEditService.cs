@@ -631,15 +631,15 @@ VALUES (
     }
 
     /// <summary>
-    /// The snapshot nests the source record and copies the inventory flags to the root, so a later
-    /// edit finds them directly.
+    /// The snapshot nests the source record, without its own saved settings, and copies the
+    /// inventory flags to the root, so a later edit finds them directly.
     /// </summary>
     private static string BuildEditSnapshot(DiscountSnapshot source, DiscountBreakdown pricing)
     {
         var settings = ReadSettingsSnapshot(source);
         var snapshot = new
         {
-            Source = source,
+            Source = source with { SettingsSnapshot = string.Empty },
             settings.InventoryManagementEnabled,
             settings.AllowNegativeInventorySale,
             CurrentSubtotal = pricing.Subtotal,
