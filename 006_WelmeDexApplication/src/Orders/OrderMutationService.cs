@@ -164,6 +164,7 @@ public sealed class OrderMutationService
         {
             LockOrderRow(connection, transaction, orderSchema, orderId);
             EnsureOrderIsOpen(connection, transaction, orderSchema, orderId);
+            EnsureLineNotInOtherOrder(connection, transaction, detailSchema, orderId, lineId);
             UpdateLine(connection, transaction, detailSchema, lineId, request);
             var total = RecalcTotal(connection, transaction, orderSchema, detailSchema, orderId);
 
@@ -195,6 +196,7 @@ public sealed class OrderMutationService
         {
             LockOrderRow(connection, transaction, orderSchema, orderId);
             EnsureOrderIsOpen(connection, transaction, orderSchema, orderId);
+            EnsureLineNotInOtherOrder(connection, transaction, detailSchema, orderId, lineId);
             DeleteLine(connection, transaction, detailSchema, lineId);
             var total = RecalcTotal(connection, transaction, orderSchema, detailSchema, orderId);
 
@@ -367,6 +369,8 @@ public sealed class OrderMutationService
             // choice between creating an order and reusing one cannot race with OpenTableAsync on
             // the same table.
             targetOrderId = ReadOpenOrderId(connection, transaction, orderSchema, targetTableExternalId);
+            if (string.Equals(targetOrderId, sourceOrderId, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("Source order is already on the target table.", nameof(request.TargetTableExternalId));
             if (string.IsNullOrWhiteSpace(targetOrderId))
             {
                 targetOrderId = CreateOrderForTable(
@@ -439,8 +443,9 @@ public sealed class OrderMutationService
             var sourceLines = ReadOrderLines(connection, transaction, detailSchema, sourceOrderId);
             TransferLines(connection, transaction, orderSchema, detailSchema, sourceOrderId, targetOrderId, sourceLines);
             var total = RecalcTotal(connection, transaction, orderSchema, detailSchema, targetOrderId);
+            RecalcTotal(connection, transaction, orderSchema, detailSchema, sourceOrderId);
             // Every active source line has been moved, so the source is deleted unless lines of
-            // another status remain. Its total is not recalculated first.
+            // another status remain. Its total is recalculated first.
             DeleteOrderIfEmpty(connection, transaction, orderSchema, detailSchema, sourceOrderId);
 
             transaction.Commit();
@@ -784,6 +789,23 @@ public sealed class OrderMutationService
         using var command = CreateCommand(connection, transaction, $"DELETE FROM TDONHANGCHITIET WHERE {schema.IdColumn} = @id");
         AddStringOrInt(command, "@id", lineId, schema.IdIsText);
         command.ExecuteNonQuery();
+    }
+
+    private static void EnsureLineNotInOtherOrder(
+        FbConnection connection,
+        FbTransaction transaction,
+        ResolvedOrderDetailSchema schema,
+        string orderId,
+        string lineId)
+    {
+        using var command = CreateCommand(
+            connection,
+            transaction,
+            $"SELECT {schema.IdColumn} FROM TDONHANGCHITIET WHERE {schema.IdColumn} = @id AND {schema.OrderIdColumn} <> @orderId");
+        AddStringOrInt(command, "@id", lineId, schema.IdIsText);
+        AddStringOrInt(command, "@orderId", orderId, schema.OrderIdIsText);
+        if (command.ExecuteScalar() is not null)
+            throw new ArgumentException("Line does not belong to order: " + lineId, nameof(lineId));
     }
 
     private static void DeleteOrderLines(
