@@ -92,6 +92,11 @@ public sealed class OrderTests(ApiFixture fixture)
         Assert.Equal(2, merged.GetProperty("order").GetProperty("lines").GetArrayLength());
         Assert.Equal(55000m, merged.GetProperty("order").GetProperty("total").GetDecimal());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/orders/by-table/{first}")).StatusCode);
+
+        // A split onto the table the order already stands on is refused and keeps every line.
+        var lineIds = merged.GetProperty("order").GetProperty("lines").EnumerateArray().Select(line => line.GetProperty("orderLineId").GetString()).ToArray();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/orders/{orderId}/split", new { targetTableExternalId = second, lineIds })).StatusCode);
+        Assert.Equal(55000m, (await ReadAsync(await client.GetAsync($"/orders/{orderId}"))).GetProperty("total").GetDecimal());
         await client.PostAsync($"/orders/{orderId}/cancel", null);
     }
 

@@ -217,6 +217,40 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
     }
 
     [Fact]
+    public void GoodsOutVoucherWithTwoLinesOfOneVariantCostsItsFifoTotalOnce()
+    {
+        db.Products.AddCategory(new ProductCategory { Name = "Nón" });
+        db.Products.AddUnit(new ProductUnit { Name = "Chiếc nón" });
+        var category = db.Products.GetCategories().Single(item => item.Name == "Nón");
+        db.Products.AddProduct(new Product { Name = "Nón lá", CategoryId = category.Id, CategoryExternalId = category.ExternalId, UnitExternalId = db.Products.GetUnits().Single(item => item.Name == "Chiếc nón").ExternalId });
+        var product = db.Products.GetByCategory(0).Single(item => item.Name == "Nón lá");
+        var variant = db.Variants.EnsureDefaultVariant(product.ExternalId);
+        RetailStockDocumentLine Line(decimal quantity, decimal cost) => new() { ProductId = product.ExternalId, VariantId = variant.Id, ProductCode = "NONLA", VariantCode = "NONLA", ProductName = product.Name, Quantity = quantity, UnitCost = cost, SalePrice = 50_000 };
+        db.Stock.SaveDocument(new RetailStockDocument { DocumentType = RetailStockDataService.OpeningType, Direction = 30, Lines = { Line(2, 10_000), Line(3, 12_000) } });
+
+        var voucher = db.Stock.SaveDocument(new RetailStockDocument { DocumentType = RetailStockDataService.DecreaseType, Direction = 20, Lines = { Line(1, 0), Line(2, 0) } });
+
+        // The three hats out cost 10.000 + 10.000 + 12.000, whichever line they stand on.
+        Assert.Equal(32_000m, Math.Round(db.Stock.GetDocument(voucher.Id)!.StoredTotalAmount));
+    }
+
+    [Fact]
+    public void VariantRemovedAndAddedAgainWithItsCodeInOneSaveIsKept()
+    {
+        db.Products.AddCategory(new ProductCategory { Name = "Khăn" });
+        db.Products.AddUnit(new ProductUnit { Name = "Chiếc khăn" });
+        var category = db.Products.GetCategories().Single(item => item.Name == "Khăn");
+        db.Products.AddProduct(new Product { Name = "Khăn lụa", CategoryId = category.Id, CategoryExternalId = category.ExternalId, UnitExternalId = db.Products.GetUnits().Single(item => item.Name == "Chiếc khăn").ExternalId });
+        var productId = db.Products.GetByCategory(0).Single(item => item.Name == "Khăn lụa").ExternalId;
+        var saved = db.Variants.SaveVariants(productId, [new("", "Màu", "Đỏ", "", "", "KHANDO", "", false), new("", "Màu", "Xanh", "", "", "KHANXANH", "", false)]);
+        var red = saved.Single(variant => variant.Attr1Value == "Đỏ");
+
+        db.Variants.SaveVariants(productId, [new(red.Id, "Màu", "Đỏ", "", "", red.Sku, red.Barcode, false), new("", "Màu", "Xanh", "", "", "KHANXANH", "", false)]);
+
+        Assert.Equal(["KHANDO", "KHANXANH"], db.Variants.GetVariants(productId).Select(variant => variant.Sku).Order());
+    }
+
+    [Fact]
     public void PurchaseOnCreditIsSettledInPartAndAnEntryCancelledWhileExportsStayWithinStock()
     {
         db.Products.AddCategory(new ProductCategory { Name = "Giày" });
@@ -298,5 +332,27 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
         users.ChangePasswordCommand.Execute(user);
         Assert.Null(db.Users.Authenticate("kho1", "1234"));
         Assert.Equal("Thủ kho", db.Users.Authenticate("kho1", "56789")!.DisplayName);
+    }
+
+    [Fact]
+    public void StaffMemberWhosePermissionsAreAllTakenAwayKeepsNone()
+    {
+        var users = db.Management().Users;
+        IEnumerable<string> allowed = UserPermissionCatalog.CashierDefaults;
+        users.EditRequested += editor =>
+        {
+            (editor.Username, editor.DisplayName) = ("thungan2", "Thu ngân ca tối");
+            editor.SetNewPassword("1234");
+            editor.SetConfirmPassword("1234");
+            foreach (var option in editor.PermissionOptions)
+                option.IsAllowed = allowed.Contains(option.Key);
+            editor.SaveCommand.Execute(null);
+        };
+        users.AddNewCommand.Execute(null);
+
+        allowed = [];
+        users.EditCommand.Execute(users.Items.Single(item => item.Username == "thungan2"));
+
+        Assert.Empty(users.Items.Single(item => item.Username == "thungan2").Permissions);
     }
 }

@@ -185,6 +185,43 @@ public sealed class RetailSalesTests : IDisposable
     }
 
     [Fact]
+    public async Task InvoiceEditedAgainAndAgainKeepsItsCategoryDiscount()
+    {
+        var shop = App.GetService<ShopSettingsStore>();
+        var settings = shop.Load();
+        (settings.AllowDiscount, settings.CategoryDiscountEnabled, settings.CategoryDiscountPercent) = (true, true, 10m);
+        shop.Save(settings);
+        App.GetService<RetailCategoryDiscountSettingsStore>().Save(_path, new RetailCategoryDiscountSettings { ApplyAllCategories = true });
+        try
+        {
+            await StartOrderAsync("Chú Ba", quantity: 3m);
+            _sales.PaymentWindowRequested += payment => payment.ConfirmWithoutPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            await _sales.OpenPaymentCommand.ExecuteAsync(null);
+            var orders = NewOrders();
+            var decrease = true;
+            orders.EditInvoiceRequested += editor =>
+            {
+                (decrease ? editor.DecreaseLineCommand : editor.IncreaseLineCommand).Execute(editor.Lines.Single());
+                editor.SaveCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+                return editor.WasSaved;
+            };
+            orders.SelectedInvoice = orders.Invoices.Single();
+            Assert.Equal(270000m, orders.SelectedInvoice.Total);
+
+            for (var edit = 0; edit < 6; edit++, decrease = !decrease)
+            {
+                await orders.EditInvoiceCommand.ExecuteAsync(null);
+                Assert.Equal(decrease ? 180000m : 270000m, orders.SelectedInvoice!.Total);
+            }
+        }
+        finally
+        {
+            (settings.AllowDiscount, settings.CategoryDiscountEnabled) = (false, false);
+            shop.Save(settings);
+        }
+    }
+
+    [Fact]
     public async Task EmptyCustomerNameIsRefused()
     {
         await StartOrderAsync(" ", quantity: 1m);
