@@ -2075,7 +2075,7 @@ internal class Program
             });
         }
 
-        // No printed kitchen/bar line => no ticket and no cancellation log, even when printFlag is on.
+        // No printed kitchen/bar line => no ticket and no cancellation log, even when printCancelToKitchen is on.
         if (cancelItems.Count == 0) return MobileKitchenCancellationPreparation.Success(Array.Empty<KitchenPrintRecord>());
 
         try

@@ -703,15 +703,15 @@ ORDER BY APPLIEDAT DESC";
         var productIdColumn = FirstExistingColumn(connection, "DMATHANG", ["MAMATHANG", "AUTOID", "MAMON", "ID"]);
         var unitIdColumn = FirstExistingColumn(connection, "DMATHANG", ["DDONVITINHID", "DONVITINHID", "DVTID"]);
         var productTypeColumn = FirstExistingColumn(connection, "DMATHANG", ["LOAISANPHAM", "PRODUCTTYPE", "LOAI"]);
-        var unitTableId = FirstExistingColumn(connection, "DDONVITINH", ["ID", "MADONVITINH", "AUTOID"]);
+        var unitKeyColumn = FirstExistingColumn(connection, "DDONVITINH", ["ID", "MADONVITINH", "AUTOID"]);
         var unitNameColumn = FirstExistingColumn(connection, "DDONVITINH", ["NAME", "TENDONVITINH", "TEN"]);
         var joinMenu = productIdColumn is not null && HasTable(connection, "DMATHANG");
-        var joinUnit = joinMenu && unitIdColumn is not null && unitTableId is not null && unitNameColumn is not null && HasTable(connection, "DDONVITINH");
+        var joinUnit = joinMenu && unitIdColumn is not null && unitKeyColumn is not null && unitNameColumn is not null && HasTable(connection, "DDONVITINH");
         var menuJoin = joinMenu
             ? $"LEFT JOIN DMATHANG mh ON CAST(mh.{productIdColumn} AS VARCHAR(100)) = CAST(ct.{detailSchema.ProductIdColumn} AS VARCHAR(100))"
             : string.Empty;
         var unitJoin = joinUnit
-            ? $"LEFT JOIN DDONVITINH dvt ON CAST(dvt.{unitTableId} AS VARCHAR(100)) = CAST(mh.{unitIdColumn} AS VARCHAR(100))"
+            ? $"LEFT JOIN DDONVITINH dvt ON CAST(dvt.{unitKeyColumn} AS VARCHAR(100)) = CAST(mh.{unitIdColumn} AS VARCHAR(100))"
             : string.Empty;
         var unitSelect = joinUnit ? "COALESCE(dvt." + unitNameColumn + ", '')" : "''";
         // With no product type column every line defaults to 1, which maps to "drink".
