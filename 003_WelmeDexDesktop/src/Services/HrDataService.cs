@@ -608,11 +608,10 @@ ORDER BY USERID, CAST(PUNCH_TIME AS DATE)
     public IReadOnlyList<HrSalaryRecord> ComputeMonthlySalary(int year, int month)
     {
         var from = new DateTime(year, month, 1);
-        // Despite the name, this is the last day of the month, which GetAttendanceDays treats as
-        // inclusive.
-        var toExclusive = from.AddMonths(1).AddDays(-1);
+        // The month's last day, which GetAttendanceDays treats as inclusive.
+        var lastDayOfMonth = from.AddMonths(1).AddDays(-1);
 
-        var days = GetAttendanceDays(from, toExclusive);
+        var days = GetAttendanceDays(from, lastDayOfMonth);
         var employeeConfigs = GetEmployeeConfigs().ToDictionary(config => config.UserId, StringComparer.OrdinalIgnoreCase);
         var groups = days
             .GroupBy(day => day.UserId, StringComparer.OrdinalIgnoreCase)
@@ -640,16 +639,15 @@ ORDER BY USERID, CAST(PUNCH_TIME AS DATE)
                 // Daily rate = base salary / standard days. Example: 5,200,000 / 26 = 200,000 per
                 // day. This gives 0 when the standard days are not positive, so every rate-based
                 // term becomes 0.
-                var monthlyStd = employeeConfig.StdDaysPerMonth <= 0 ? 0 : employeeConfig.BaseSalary / employeeConfig.StdDaysPerMonth;
+                var dailyRate = employeeConfig.StdDaysPerMonth <= 0 ? 0 : employeeConfig.BaseSalary / employeeConfig.StdDaysPerMonth;
                 // The per-minute rate follows the salary type: a daily base (type 1) over an 8-hour
                 // day, an hourly base (type 2) over 60 minutes, and otherwise the monthly daily rate
-                // over an 8-hour day. Example: 200,000 / 8 / 60 ≈ 416.67 per minute, even though the
-                // variable is named hourly.
-                var hourlyRate = employeeConfig.SalaryType switch
+                // over an 8-hour day. Example: 200,000 / 8 / 60 ≈ 416.67 per minute.
+                var minuteRate = employeeConfig.SalaryType switch
                 {
                     1 => employeeConfig.BaseSalary / 480m,
                     2 => employeeConfig.BaseSalary / 60m,
-                    _ => monthlyStd <= 0 ? 0 : monthlyStd / 8m / 60m,
+                    _ => dailyRate <= 0 ? 0 : dailyRate / 8m / 60m,
                 };
                 decimal gross;
                 // Type 1 treats BASE_SALARY as a daily rate and type 2 as an hourly rate. Any
@@ -663,16 +661,16 @@ ORDER BY USERID, CAST(PUNCH_TIME AS DATE)
                         gross = employeeConfig.BaseSalary * (workMins / 60m);
                         break;
                     default:
-                        gross = monthlyStd * workDays;
+                        gross = dailyRate * workDays;
                         break;
                 }
                 // Overtime is paid at the type's minute rate times OtRate. Example: 60 minutes ×
                 // 416.67 × 1.5 ≈ 37,500.
-                gross += hourlyRate * otMins * employeeConfig.OtRate;
+                gross += minuteRate * otMins * employeeConfig.OtRate;
                 gross = Math.Round(gross, 0);
                 // Lateness and early-leave minutes are both deducted at the same minute rate,
                 // rounded to whole currency units. Net is floored at 0.
-                var deductions = Math.Round(hourlyRate * penaltyMins, 0);
+                var deductions = Math.Round(minuteRate * penaltyMins, 0);
                 var net = Math.Max(0, gross - deductions);
                 result.Add(UpsertSalary(conn, tx, userId, year, month, workDays, workMins, penaltyMins, otMins, gross, deductions, net));
             }
