@@ -474,7 +474,7 @@ public partial class ManagementViewModel : ObservableObject
     {
         // Read the key before Clear(), because clearing the tree can reset SelectedCatalogNode
         // through the bound view.
-        var selectedCategoryId = SelectedCatalogCategory?.NodeKey;
+        var selectedNodeKey = SelectedCatalogCategory?.NodeKey;
         var categories = Categories.AllItems.ToList();
         // Products are sorted by name once here, so every category node lists its products in that
         // same order.
@@ -490,7 +490,7 @@ public partial class ManagementViewModel : ObservableObject
         CatalogCategoryNodeViewModel? restoredNode = null;
         var allNode = new CatalogCategoryNodeViewModel(new ProductCategory { Id = 0, Name = "Tất cả" }, isVirtual: true, virtualKey: AllCatalogNodeKey);
         CatalogTree.Add(allNode);
-        if (string.Equals(selectedCategoryId, AllCatalogNodeKey, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(selectedNodeKey, AllCatalogNodeKey, StringComparison.OrdinalIgnoreCase))
             restoredNode = allNode;
         foreach (var category in categories)
         {
@@ -498,8 +498,8 @@ public partial class ManagementViewModel : ObservableObject
             CatalogTree.Add(node);
             var nodeKey = node.NodeKey;
             categoryLookup[nodeKey] = node;
-            if (!string.IsNullOrWhiteSpace(selectedCategoryId) &&
-                string.Equals(nodeKey, selectedCategoryId, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(selectedNodeKey) &&
+                string.Equals(nodeKey, selectedNodeKey, StringComparison.OrdinalIgnoreCase))
             {
                 restoredNode = node;
             }
@@ -532,7 +532,7 @@ public partial class ManagementViewModel : ObservableObject
         if (unassignedNode != null)
             CatalogTree.Add(unassignedNode);
         if (unassignedNode != null &&
-            string.Equals(selectedCategoryId, UnassignedCatalogNodeKey, StringComparison.OrdinalIgnoreCase))
+            string.Equals(selectedNodeKey, UnassignedCatalogNodeKey, StringComparison.OrdinalIgnoreCase))
             restoredNode = unassignedNode;
         var nextSelected = restoredNode ?? CatalogTree.FirstOrDefault();
         if (!ReferenceEquals(SelectedCatalogNode, nextSelected))
