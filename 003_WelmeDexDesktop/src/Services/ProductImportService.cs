@@ -51,8 +51,7 @@ public sealed class ProductImportService
 
         foreach (var raw in rawRows)
         {
-            var row = BuildPreviewRow(raw, existingProducts, seenInFile, knownCategories, knownUnits);
-            rows.Add(row);
+            rows.Add(BuildPreviewRow(raw, existingProducts, seenInFile, knownCategories, knownUnits));
         }
 
         return new ProductImportPreview(filePath, rows);

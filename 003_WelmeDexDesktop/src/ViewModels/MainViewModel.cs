@@ -172,8 +172,7 @@ public partial class MainViewModel : ObservableObject
         _ordersVm = new OrdersViewModel(reportRepo, productRepo, invoiceEdit);
         _managementVm = new ManagementViewModel(zoneRepo, tableRepo, productRepo, userRepo, shopSettingsStore);
         _inventoryVm = new InventoryViewModel(inventoryRepo, new InventorySettingsStore());
-        var attendanceDataService = new HrDataService(UserSession.Instance.DatabasePath);
-        _hrVm = new HrViewModel(attendanceDataService, userRepo);
+        _hrVm = new HrViewModel(new HrDataService(UserSession.Instance.DatabasePath), userRepo);
         _reportsVm = new ReportsViewModel(reportRepo);
         _settingsVm = new SettingsViewModel(shopSettingsStore, printerProfileStore, printService, licenseManager, activationService);
         _managementVm.ZoneTableChanged += OnZoneTableChanged;

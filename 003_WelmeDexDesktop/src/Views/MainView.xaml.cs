@@ -24,8 +24,7 @@ public partial class MainView : Window
 
     private void OnLogoutRequested()
     {
-        var repo = new UserRepository(new DbConnectionFactory(UserSession.Instance.DatabasePath));
-        new LoginView(repo, skipAutoLogin: true).Show();
+        new LoginView(new UserRepository(new DbConnectionFactory(UserSession.Instance.DatabasePath)), skipAutoLogin: true).Show();
         Close();
     }
 

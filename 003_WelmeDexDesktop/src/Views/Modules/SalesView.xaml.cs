@@ -346,7 +346,7 @@ public partial class SalesView : UserControl
 
     private bool OnCupLabelReprintPromptRequested(string message)
     {
-        var result = AppChoiceDialog.Show(
+        return AppChoiceDialog.Show(
             Window.GetWindow(this),
             "BK POS - Thông báo",
             message,
@@ -356,8 +356,6 @@ public partial class SalesView : UserControl
             null,
             PackIconKind.Printer,
             PackIconKind.WindowClose);
-
-        return result;
     }
 
     private CupLabelPrintSelectionResult? OnCupLabelPrintSelectionRequested(CupLabelPrintSelectionRequest request)

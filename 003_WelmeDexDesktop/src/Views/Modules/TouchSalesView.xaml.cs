@@ -118,7 +118,7 @@ public partial class TouchSalesView : UserControl
 
     private bool OnCupLabelReprintPromptRequested(string message)
     {
-        var choice = AppChoiceDialog.Show(
+        return AppChoiceDialog.Show(
             Window.GetWindow(this),
             "BK POS - Thông báo",
             message,
@@ -128,8 +128,6 @@ public partial class TouchSalesView : UserControl
             null,
             MaterialDesignThemes.Wpf.PackIconKind.Printer,
             MaterialDesignThemes.Wpf.PackIconKind.Warning);
-
-        return choice;
     }
 
     private CupLabelPrintSelectionResult OnCupLabelPrintSelectionRequested(
