@@ -67,20 +67,20 @@ public static class RetailCategoryDiscountCalculator
 
         // Only lines whose category matches get the percent, but the result is still capped by the
         // whole subtotal.
-        var destinationSubtotal = RoundCurrency(list
+        var eligibleSubtotal = RoundCurrency(list
             .Where(line => categorySettings.AppliesTo(line.CategoryKey))
             .Sum(line => Math.Max(0m, line.LineTotal)));
-        if (destinationSubtotal <= 0m)
+        if (eligibleSubtotal <= 0m)
         {
             return new DiscountBreakdown(subtotal, 0, 0, subtotal, percent, true, true, "Không có sản phẩm thuộc danh mục được giảm giá.");
         }
 
-        var amount = Math.Min(subtotal, RoundCurrency(destinationSubtotal * percent / 100m));
+        var amount = Math.Min(subtotal, RoundCurrency(eligibleSubtotal * percent / 100m));
         // The note is attached only when a positive amount is actually granted.
         var note = amount > 0 ? NormalizeNote(settings.CategoryDiscountNote) : string.Empty;
         return new DiscountBreakdown(
             subtotal,
-            destinationSubtotal,
+            eligibleSubtotal,
             amount,
             Math.Max(0m, subtotal - amount),
             percent,

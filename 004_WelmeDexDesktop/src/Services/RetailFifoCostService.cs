@@ -376,16 +376,16 @@ WHERE ID = @layerId AND STATUS = {ActiveStatus}";
 
         // Allocations are deactivated, not deleted, after their quantities are put back; the order
         // matters because the select above must still see them as active.
-        using var delete = connection.CreateCommand();
-        delete.Transaction = transaction;
-        delete.CommandText = $@"UPDATE {AllocationTable}
+        using var deactivate = connection.CreateCommand();
+        deactivate.Transaction = transaction;
+        deactivate.CommandText = $@"UPDATE {AllocationTable}
 SET STATUS = 0, UPDATED_AT = CURRENT_TIMESTAMP
 WHERE SOURCE_TYPE = @sourceType
   AND DOCUMENT_ID = @documentId
   AND STATUS = {ActiveStatus}";
-        delete.Parameters.Add("@sourceType", FbDbType.VarChar).Value = sourceType;
-        delete.Parameters.Add("@documentId", FbDbType.VarChar).Value = documentId;
-        delete.ExecuteNonQuery();
+        deactivate.Parameters.Add("@sourceType", FbDbType.VarChar).Value = sourceType;
+        deactivate.Parameters.Add("@documentId", FbDbType.VarChar).Value = documentId;
+        deactivate.ExecuteNonQuery();
     }
 
     private static List<CostLayer> ReadAvailableLayers(

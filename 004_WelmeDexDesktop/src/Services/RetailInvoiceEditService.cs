@@ -55,14 +55,14 @@ public sealed class RetailInvoiceEditService
         // before any row is touched.
         EnsurePaymentTable(connection);
         EnsureDiscountSnapshotTable(connection);
-        var order = _schemaResolver.ResolveOrder(connection);
-        var detail = _schemaResolver.ResolveOrderDetail(connection);
+        var orderSchema = _schemaResolver.ResolveOrder(connection);
+        var detailSchema = _schemaResolver.ResolveOrderDetail(connection);
         // The rows read next are locked and everything below commits or rolls back together. A
         // failure in stock, debt or payment writing leaves the invoice as it was.
         using var transaction = FirebirdTransactionFactory.BeginNowaitReadCommitted(connection);
         try
         {
-            var paidState = LockAndReadPaidInvoice(connection, transaction, order, orderId);
+            var paidState = LockAndReadPaidInvoice(connection, transaction, orderSchema, orderId);
             var debt = _debtDataService.GetBySource(connection, transaction, "RECEIVABLE", "SALES_ORDER", orderId);
             // Without a stored discount record the edit is refused outright, because the discount
             // cannot be recomputed from the lines alone.
@@ -72,10 +72,10 @@ public sealed class RetailInvoiceEditService
             // Old lines are deactivated or deleted before the new ones are inserted. Every edit
             // therefore fully replaces the line set, and the old lines never sum together with the
             // new.
-            DeactivateExistingLines(connection, transaction, detail, orderId);
+            DeactivateExistingLines(connection, transaction, detailSchema, orderId);
             foreach (var line in normalizedLines)
             {
-                InsertLine(connection, transaction, order, detail, orderId, paidState.UserExternalId, line);
+                InsertLine(connection, transaction, orderSchema, detailSchema, orderId, paidState.UserExternalId, line);
             }
 
             var categoryKeys = ReadProductCategoryKeys(connection, transaction, normalizedLines);
@@ -91,7 +91,7 @@ public sealed class RetailInvoiceEditService
                 throw new InvalidOperationException("Tổng tiền hóa đơn mới không được nhỏ hơn số tiền khách đã trả trước.");
             }
 
-            UpdateOrderTotals(connection, transaction, order, orderId, pricing);
+            UpdateOrderTotals(connection, transaction, orderSchema, orderId, pricing);
             // With a debt record, the payment rows only cover what was paid up front, and the rest
             // stays as debt. Without one, the invoice counts as fully paid at the new total.
             ReplacePaymentRows(connection, transaction, orderId, debt?.InitialPaidAmount ?? pricing.Total, paidState.PaymentMethod, DateTimeOffset.Now);
@@ -99,7 +99,7 @@ public sealed class RetailInvoiceEditService
             _salesDataService.ReplaceOrderLineVariants(
                 connection,
                 transaction,
-                detail,
+                detailSchema,
                 orderId,
                 variantUpdates);
             // The stock movements come from the variant updates, not from the normalized lines.
@@ -168,10 +168,10 @@ public sealed class RetailInvoiceEditService
         orderId = RequireText(orderId, nameof(orderId));
 
         using var connection = _factory.CreateConnection();
-        var order = _schemaResolver.ResolveOrder(connection);
+        var orderSchema = _schemaResolver.ResolveOrder(connection);
         // Canceling is a soft status change, so a database without a status column cannot cancel
         // at all.
-        if (order.StatusColumn is null)
+        if (orderSchema.StatusColumn is null)
         {
             throw new InvalidOperationException("DB không có cột trạng thái hóa đơn để hủy mềm an toàn.");
         }
@@ -180,10 +180,10 @@ public sealed class RetailInvoiceEditService
         {
             // This is called only to lock the row and enforce the "active and paid" rule. Its
             // returned state is not needed for a cancel.
-            LockAndReadPaidInvoice(connection, transaction, order, orderId);
+            LockAndReadPaidInvoice(connection, transaction, orderSchema, orderId);
             _debtDataService.CancelSourceDebt(connection, transaction, "RECEIVABLE", "SALES_ORDER", orderId, canceledBy, "Hủy hóa đơn bán hàng");
             _movementService.DeleteSalesMovements(connection, transaction, orderId);
-            MarkInvoiceCanceled(connection, transaction, order, orderId);
+            MarkInvoiceCanceled(connection, transaction, orderSchema, orderId);
             transaction.Commit();
         }
         catch

@@ -1118,24 +1118,24 @@ ORDER BY {schema.IdColumn}";
             // the next generator value, so neither source can hand out a number below one already
             // used. For example, with codes up to ĐH00041 and a generator returning 37, the first
             // candidate is ĐH00042.
-            var firstNumber = Math.Max(nextCodeNumber, generatorValue ?? nextCodeNumber);
+            var candidateNumber = Math.Max(nextCodeNumber, generatorValue ?? nextCodeNumber);
 
             for (var attempt = 0; attempt < 100; attempt++)
             {
                 // The format pads to five digits but does not limit the width, so 123456 becomes
                 // ĐH123456. The code regex accepts any digit count, so wider codes are still
                 // counted on the next scan.
-                var candidate = $"{RetailOrderCodePrefix}{firstNumber:00000}";
+                var candidate = $"{RetailOrderCodePrefix}{candidateNumber:00000}";
                 if (!OrderIdExists(connection, transaction, schema.IdColumn, candidate))
                 {
                     return candidate;
                 }
 
-                var peekedValue = TryGetNextGeneratorValue(connection, transaction, generatorNames);
+                var nextGeneratorValue = TryGetNextGeneratorValue(connection, transaction, generatorNames);
                 // After a collision the number always moves forward by at least one. It jumps
                 // further only when the generator has already passed it. The loop gives up after
                 // 100 candidates and throws instead of spinning forever.
-                firstNumber = Math.Max(firstNumber + 1, peekedValue ?? firstNumber + 1);
+                candidateNumber = Math.Max(candidateNumber + 1, nextGeneratorValue ?? candidateNumber + 1);
             }
 
             throw new InvalidOperationException("Không thể tạo Mã đơn hàng duy nhất.");

@@ -134,7 +134,7 @@ public sealed class SupplierDataService
 
         // Starting at 0 means an empty table, or a table with no parseable suffix, yields suffix
         // 1.
-        var next = 0;
+        var maxNumber = 0;
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
@@ -147,7 +147,7 @@ public sealed class SupplierDataService
             // skipped. For example, "NCC00042" gives 42, while "NCC-1" and "NCCX" are ignored.
             if (int.TryParse(suffix, NumberStyles.None, CultureInfo.InvariantCulture, out var value))
             {
-                next = Math.Max(next, value);
+                maxNumber = Math.Max(maxNumber, value);
             }
         }
 
@@ -155,7 +155,7 @@ public sealed class SupplierDataService
         // returns "NCC00043", with none it returns "NCC00001", and past 99999 the result grows to
         // six digits. Only the value is computed here; nothing is reserved, so two callers can
         // receive the same code before either saves.
-        return $"NCC{next + 1:00000}";
+        return $"NCC{maxNumber + 1:00000}";
     }
 
     public SupplierRecord Save(SupplierRecord supplier)

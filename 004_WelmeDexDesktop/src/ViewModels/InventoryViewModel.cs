@@ -261,17 +261,17 @@ public partial class InventoryViewModel : ObservableObject
 
         // Takes the rows currently shown by the stock search and drops those with zero or negative
         // stock.
-        var selectedItems = StockItems
+        var inStockItems = StockItems
             .Where(item => item.CurrentStock > 0)
             .ToList();
-        if (selectedItems.Count == 0)
+        if (inStockItems.Count == 0)
         {
             ErrorMessage = "Không có sản phẩm còn hàng phù hợp để in tem.";
             return;
         }
 
-        StockLabelPrintRequested?.Invoke(selectedItems);
-        StatusMessage = $"Đã mở danh sách in tem cho {selectedItems.Count:N0} sản phẩm/biến thể.";
+        StockLabelPrintRequested?.Invoke(inStockItems);
+        StatusMessage = $"Đã mở danh sách in tem cho {inStockItems.Count:N0} sản phẩm/biến thể.";
     }
 
     [RelayCommand]

@@ -240,9 +240,9 @@ public partial class PartialPaymentViewModel : ObservableObject
             paymentRecorded = true;
             try
             {
-                // With no user signed in, the shift id is 0.
-                int shiftId = UserSession.Instance.CurrentUser?.Id ?? 0;
-                _orderRepo.RecordIncome($"Thu tiền một phần {TableName} - {DateTime.Now:dd/MM HH:mm}", result.Total, shiftId);
+                // With no user signed in, the user id is 0.
+                int userId = UserSession.Instance.CurrentUser?.Id ?? 0;
+                _orderRepo.RecordIncome($"Thu tiền một phần {TableName} - {DateTime.Now:dd/MM HH:mm}", result.Total, userId);
             }
             catch (Exception ex)
             {

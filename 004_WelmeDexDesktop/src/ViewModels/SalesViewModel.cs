@@ -657,10 +657,10 @@ public partial class SalesViewModel : ObservableObject
                 // Without attribute variants, the first variant is taken whether or not it is
                 // sellable. AddProductVariantAsync then rejects it with the price or stock
                 // message.
-                var sellableDefault = allVariants?.FirstOrDefault();
-                if (sellableDefault is not null)
+                var firstVariant = allVariants?.FirstOrDefault();
+                if (firstVariant is not null)
                 {
-                    variant = sellableDefault;
+                    variant = firstVariant;
                 }
                 else
                 {
