@@ -67,7 +67,7 @@ public sealed class RetailDebtDocumentRecord
     /// calendar date. A document due today is not overdue, and one with no due date never is.
     /// </summary>
     public bool IsOverdue =>
-        Status == 30 &&
+        Status == RetailDebtStatus.Posted &&
         OutstandingAmount > 0.01m &&
         DueDate is { } dueDate &&
         dueDate.Date < DateTime.Today;
@@ -110,10 +110,10 @@ public sealed class RetailDebtDocumentRecord
     public string StatusName =>
         Status switch
         {
-            30 when OutstandingAmount <= 0.01m => "Đã thanh toán",
-            30 when IsOverdue => "Quá hạn",
-            30 when TotalPaidAmount > 0.01m => "Thanh toán một phần",
-            30 => "Chưa thanh toán",
+            RetailDebtStatus.Posted when OutstandingAmount <= 0.01m => "Đã thanh toán",
+            RetailDebtStatus.Posted when IsOverdue => "Quá hạn",
+            RetailDebtStatus.Posted when TotalPaidAmount > 0.01m => "Thanh toán một phần",
+            RetailDebtStatus.Posted => "Chưa thanh toán",
             _ => "Đã hủy"
         };
 }
