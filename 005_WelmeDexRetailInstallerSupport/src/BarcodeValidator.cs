@@ -14,5 +14,5 @@ public static partial class BarcodeValidator
     /// Matches exactly twelve digits beginning with 29, so "29" plus ten digits.
     /// </summary>
     [GeneratedRegex("^29[0-9]{10}$", RegexOptions.CultureInvariant)]
-    private static partial Regex Id29Regex();
+    private static partial Regex InternalBarcodeRegex();
 }

@@ -139,7 +139,7 @@ public static class InventorySalesMovementService
         FbTransaction transaction,
         string orderId)
     {
-        return ReadModeAOrderLines(connection, transaction, orderId)
+        return ReadWholeItemOrderLines(connection, transaction, orderId)
             .Concat(ReadRecipeIngredientOrderLines(connection, transaction, orderId))
             .Where(line => !string.IsNullOrWhiteSpace(line.ProductExternalId) && line.Quantity > 0m)
             .GroupBy(line => line.ProductExternalId, StringComparer.OrdinalIgnoreCase)
@@ -168,7 +168,7 @@ public static class InventorySalesMovementService
     /// Reads order lines for goods whose stock is taken directly from the sold item. Only the
     /// joined config rows decide which products count.
     /// </summary>
-    private static IReadOnlyList<SaleLine> ReadModeAOrderLines(
+    private static IReadOnlyList<SaleLine> ReadWholeItemOrderLines(
         FbConnection connection,
         FbTransaction transaction,
         string orderId)
@@ -299,7 +299,7 @@ LEFT JOIN {InventoryProductTable} dishcfg
        ON CAST(dishcfg.DMATHANGID AS VARCHAR(100)) = CAST(ct.{orderSchema.ProductIdColumn} AS VARCHAR(100))
       AND dishcfg.STATUS = 30
 """;
-            // MODE 1 marks a directly stocked item, which is handled in ReadModeAOrderLines. It is
+            // MODE 1 marks a directly stocked item, which is handled in ReadWholeItemOrderLines. It is
             // excluded here for the same reason, to avoid double counting.
             dishModeFilter = "AND COALESCE(dishcfg.MODE, 0) <> 1";
             // Only ingredients flagged MODE 2 in the per-product table are taken out.

@@ -259,12 +259,12 @@ public sealed class OrderRepository : IOrderRepository
         var productTypeColumn = FirstExistingColumn(conn, "DMATHANG", "LOAISANPHAM", "PRODUCTTYPE", "LOAI");
         // The text check uses the catalogue's identity column, not the product type column,
         // because the join compares identities.
-        var productTypeIsTextColumn = IsTextColumn(conn, "DMATHANG", productIdentityColumn);
-        var productTypeIsTextDetail = detailSchema.ProductIdIsText;
+        var catalogueProductIdIsText = IsTextColumn(conn, "DMATHANG", productIdentityColumn);
+        var detailProductIdIsText = detailSchema.ProductIdIsText;
         // When the two product id columns have the same type, a plain equality keeps the join
         // index-friendly. When one is numeric and the other text, both sides are cast, trimmed and
         // upper-cased so that values like "12" and 12, or padded CHAR codes, still match.
-        var productTypeJoinCondition = productTypeIsTextColumn == productTypeIsTextDetail
+        var productTypeJoinCondition = catalogueProductIdIsText == detailProductIdIsText
             ? $"m.{productIdentityColumn} = ct.{detailSchema.ProductIdColumn}"
             : $"UPPER(TRIM(CAST(m.{productIdentityColumn} AS VARCHAR(100)))) =\nUPPER(TRIM(CAST(ct.{detailSchema.ProductIdColumn} AS VARCHAR(100))))";
 
@@ -277,12 +277,11 @@ public sealed class OrderRepository : IOrderRepository
             ? "1"
             : $"COALESCE(m.{productTypeColumn}, {(int)ProductType.Goods})";
 
-        // The variable name reads the other way round from the condition. The column is compared
-        // directly when it is text, or when the id parses as an integer. Only a non-numeric id
+        // The column is compared directly when it is text, or when the id parses as an integer. Only a non-numeric id
         // against a numeric column takes the cast-to-VARCHAR path, which avoids a conversion error
         // in the database.
-        var orderIdIsNumeric = detailSchema.OrderIdIsText || int.TryParse(orderId, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
-        var orderIdSelect = orderIdIsNumeric ? $"ct.{detailSchema.OrderIdColumn} = @orderId" : $"CAST(ct.{detailSchema.OrderIdColumn} AS VARCHAR(100)) = @orderId";
+        var compareOrderIdDirectly = detailSchema.OrderIdIsText || int.TryParse(orderId, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
+        var orderIdSelect = compareOrderIdDirectly ? $"ct.{detailSchema.OrderIdColumn} = @orderId" : $"CAST(ct.{detailSchema.OrderIdColumn} AS VARCHAR(100)) = @orderId";
 
         using var cmd = conn.CreateCommand();
         var noteSelect = detailSchema.NoteColumn is null ? "CAST(NULL AS VARCHAR(500))" : $"ct.{detailSchema.NoteColumn}";
@@ -303,7 +302,7 @@ public sealed class OrderRepository : IOrderRepository
               {statusFilter}
             ORDER BY ct.{detailSchema.IdColumn}
             """;
-        if (orderIdIsNumeric)
+        if (compareOrderIdDirectly)
             AddTypedParameter(cmd, conn, "TDONHANGCHITIET", detailSchema.OrderIdColumn, "@orderId", orderId);
         else
             cmd.Parameters.Add("@orderId", FbDbType.VarChar).Value = orderId;
@@ -352,15 +351,15 @@ public sealed class OrderRepository : IOrderRepository
 
         // Detail lines are deleted before the order header. The two statements run without a
         // shared transaction, so a failure between them leaves an order with no lines.
-        using var cmd1 = conn.CreateCommand();
-        cmd1.CommandText = $"DELETE FROM TDONHANGCHITIET WHERE CAST({detailSchema.OrderIdColumn} AS VARCHAR(100)) = @id";
-        cmd1.Parameters.Add("@id", FbDbType.VarChar).Value = orderId;
-        cmd1.ExecuteNonQuery();
+        using var deleteLines = conn.CreateCommand();
+        deleteLines.CommandText = $"DELETE FROM TDONHANGCHITIET WHERE CAST({detailSchema.OrderIdColumn} AS VARCHAR(100)) = @id";
+        deleteLines.Parameters.Add("@id", FbDbType.VarChar).Value = orderId;
+        deleteLines.ExecuteNonQuery();
 
-        using var cmd2 = conn.CreateCommand();
-        cmd2.CommandText = $"DELETE FROM TDONHANG WHERE CAST({orderSchema.IdColumn} AS VARCHAR(100)) = @id";
-        cmd2.Parameters.Add("@id", FbDbType.VarChar).Value = orderId;
-        cmd2.ExecuteNonQuery();
+        using var deleteOrder = conn.CreateCommand();
+        deleteOrder.CommandText = $"DELETE FROM TDONHANG WHERE CAST({orderSchema.IdColumn} AS VARCHAR(100)) = @id";
+        deleteOrder.Parameters.Add("@id", FbDbType.VarChar).Value = orderId;
+        deleteOrder.ExecuteNonQuery();
     }
 
     public void CompleteOrder(string orderId, decimal finalTotal, PaymentMethod method, decimal discountAmount)

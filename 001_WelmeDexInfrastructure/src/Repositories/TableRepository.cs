@@ -97,7 +97,7 @@ public sealed class TableRepository : ITableRepository
         var detailStatusFilter = detailStatusColumn is null ? string.Empty : $"AND ct.{detailStatusColumn} = 30";
         var orderStatusFilter = orderStatusColumn is null ? string.Empty : $"AND dh.{orderStatusColumn} = 30";
         var useZoneFilter = !string.IsNullOrWhiteSpace(zoneExternalId);
-        var zoneIdParam = useZoneFilter ? $"AND b.{schema.ZoneFkColumn} = @zone" : string.Empty;
+        var zoneFilter = useZoneFilter ? $"AND b.{schema.ZoneFkColumn} = @zone" : string.Empty;
         var statusFilter = schema.StatusColumn is null
             ? string.Empty
             : $"AND b.{schema.StatusColumn} = 30";
@@ -130,7 +130,7 @@ public sealed class TableRepository : ITableRepository
                {orderStatusFilter}
             WHERE 1=1
               {statusFilter}
-              {zoneIdParam}
+              {zoneFilter}
             ORDER BY b.{schema.ZoneFkColumn}, b.{schema.NameColumn}
             """;
 

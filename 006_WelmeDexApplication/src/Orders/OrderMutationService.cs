@@ -848,7 +848,7 @@ public sealed class OrderMutationService
             : $"ct.{detailSchema.LineTotalColumn}";
         var statusClause = detailSchema.StatusColumn is null ? string.Empty : $"AND ct.{detailSchema.StatusColumn} = 30";
 
-        using var total = CreateCommand(
+        using var sumCommand = CreateCommand(
             connection,
             transaction,
             $"""
@@ -857,8 +857,8 @@ public sealed class OrderMutationService
             WHERE ct.{detailSchema.OrderIdColumn} = @id
               {statusClause}
             """);
-        AddStringOrInt(total, "@id", orderId, detailSchema.OrderIdIsText);
-        var value = Convert.ToDecimal(total.ExecuteScalar(), CultureInfo.InvariantCulture);
+        AddStringOrInt(sumCommand, "@id", orderId, detailSchema.OrderIdIsText);
+        var total = Convert.ToDecimal(sumCommand.ExecuteScalar(), CultureInfo.InvariantCulture);
 
         // The computed total is returned even when the order has no total or modified column to
         // write it to.
@@ -875,12 +875,12 @@ public sealed class OrderMutationService
                 transaction,
                 $"UPDATE TDONHANG SET {string.Join(", ", assignments)} WHERE {orderSchema.IdColumn} = @id");
             if (orderSchema.TotalColumn is not null)
-                update.Parameters.Add("@total", FbDbType.Numeric).Value = value;
+                update.Parameters.Add("@total", FbDbType.Numeric).Value = total;
             AddStringOrInt(update, "@id", orderId, orderSchema.IdIsText);
             update.ExecuteNonQuery();
         }
 
-        return value;
+        return total;
     }
 
     /// <summary>
