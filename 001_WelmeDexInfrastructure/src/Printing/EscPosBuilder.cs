@@ -479,7 +479,7 @@ public static class EscPosBuilder
         // case. Order matters: {{PRINT_DATETIME}} goes before {{PRINT_DATE}} and {{ITEM_INDEX}}
         // before the label tokens only because the names differ; all per-item tokens read the
         // first item only.
-        var result = template
+        return template
             .Replace("{{SHOP_NAME}}", ctx.ShopName)
             .Replace("{{SHOP_ADDRESS}}", ctx.ShopAddress)
             .Replace("{{SHOP_PHONE}}", ctx.ShopPhone)
@@ -518,7 +518,5 @@ public static class EscPosBuilder
             .Replace("{{LABEL_INDEX}}", ctx.ItemIndex > 0 ? ctx.ItemIndex.ToString() : string.Empty)
             .Replace("{{LABEL_COUNT}}", ctx.ItemCount > 0 ? ctx.ItemCount.ToString() : string.Empty)
             .Replace("{{LABEL_SEQUENCE}}", ctx.ItemSequence);
-
-        return result;
     }
 }

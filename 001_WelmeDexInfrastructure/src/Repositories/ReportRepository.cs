@@ -370,7 +370,7 @@ public sealed class ReportRepository : IReportRepository
         var endTimeSelect = schema.EndAtColumn == null ? "CAST(NULL AS TIMESTAMP)" : $"dh.{schema.EndAtColumn}";
         var businessDateSql = ReportDateSql(schema);
         // Each date bound is optional; with both left null, every paid active invoice is returned.
-        var dateFilter = from.HasValue ? $"AND {businessDateSql} >= @from" : string.Empty;
+        var fromFilter = from.HasValue ? $"AND {businessDateSql} >= @from" : string.Empty;
         var toFilter = to.HasValue ? $"AND {businessDateSql} < @to" : string.Empty;
 
         using var cmd = conn.CreateCommand();
@@ -394,7 +394,7 @@ public sealed class ReportRepository : IReportRepository
             $"{orderInfoJoin}\n" +
             $"WHERE {PaidFilterSql(schema)}\n" +
             $"  {OrderStatusFilterSql(schema)}\n" +
-            $"  {dateFilter}\n" +
+            $"  {fromFilter}\n" +
             $"  {toFilter}\n" +
             $"ORDER BY {businessDateSql} DESC, dh.{schema.CreatedAtColumn} DESC";
         // Parameters are added only for the bounds that appear in the SQL.
@@ -522,7 +522,7 @@ public sealed class ReportRepository : IReportRepository
             ? FirstExistingColumn(conn, "DMATHANG", "LOAISANPHAM", "PRODUCTTYPE", "LOAI")
             : null;
         var productTypeSelect = productTypeColumn == null
-            ? 1.ToString(CultureInfo.InvariantCulture)
+            ? "1"
             : $"COALESCE(mh.{productTypeColumn}, 1)";
         // When there is no line total column, the total is computed as quantity times unit price.
         // For example, 2 × 35000 gives 70000.

@@ -495,7 +495,7 @@ public sealed class PaymentService
         // or when the joined value is null.
         var productTypeExpression = productIdColumn is not null && productTypeColumn is not null
             ? $"COALESCE(m.{productTypeColumn}, 1)"
-            : 1.ToString(CultureInfo.InvariantCulture);
+            : "1";
         var productJoin = productIdColumn is null
             ? string.Empty
             : $"LEFT JOIN DMATHANG m ON CAST(m.{productIdColumn} AS VARCHAR(100)) = CAST(ct.{detailSchema.ProductIdColumn} AS VARCHAR(100))";
