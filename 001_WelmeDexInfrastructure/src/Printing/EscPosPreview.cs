@@ -122,6 +122,6 @@ internal static class EscPosPreview
     {
         using var font = new Font(FontFamily.GenericMonospace, 20, GraphicsUnit.Pixel);
         g.DrawRectangle(Pens.Black, x, y, boxWidth, boxHeight);
-        g.DrawString(caption, font, Brushes.Black, new RectangleF(x, y + boxHeight + 2, Math.Max(boxWidth, 12 * caption.Length), LineHeight));
+        g.DrawString(caption, font, Brushes.Black, new RectangleF(x, y + boxHeight + 2, Math.Max(boxWidth, CharWidth * caption.Length), LineHeight));
     }
 }

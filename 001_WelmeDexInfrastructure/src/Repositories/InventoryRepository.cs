@@ -41,7 +41,7 @@ public sealed class InventoryRepository : IInventoryRepository
         foreach (var product in products)
         {
             modes.TryGetValue(product.ExternalId, out var setting);
-            if (categoryConfigured ? product.CategoryInventoryEnabled : setting.Mode != 0)
+            if (categoryConfigured ? product.CategoryInventoryEnabled : setting.Mode != InventoryStockModes.Unmanaged)
             {
                 Row(product.ExternalId);
             }
