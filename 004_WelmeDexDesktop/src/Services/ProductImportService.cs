@@ -55,8 +55,7 @@ public sealed class ProductImportService
 
         foreach (var raw in rows)
         {
-            var row = BuildPreviewRow(raw, existingProducts, seenInFile, knownCategories, knownUnits);
-            preview.Add(row);
+            preview.Add(BuildPreviewRow(raw, existingProducts, seenInFile, knownCategories, knownUnits));
         }
 
         return new ProductImportPreview(filePath, preview);

@@ -236,8 +236,7 @@ public partial class ManagementViewModel : ObservableObject
             }
 
             var importer = new ProductImportService(_productRepo, _productVariantDataService);
-            var previewItems = importer.BuildPreview(dialog.FileName);
-            var preview = new ProductImportPreviewViewModel(previewItems, importer);
+            var preview = new ProductImportPreviewViewModel(importer.BuildPreview(dialog.FileName), importer);
             // After a successful import the catalog is force-reloaded, because the import writes
             // through the repository outside these view models.
             preview.Imported += () =>

@@ -58,8 +58,7 @@ public partial class ProductsViewModel : ObservableObject
             ErrorMessage = string.Empty;
 
             _allItems.Clear();
-            var products = _repo.GetByCategory(0, orderVisibleOnly: false);
-            _allItems.AddRange(products);
+            _allItems.AddRange(_repo.GetByCategory(0, orderVisibleOnly: false));
             // AllItems returns the same list instance, which is changed in place, so no change
             // notification happens on its own and it must be raised here.
             OnPropertyChanged(nameof(AllItems));
