@@ -608,6 +608,16 @@ WHERE CAST({schema.OrderIdColumn} AS VARCHAR(100)) = @orderId
         decimal cost,
         string note)
     {
+        // The user id columns get the text "SYSTEM", so a user id column of another type is left
+        // out of the row.
+        var userCreatedIdColumn = schema.UserCreatedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn)
+            ? schema.UserCreatedIdColumn
+            : null;
+        var userModifiedIdColumn = schema.UserModifiedIdColumn is not null &&
+            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn)
+            ? schema.UserModifiedIdColumn
+            : null;
         var insertColumns = new List<string>
         {
             schema.IdColumn,
@@ -647,16 +657,14 @@ WHERE CAST({schema.OrderIdColumn} AS VARCHAR(100)) = @orderId
             insertColumns.Add(schema.ModifiedAtColumn);
             parameters.Add("CURRENT_TIMESTAMP");
         }
-        if (schema.UserCreatedIdColumn is not null &&
-            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn))
+        if (userCreatedIdColumn is not null)
         {
-            insertColumns.Add(schema.UserCreatedIdColumn);
+            insertColumns.Add(userCreatedIdColumn);
             parameters.Add("@userCreatedId");
         }
-        if (schema.UserModifiedIdColumn is not null &&
-            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn))
+        if (userModifiedIdColumn is not null)
         {
-            insertColumns.Add(schema.UserModifiedIdColumn);
+            insertColumns.Add(userModifiedIdColumn);
             parameters.Add("@userModifiedId");
         }
         if (schema.SortOrderColumn is not null)
@@ -681,12 +689,10 @@ WHERE CAST({schema.OrderIdColumn} AS VARCHAR(100)) = @orderId
             cmd.Parameters.Add("@cost", FbDbType.Decimal).Value = cost;
         if (schema.NoteColumn is not null)
             cmd.Parameters.Add("@note", FbDbType.VarChar).Value = note;
-        if (schema.UserCreatedIdColumn is not null &&
-            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn))
-            AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.UserCreatedIdColumn, "@userCreatedId", "SYSTEM");
-        if (schema.UserModifiedIdColumn is not null &&
-            IsTextColumn(connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn))
-            AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.UserModifiedIdColumn, "@userModifiedId", "SYSTEM");
+        if (userCreatedIdColumn is not null)
+            AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", userCreatedIdColumn, "@userCreatedId", "SYSTEM");
+        if (userModifiedIdColumn is not null)
+            AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", userModifiedIdColumn, "@userModifiedId", "SYSTEM");
         if (schema.SortOrderColumn is not null)
             AddTypedParameter(cmd, connection, transaction, "TXUATVATTU", schema.SortOrderColumn, "@sortOrder",
                 ResolveNextSortOrder(connection, transaction, schema.SortOrderColumn));
