@@ -15,6 +15,7 @@ namespace WelmeDex.Mobile.Api.Services.RevenueCloud;
 
 public sealed class RevenueCloudInvoiceSyncService
 {
+    private const string InvalidCloudResponse = "invalid_cloud_response";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static readonly TimeZoneInfo BusinessTimeZone = ResolveBusinessTimeZone();
     /// <summary>
@@ -148,10 +149,10 @@ public sealed class RevenueCloudInvoiceSyncService
         }
 
         var parsed = ParseBatchResponse(body);
-        if (parsed.Errors.Any(error => error.InvoiceId.Length == 0 && error.Error == "invalid_cloud_response"))
+        if (parsed.Unreadable)
         {
-            MarkBatchFailed(batch, "invalid_cloud_response");
-            return RevenueCloudInvoiceSyncResult.Failed("invalid_cloud_response", seededVersions, queued, batch.Count);
+            MarkBatchFailed(batch, InvalidCloudResponse);
+            return RevenueCloudInvoiceSyncResult.Failed(InvalidCloudResponse, seededVersions, queued, batch.Count);
         }
 
         // Error entries without an invoiceId are dropped. Duplicates are matched
@@ -286,9 +287,9 @@ public sealed class RevenueCloudInvoiceSyncService
             }
 
             var parsed = ParseBatchResponse(body);
-            if (parsed.Errors.Any(error => error.InvoiceId.Length == 0 && error.Error == "invalid_cloud_response"))
+            if (parsed.Unreadable)
             {
-                lastError = "invalid_cloud_response";
+                lastError = InvalidCloudResponse;
                 foreach (var version in sentVersions)
                 {
                     MarkVersionError(connection, version.OrderId, version.Version, lastError);
@@ -970,9 +971,9 @@ VALUES (@id, @eventType, @message, CURRENT_TIMESTAMP)";
         }
         catch (Exception)
         {
-            // This error has no invoiceId, so it matches no item. The callers detect it and mark
-            // the whole batch as failed.
-            return new CloudBatchResponse(false, 0, 0, 1, [new CloudBatchError(string.Empty, "invalid_cloud_response")]);
+            // This error has no invoiceId, so it matches no item; the callers see Unreadable and
+            // mark the whole batch as failed.
+            return new CloudBatchResponse(false, 0, 0, 1, [new CloudBatchError(string.Empty, InvalidCloudResponse)], Unreadable: true);
         }
     }
 
@@ -1209,7 +1210,7 @@ WHERE RDB$RELATION_NAME = @table
         decimal LineTotal,
         string Note);
 
-    private sealed record CloudBatchResponse(bool Ok, long Accepted, long Ignored, long Failed, IReadOnlyList<CloudBatchError> Errors);
+    private sealed record CloudBatchResponse(bool Ok, long Accepted, long Ignored, long Failed, IReadOnlyList<CloudBatchError> Errors, bool Unreadable = false);
 
     private sealed record CloudBatchError(string InvoiceId, string Error);
 }
