@@ -65,7 +65,7 @@ public partial class InvoiceEditViewModel : ObservableObject
         var selectedUnitPrice = NormalizePrice(selectedVariant.PriceOverride is > 0 ? selectedVariant.PriceOverride.Value : SelectedProduct.Price);
         // A product added again with the same variant and price increases that line's quantity.
         // This includes lines loaded from the saved invoice. A different price starts a new line.
-        var productId = string.IsNullOrWhiteSpace(SelectedProduct.ExternalId) ? SelectedProduct.Id.ToString() : SelectedProduct.ExternalId.Trim();
+        var productId = SalesViewModel.ResolveProductId(SelectedProduct);
         var existing = Lines.FirstOrDefault(line => SameProduct(line.ProductId, productId) && SameVariant(line.VariantId, selectedVariant.Id) && SamePrice(line.UnitPrice, selectedUnitPrice));
         if (existing is not null) { existing.Quantity++; RefreshTotals(); ErrorMessage = string.Empty; return; }
         AddLine(new InvoiceEditLineViewModel { ProductId = productId, ProductName = BuildVariantProductName(SelectedProduct.Name, selectedVariant), VariantId = selectedVariant.Id, VariantSku = selectedVariant.Sku, VariantBarcode = selectedVariant.Barcode, VariantAttr1Value = selectedVariant.Attr1Value, VariantAttr2Value = selectedVariant.Attr2Value, UnitName = SelectedProduct.UnitName, AllowDecimalQuantity = SelectedProduct.UnitAllowsDecimalQuantity, UnitPrice = selectedUnitPrice, ProductType = ProductTypes.Normalize(SelectedProduct.ProductType), Quantity = 1 });
@@ -152,7 +152,7 @@ public partial class InvoiceEditViewModel : ObservableObject
         {
             // The trimmed ExternalId is the variant lookup key; when it is blank, Id is used as
             // text.
-            var productId = string.IsNullOrWhiteSpace(product.ExternalId) ? product.Id.ToString() : product.ExternalId.Trim();
+            var productId = SalesViewModel.ResolveProductId(product);
             var sellableVariants = _variantService.GetVariants(productId)
                 .Where(IsVariantSellable)
                 .Select(variant => variant with { PriceOverride = _sellableStocks[variant.Id].SalePrice })
@@ -183,7 +183,7 @@ public partial class InvoiceEditViewModel : ObservableObject
         => _sellableStocks.TryGetValue(variant.Id, out var stock) && stock.HasSalePrice && stock.SalePrice > 0 && (_allowNegativeStock || stock.CurrentStock > 0);
     private bool IsProductSellable(Product product)
     {
-        var productId = string.IsNullOrWhiteSpace(product.ExternalId) ? product.Id.ToString() : product.ExternalId.Trim();
+        var productId = SalesViewModel.ResolveProductId(product);
         return _variantService.GetVariants(productId).Any(IsVariantSellable);
     }
     private static bool SameProduct(string left, string right) => string.Equals(left.Trim(), right.Trim(), StringComparison.OrdinalIgnoreCase);

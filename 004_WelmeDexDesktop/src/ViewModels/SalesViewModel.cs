@@ -1287,7 +1287,7 @@ public partial class SalesViewModel : ObservableObject
             : Math.Round(quantity, 0, MidpointRounding.AwayFromZero);
     }
 
-    private static string ResolveProductId(Product product)
+    internal static string ResolveProductId(Product product)
     {
         // Every product dictionary is keyed by this id, compared ignoring case. Example:
         // ExternalId " SP01 " gives "SP01", and a blank ExternalId with Id 42 gives "42".
