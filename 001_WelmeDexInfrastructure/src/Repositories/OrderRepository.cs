@@ -277,9 +277,9 @@ public sealed class OrderRepository : IOrderRepository
             ? "1"
             : $"COALESCE(m.{productTypeColumn}, {(int)ProductType.Goods})";
 
-        // The column is compared directly when it is text, or when the id parses as an integer. Only a non-numeric id
-        // against a numeric column takes the cast-to-VARCHAR path, which avoids a conversion error
-        // in the database.
+        // The column is compared directly when it is text, or when the id parses as an integer.
+        // Only a non-numeric id against a numeric column takes the cast-to-VARCHAR path, which
+        // avoids a conversion error in the database.
         var compareOrderIdDirectly = detailSchema.OrderIdIsText || int.TryParse(orderId, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
         var orderIdSelect = compareOrderIdDirectly ? $"ct.{detailSchema.OrderIdColumn} = @orderId" : $"CAST(ct.{detailSchema.OrderIdColumn} AS VARCHAR(100)) = @orderId";
 
