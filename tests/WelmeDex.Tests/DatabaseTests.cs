@@ -24,6 +24,25 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void PasswordsAreStoredSaltedAndAnOldMd5PasswordSignsInAndIsStoredAgainSalted()
+    {
+        var users = new UserRepository(_db.Factory);
+        users.AddUser(new AppUser { Username = "thungan1", DisplayName = "Thu ngân 1" }, "1234");
+        users.AddUser(new AppUser { Username = "thungan2", DisplayName = "Thu ngân 2" }, "1234");
+        const string saltedAndDistinct = "SELECT COUNT(DISTINCT MATKHAU) FROM SUSER WHERE MATKHAU STARTING WITH 'PBKDF2$'";
+
+        Assert.Equal(2, Convert.ToInt32(_db.Scalar(saltedAndDistinct)));
+        Assert.Equal("Thu ngân 1", users.Authenticate("thungan1", "1234")?.DisplayName);
+        Assert.Null(users.Authenticate("thungan1", "4321"));
+
+        // A password kept as MD5 hex before salted hashes signs in once and is then stored salted.
+        _db.Scalar("UPDATE SUSER SET MATKHAU = '81DC9BDB52D04DC20036DBD8313ED055' WHERE TENDANGNHAP = 'thungan2'");
+        Assert.Equal("Thu ngân 2", users.Authenticate("thungan2", "1234")?.DisplayName);
+        Assert.Equal(2, Convert.ToInt32(_db.Scalar(saltedAndDistinct)));
+        Assert.NotNull(users.Authenticate("thungan2", "1234"));
+    }
+
+    [Fact]
     public void MigratorRunsAgainOnAnExistingDatabase()
     {
         DatabaseRuntimeMigrator.Ensure(_db.DatabasePath);

@@ -11,6 +11,11 @@ namespace WelmeDex.Infrastructure.Repositories;
 
 public sealed class UserRepository : IUserRepository
 {
+    private const string PasswordHashPrefix = "PBKDF2$";
+    private const int PasswordHashIterations = 600_000;
+    private const int PasswordSaltBytes = 16;
+    private const int PasswordHashBytes = 32;
+
     private readonly DbConnectionFactory _factory;
 
     public UserRepository(DbConnectionFactory factory)
@@ -21,7 +26,6 @@ public sealed class UserRepository : IUserRepository
     public AppUser? Authenticate(string username, string password)
     {
         var normalizedPassword = password ?? string.Empty;
-        var md5 = Md5(normalizedPassword);
         using var conn = _factory.CreateConnection();
         var columns = ResolveColumns(conn);
         EnsurePermissionDefaults(conn, columns);
@@ -43,7 +47,7 @@ public sealed class UserRepository : IUserRepository
         }
 
         var storedPassword = reader.IsDBNull(3) ? string.Empty : reader.GetString(3).Trim();
-        if (!PasswordMatches(storedPassword, normalizedPassword, md5))
+        if (!PasswordMatches(storedPassword, normalizedPassword))
         {
             return null;
         }
@@ -60,6 +64,9 @@ public sealed class UserRepository : IUserRepository
         };
 
         LoadUserPermissions(conn, user);
+        // A password still stored as unsalted MD5 is stored again salted once it has matched.
+        if (storedPassword.Length > 0 && !storedPassword.StartsWith(PasswordHashPrefix, StringComparison.Ordinal))
+            ChangePassword(user.Id, normalizedPassword);
         return user;
     }
 
@@ -150,7 +157,7 @@ public sealed class UserRepository : IUserRepository
         AddColumnParameter(cmd, conn, "SUSER", columns.IdColumn, "@id", id);
         cmd.Parameters.Add("@username", FbDbType.VarChar).Value = user.Username.Trim();
         cmd.Parameters.Add("@name", FbDbType.VarChar).Value = user.DisplayName.Trim();
-        cmd.Parameters.Add("@password", FbDbType.VarChar).Value = Md5(plainPassword);
+        cmd.Parameters.Add("@password", FbDbType.VarChar).Value = HashPassword(plainPassword);
         if (columns.RoleColumn is not null)
         {
             cmd.Parameters.Add("@role", FbDbType.Integer).Value = user.IsAdmin ? 1 : 0;
@@ -263,7 +270,7 @@ public sealed class UserRepository : IUserRepository
             SET {columns.PasswordColumn} = @password
             WHERE CAST({columns.IdColumn} AS VARCHAR(100)) = @id
             """;
-        cmd.Parameters.Add("@password", FbDbType.VarChar).Value = Md5(newPlainPassword);
+        cmd.Parameters.Add("@password", FbDbType.VarChar).Value = HashPassword(newPlainPassword);
         cmd.Parameters.Add("@id", FbDbType.VarChar).Value = userExternalId;
         cmd.ExecuteNonQuery();
     }
@@ -810,14 +817,35 @@ public sealed class UserRepository : IUserRepository
         return Convert.ToHexString(hash);
     }
 
-    private static bool PasswordMatches(string storedPassword, string plainPassword, string plainPasswordHash)
+    /// <summary>
+    /// A password is stored as PBKDF2-SHA256 with its own random salt, as
+    /// "PBKDF2$iterations$salt$hash" (Base64), which fits the 100-character password column.
+    /// </summary>
+    private static string HashPassword(string input)
+    {
+        var salt = RandomNumberGenerator.GetBytes(PasswordSaltBytes);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(input, salt, PasswordHashIterations, HashAlgorithmName.SHA256, PasswordHashBytes);
+        return $"{PasswordHashPrefix}{PasswordHashIterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}";
+    }
+
+    private static bool PasswordMatches(string storedPassword, string plainPassword)
     {
         if (string.IsNullOrWhiteSpace(storedPassword))
         {
             return string.IsNullOrEmpty(plainPassword);
         }
 
-        return string.Equals(storedPassword.Trim(), plainPasswordHash, StringComparison.OrdinalIgnoreCase);
+        var parts = storedPassword.Trim().Split('$');
+        if (storedPassword.StartsWith(PasswordHashPrefix, StringComparison.Ordinal) && parts.Length == 4
+            && int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var iterations))
+        {
+            var expected = Convert.FromBase64String(parts[3]);
+            var actual = Rfc2898DeriveBytes.Pbkdf2(plainPassword, Convert.FromBase64String(parts[2]), iterations, HashAlgorithmName.SHA256, expected.Length);
+            return CryptographicOperations.FixedTimeEquals(actual, expected);
+        }
+
+        // Passwords stored before salted hashes hold the MD5 hex of the password.
+        return string.Equals(storedPassword.Trim(), Md5(plainPassword), StringComparison.OrdinalIgnoreCase);
     }
 
     private static int ConvertToInt(object value)
