@@ -134,7 +134,10 @@ public sealed class CafeBackOfficeTests : IDisposable
         var file = Path.Combine(Path.GetTempPath(), "welmedex-tests", Guid.NewGuid().ToString("N") + ".xlsx");
         using (var workbook = new XLWorkbook())
         {
+            // The products sheet is added after a notes sheet and moved to the first tab.
+            workbook.AddWorksheet("Ghi chú");
             var sheet = workbook.AddWorksheet("Món");
+            sheet.Position = 1;
             object[][] rows =
             [
                 ["Tên món", "Nhóm", "Đơn vị tính", "Loại", "Giá bán", "Giá nhập", "Giá 2"],

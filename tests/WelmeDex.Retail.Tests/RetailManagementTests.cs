@@ -123,7 +123,10 @@ public sealed class RetailManagementTests(RetailDatabase db) : IClassFixture<Ret
         var path = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
         using (var workbook = new XLWorkbook())
         {
+            // The products sheet is added after a notes sheet and moved to the first tab.
+            workbook.AddWorksheet("Ghi chú");
             var sheet = workbook.AddWorksheet("SanPham");
+            sheet.Position = 1;
             sheet.Cell(1, 1).Value = "Tên sản phẩm";
             sheet.Cell(1, 2).Value = "Nhóm";
             sheet.Cell(1, 3).Value = "ĐVT";

@@ -352,11 +352,10 @@ public sealed class ProductImportService
 
             using var workbookStream = workbookEntry.Open();
             var workbook = XDocument.Load(workbookStream);
-            // The sheet with the lowest sheetId is taken as the first; a missing sheetId sorts as
-            // 0.
+            // The first tab is the first sheet listed in the workbook; sheetId only tells when a
+            // sheet was added, not where its tab stands.
             var firstSheet = workbook
                 .Descendants(ns + "sheet")
-                .OrderBy(sheet => (int?)sheet.Attribute("sheetId") ?? 0)
                 .FirstOrDefault();
 
             var relationshipId = firstSheet?.Attribute(rel + "id")?.Value;

@@ -319,10 +319,9 @@ public sealed class ProductImportService
             XNamespace pkgRelNs = "http://schemas.openxmlformats.org/package/2006/relationships";
 
             var workbook = XDocument.Load(workbookEntry.Open());
-            // The sheet with the lowest sheetId is used; a missing sheetId counts as 0.
-            var firstSheet = workbook.Descendants(ns + "sheet")
-                                     .OrderBy(sheet => (int?)sheet.Attribute("sheetId") ?? 0)
-                                     .FirstOrDefault();
+            // The first tab is the first sheet listed in the workbook; sheetId only tells when a
+            // sheet was added, not where its tab stands.
+            var firstSheet = workbook.Descendants(ns + "sheet").FirstOrDefault();
             var relationshipId = firstSheet?.Attribute(relNs + "id")?.Value;
             if (!string.IsNullOrWhiteSpace(relationshipId))
             {
