@@ -206,6 +206,47 @@ public sealed class CafeSalesTests : IDisposable
         Assert.Equal(0m, _kitchen.GetPrintedQuantities(orderId)[coffee]);
     }
 
+    [Fact]
+    public async Task APartialPaymentRefusedPutsItsLinesBackAndTwoLinesArePaidTogether()
+    {
+        var orderId = await OpenTableWithCoffeesAndBanhMiAsync("Bàn 2", coffees: 2m);
+        var lineIds = _sales.OrderLines.Select(line => line.LineId).Order().ToList();
+        var errors = new List<string>();
+        _sales.PartialPaymentWindowRequested += payment =>
+        {
+            foreach (var line in payment.Lines) line.IsSelected = true;
+            payment.ConfirmWithoutPrintCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+            errors.Add(payment.ErrorMessage);
+        };
+
+        // The shop keeps stock of the products' category and refuses sales below zero: none is in stock.
+        var products = new ProductRepository(_db.Factory);
+        var category = products.GetCategories().Single();
+        category.InventoryEnabled = true;
+        products.UpdateCategory(category);
+        var shop = App.GetService<ShopSettingsStore>();
+        var settings = shop.Load();
+        shop.Save(new ShopSettings { InventoryManagementEnabled = true });
+        try
+        {
+            _sales.OpenPartialPaymentCommand.Execute(null);
+        }
+        finally
+        {
+            shop.Save(settings);
+        }
+
+        Assert.StartsWith("Lỗi xử lý thanh toán một phần: Không đủ tồn kho", errors.Single());
+        Assert.Equal(lineIds, new OrderRepository(_db.Factory).GetLines(orderId).Select(line => line.Id).Order());
+        Assert.Equal(1, Convert.ToInt32(_db.Scalar("SELECT COUNT(*) FROM TDONHANG")));
+
+        _sales.OpenPartialPaymentCommand.Execute(null);
+        Assert.Equal(string.Empty, errors.Last());
+        Assert.Null(Table("Bàn 2").OrderId);
+        _orders.EnsureLoaded();
+        Assert.Single(_orders.Invoices);
+    }
+
     /// <summary>Bàn chosen on the sale screen, a coffee and a bánh mì added, the coffees typed.</summary>
     private async Task<string> OpenTableWithCoffeesAndBanhMiAsync(string table, decimal coffees)
     {

@@ -171,6 +171,8 @@ public partial class PartialPaymentViewModel : ObservableObject
         ErrorMessage = string.Empty;
         IsBusy = true;
         bool paymentRecorded = false;
+        Order? createdOrder = null;
+        var movedLines = new List<(string SourceLineId, OrderLine PaidLine)>();
 
         try
         {
@@ -196,11 +198,13 @@ public partial class PartialPaymentViewModel : ObservableObject
             // CreateOrder runs before any line is built, because the new lines and the request key
             // below read paidOrder.Id after this call.
             _orderRepo.CreateOrder(paidOrder);
+            createdOrder = paidOrder;
 
             foreach (PartialPaymentLineViewModel line in selectedLines)
             {
                 var paidLine = new OrderLine
                 {
+                    Id = Guid.NewGuid().ToString("D").ToUpperInvariant(),
                     OrderId = paidOrder.Id,
                     ProductId = line.ProductId,
                     UserExternalId = UserSession.Instance.CurrentUser?.ExternalId ?? _sourceOrder.UserExternalId,
@@ -214,6 +218,7 @@ public partial class PartialPaymentViewModel : ObservableObject
                 // by its LineId. The source order keeps only the unselected lines.
                 _orderRepo.AddLine(paidLine);
                 _orderRepo.RemoveLine(line.LineId);
+                movedLines.Add((line.LineId, paidLine));
             }
 
             // A total of zero or less sends no payment lines, so a zero-amount payment is never
@@ -275,10 +280,27 @@ public partial class PartialPaymentViewModel : ObservableObject
         catch (Exception ex)
         {
             // Any exception reaches this point, including one from the source-order update after
-            // payment, and it clears WasPaid only if the payment was not yet recorded.
+            // payment, and it clears WasPaid only if the payment was not yet recorded. Then the
+            // lines already moved go back to the source order under their own ids and the unpaid
+            // new order is deleted, so the order stands as before and a retry moves them again.
             if (!paymentRecorded)
             {
                 WasPaid = false;
+                try
+                {
+                    foreach (var (sourceLineId, paidLine) in movedLines)
+                    {
+                        (paidLine.Id, paidLine.OrderId) = (sourceLineId, _sourceOrder.Id);
+                        _orderRepo.AddLine(paidLine);
+                        _orderRepo.UpdateLineNote(sourceLineId, paidLine.Note);
+                    }
+                    if (createdOrder is not null)
+                        _orderRepo.DeleteOrder(createdOrder.Id);
+                }
+                catch (Exception)
+                {
+                    // If the lines can't be put back, the payment error below is still shown.
+                }
             }
             ErrorMessage = "Lỗi xử lý thanh toán một phần: " + ex.Message;
         }
