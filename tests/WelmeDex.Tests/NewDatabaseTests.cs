@@ -56,6 +56,27 @@ public sealed class NewDatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task AQuantityColumnDeclaredNumericNineThreeTakesPartQuantities()
+    {
+        // NUMERIC(9,3) is stored as a 32-bit integer with scale -3.
+        _db.Scalar("ALTER TABLE TDONHANGCHITIET DROP SOLUONG");
+        _db.Scalar("ALTER TABLE TDONHANGCHITIET ADD SOLUONG NUMERIC(9, 3) DEFAULT 1");
+        var zones = new ZoneRepository(_db.Factory);
+        zones.AddZone(new Zone { Name = "Tầng 1" });
+        var zone = zones.GetAll().Single();
+        new TableRepository(_db.Factory).AddTable(new Table { Name = "Bàn 1", ZoneId = zone.Id });
+        var tableId = new TableRepository(_db.Factory).GetSummariesByZone(zone.ExternalId).Single().TableExternalId;
+        var locks = new OrderLockService();
+        var orders = new OrderMutationService(_db.Factory, locks, new FirebirdSchemaResolver());
+
+        var orderId = await orders.OpenTableAsync(new OpenTableRequest(tableId));
+        var added = await orders.AddLineAsync(new OrderLine { OrderId = orderId, ProductId = "CF", ProductName = "Cà phê sữa", Quantity = 1.5m, UnitPrice = 20000m });
+
+        Assert.Equal(30000m, added.Total);
+        Assert.Equal(1.5m, new OrderRepository(_db.Factory).GetLines(orderId).Single().Quantity);
+    }
+
+    [Fact]
     public void RetailSchemaIsThereAtVersionSix()
     {
         // The tables the retail edition's RetailSchemaUpdateGuard requires before its main window opens.

@@ -628,10 +628,11 @@ public sealed class OrderRepository : IOrderRepository
         var scale = r.IsDBNull(2) ? 0 : Convert.ToInt32(r.GetValue(2), CultureInfo.InvariantCulture);
         _ = r.IsDBNull(3) ? 0 : Convert.ToInt32(r.GetValue(3), CultureInfo.InvariantCulture);
 
-        // Accepts only a Firebird field type 16 with sub-type 1 or 2 and a scale of -2 or lower,
-        // so a quantity column holds at least two decimal places. For example, NUMERIC(15,3) has
-        // scale -3 and passes, while a plain integer column fails.
-        var isSupportedNumeric = (fieldType == 16 && subType is 1 or 2) && scale <= -2;
+        // Accepts only a NUMERIC or DECIMAL, stored as Firebird field type 7, 8 or 16 with sub-type
+        // 1 or 2, with a scale of -2 or lower, so a quantity column holds at least two decimal
+        // places. For example, NUMERIC(9,3) has scale -3 and passes, while a plain integer column
+        // fails.
+        var isSupportedNumeric = (fieldType is 7 or 8 or 16 && subType is 1 or 2) && scale <= -2;
         if (isSupportedNumeric)
             return;
 

@@ -181,9 +181,11 @@ public sealed class FirebirdSchemaResolver
         int scale         = reader.IsDBNull(2) ? 0 : Convert.ToInt32(reader.GetValue(2), System.Globalization.CultureInfo.InvariantCulture);
         if (!reader.IsDBNull(3)) _ = Convert.ToInt32(reader.GetValue(3), System.Globalization.CultureInfo.InvariantCulture);
 
-        var numericLike = fieldType == 16 && subType is 1 or 2;
-        // Scale is stored as a negative count of decimal places. A column with three decimal
-        // places has scale -3 and passes, while a whole-number column has scale 0 and is rejected.
+        // NUMERIC and DECIMAL are stored as 16-, 32- or 64-bit integers (types 7, 8 and 16) by
+        // precision. Scale is stored as a negative count of decimal places. A column with three
+        // decimal places has scale -3 and passes, while a whole-number column has scale 0 and is
+        // rejected.
+        var numericLike = fieldType is 7 or 8 or 16 && subType is 1 or 2;
         if (numericLike && scale <= -2)
             return;
 
