@@ -64,10 +64,10 @@ public sealed class NewDatabaseTests : IDisposable
         var zones = new ZoneRepository(_db.Factory);
         zones.AddZone(new Zone { Name = "Tầng 1" });
         var zone = zones.GetAll().Single();
-        new TableRepository(_db.Factory).AddTable(new Table { Name = "Bàn 1", ZoneId = zone.Id });
-        var tableId = new TableRepository(_db.Factory).GetSummariesByZone(zone.ExternalId).Single().TableExternalId;
-        var locks = new OrderLockService();
-        var orders = new OrderMutationService(_db.Factory, locks, new FirebirdSchemaResolver());
+        var tables = new TableRepository(_db.Factory);
+        tables.AddTable(new Table { Name = "Bàn 1", ZoneId = zone.Id });
+        var tableId = tables.GetSummariesByZone(zone.ExternalId).Single().TableExternalId;
+        var orders = new OrderMutationService(_db.Factory, new OrderLockService(), new FirebirdSchemaResolver());
 
         var orderId = await orders.OpenTableAsync(new OpenTableRequest(tableId));
         var added = await orders.AddLineAsync(new OrderLine { OrderId = orderId, ProductId = "CF", ProductName = "Cà phê sữa", Quantity = 1.5m, UnitPrice = 20000m });
